@@ -488,7 +488,7 @@ namespace NavAI
             // position keeps the planar part, and the local y goes to height.
             height = localPosition.y;
 
-            orientation = zone.transform.InverseTransformDirection (transform.forward).Normalized;
+            orientation = ((Vector2)zone.transform.InverseTransformDirection (transform.forward)).Normalized;
 
             transform.position = zone.LocalToWorld (this.position.ToVector3 (height));
             if(IsIdle)
@@ -706,8 +706,8 @@ namespace NavAI
 
             steering.Update ();
 
-            if (!HasInput && state == State.Idle && zone.ZoneSettings.agentReturnToIdle &&
-                Vector2.SquareDistance (position, idlePosition) > Math.Square (zone.ZoneSettings.agentIdleReturnDistance + collisionRadius))
+            if (!HasInput && state == State.Idle && zone.settings.agentReturnToIdle &&
+                Vector2.SquareDistance (position, idlePosition) > Math.Square (zone.settings.agentIdleReturnDistance + collisionRadius))
             {
                 SetDestination (zone.LocalToWorld (idlePosition));
             }
@@ -751,7 +751,7 @@ namespace NavAI
                 float dt = zone.TimeStep;
                 if (Vector2.Det (newDirection, orientation) < 0)
                 {
-                    float distance = currentAngularSpeed * dt + zone.ZoneSettings.agentAngularAcceleration * dt * dt / 2f;
+                    float distance = currentAngularSpeed * dt + zone.settings.agentAngularAcceleration * dt * dt / 2f;
                     float angle = Vector2.ShortAngleNormalized (newDirection, orientation);
                     if (angle == 0)
                     {
@@ -770,12 +770,12 @@ namespace NavAI
                     {
                         orientation = orientation.Rotate (distance);
                         transform.rotation = Quaternion.LookRotation (zone.transform.TransformDirection (orientation.ToVector3()), zone.transform.up);
-                        currentAngularSpeed = Math.Min (rotationSpeed, currentAngularSpeed + zone.ZoneSettings.agentAngularAcceleration * dt);
+                        currentAngularSpeed = Math.Min (rotationSpeed, currentAngularSpeed + zone.settings.agentAngularAcceleration * dt);
                     }
                 }
                 else
                 {
-                    float distance = currentAngularSpeed * dt - zone.ZoneSettings.agentAngularAcceleration * dt * dt / 2f;
+                    float distance = currentAngularSpeed * dt - zone.settings.agentAngularAcceleration * dt * dt / 2f;
                     float angle = -Vector2.ShortAngleNormalized (newDirection, orientation);
                     if (angle == 0)
                     {
@@ -791,7 +791,7 @@ namespace NavAI
                     {
                         orientation = orientation.Rotate (distance);
                         transform.rotation = Quaternion.LookRotation (zone.transform.TransformDirection (orientation.ToVector3()), zone.transform.up);
-                        currentAngularSpeed = Math.Max (-rotationSpeed, currentAngularSpeed - zone.ZoneSettings.agentAngularAcceleration * dt);
+                        currentAngularSpeed = Math.Max (-rotationSpeed, currentAngularSpeed - zone.settings.agentAngularAcceleration * dt);
                     }
                 }
             }
@@ -807,7 +807,7 @@ namespace NavAI
                 Vector2 newPosition = position + velocity * zone.TimeStep;
 
                 // Avoid jittering when the agent has reached its destination.
-                if (path != null && path.points.count > 0 && Vector2.SquareDistance (newPosition, path.LastPoint) <= zone.ZoneSettings.epsilon * zone.ZoneSettings.epsilon)
+                if (path != null && path.points.count > 0 && Vector2.SquareDistance (newPosition, path.LastPoint) <= zone.settings.epsilon * zone.settings.epsilon)
                     newPosition = path.LastPoint;
 
                 position = newPosition;
@@ -958,20 +958,21 @@ namespace NavAI
                     // following. A static goal or a failed path makes the agent Idle at its
                     // current spot.
                     bool finalTarget = !path.HasDynamicGoal || !path.Complete;
+                    bool complete = path.Complete;
 
                     if (finalTarget)
                     {
                         state = State.Idle;
                         idlePosition = position;
-                        path.Clear ();
-                        ResetAgent ();
                         // With the flag cleared, UpdatePath discards the result of that repath
                         // when it arrives.
                         if (pathRequestQueued && pathRequest.pathID == path.id)
                             pathRequestQueued = false;
+                        path.Clear ();
+                        ResetAgent ();
                     }
 
-                    if (path.Complete)
+                    if (complete)
                     {
                         if (OnReachDestination != null)
                             OnReachDestination(this);
@@ -995,7 +996,7 @@ namespace NavAI
             // agentSize grow with the period; e.g. radius 0.5, speed 3, TimeStep 0.02 and period 1
             // give an agentSize of 0.62.
             int maxNeighbors = (int)(-1.5f * (1 + (int)collisionQuality / 5) + 13.5f);
-            float neighborDist = collisionRadius + (movementSpeed + zone.ZoneSettings.agentMaxSpeed) * (zone.settings.rvoTimeHorizon + (int)collisionQuality * zone.TimeStep);
+            float neighborDist = collisionRadius + (movementSpeed + zone.settings.agentMaxSpeed) * (zone.settings.rvoTimeHorizon + (int)collisionQuality * zone.TimeStep);
             float agentSize = collisionRadius + movementSpeed * zone.TimeStep * 2 * (int)collisionQuality;
 
             // Full queries are staggered by id. With period 5, agent 7 queries on frames where

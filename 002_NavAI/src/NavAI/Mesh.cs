@@ -1,4 +1,4 @@
-using Geometry;
+using NavAI.Geometry;
 using NavAI.Collections;
 using System;
 using System.Collections;
@@ -214,7 +214,7 @@ namespace NavAI {
 
         editTriangulation.Process(zone);
       } catch (Exception exc) {
-        if (zone.ZoneSettings.debugLogErrors) {
+        if (zone.settings.debugLogErrors) {
           UnityEngine.Debug.LogError(exc.ToString());
         }
         // On failure the partial edit is queued for later disposal. Clearing editTriangulation

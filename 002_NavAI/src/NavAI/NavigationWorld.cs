@@ -236,7 +236,7 @@ namespace NavAI
         public static bool QueryVisibility(Vector3 from, Vector3 to)
         {
             NavigationZone zone = GetZone(from);
-            return zone == null || zone.queryVisibility((Vector2)from, (Vector2)to, null);
+            return zone == null || zone.queryVisibility((Vector2)zone.WorldToLocal(from), (Vector2)zone.WorldToLocal(to), null);
         }
 
         /// <summary>

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using NavAI.Collections;
-using Geometry;
+using NavAI.Geometry;
 using UnityEngine;
 using System.Threading;
 
@@ -288,7 +288,7 @@ namespace NavAI
                 // point outside 0..size.
                 if (t == null) // just in case
                 {
-                    if (zone.ZoneSettings.debugLogWarnings)
+                    if (zone.settings.debugLogWarnings)
                         Debug.LogWarning("Triangulation Message: Triangle not found.");
 
                     return null;
@@ -311,7 +311,7 @@ namespace NavAI
             // If we reached here, the searching failed, probably due to round 
             // off errors in tricky locations
 
-            if (zone.ZoneSettings.debugLogWarnings)
+            if (zone.settings.debugLogWarnings)
                 Debug.LogWarning("Triangulation Warning:  Oriented triangle search failed. Trying linear search.");
 
             // The second attempt walks along the line from this triangle's center toward the
@@ -400,7 +400,7 @@ namespace NavAI
                 }
             }
 
-            if (zone.ZoneSettings.debugLogErrors)
+            if (zone.settings.debugLogErrors)
                 Debug.LogError("Triangulation Error: Guided triangle search failed. Trying linear search.");
 
             // The last fallback tests every triangle. It accepts points on edges (<= 0), so a
@@ -421,7 +421,7 @@ namespace NavAI
                 }
             }
 
-            if (zone.ZoneSettings.debugLogErrors)
+            if (zone.settings.debugLogErrors)
                 Debug.LogError("Could not locate triangle.");
 
             return null; // for the compiler's silence
@@ -561,7 +561,7 @@ namespace NavAI
                 }
             }
 
-            if (zone.ZoneSettings.debugLogErrors)
+            if (zone.settings.debugLogErrors)
                 Debug.LogError("Triangulation Error: Guided triangle search failed. Trying linear search.");
 
             for (int n = 0; n < triangles.count; n++)
