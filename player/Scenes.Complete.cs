@@ -15,9 +15,9 @@ namespace Player
         /// <summary>
         /// The navigation part of the demo: the 64 x 64 terrain with a zone over it, walls and
         /// pillars of box colliders (the second wall and the pillars with static obstacles that
-        /// carve the heightmap), a closed pen, a static polygon obstacle that carves the triangulation (a pond
-        /// near the top left corner), two moving circle obstacles that carve once they stand still
-        /// for a second, and five agents. The zone bakes as the scene starts.
+        /// carve the heightmap), a closed pen, a static polygon obstacle that carves the
+        /// triangulation (a pond near the top left corner), two moving circle obstacles that carve
+        /// once they stand still for a second, and five agents. The zone bakes as the scene starts.
         /// </summary>
         [Scene("complete")]
         private static void Complete(Host host)
@@ -50,14 +50,15 @@ namespace Player
             zone.size = new Vector3(64f, 10f, 64f);
             zone.layers = 1 << GroundLayer;
 
-            NavAgent("Agent 1", new Vector3(8f, 0f, 8f));
-            NavAgent("Agent 2", new Vector3(12f, 0f, 8f));
-            NavAgent("Agent 3", new Vector3(16f, 0f, 8f));
-            NavAgent("Agent 4", new Vector3(54f, 0f, 10f));
-            NavAgent("Agent 5", new Vector3(56f, 0f, 30f));
+            Zombunny("Agent 1", new Vector3(8f, 0f, 8f));
+            Zombunny("Agent 2", new Vector3(12f, 0f, 8f));
+            Zombunny("Agent 3", new Vector3(16f, 0f, 8f));
+            Zombunny("Agent 4", new Vector3(54f, 0f, 10f));
+            Zombunny("Agent 5", new Vector3(56f, 0f, 30f));
 
             MovingObstacle("Moving Obstacle 1", new Vector3(40f, 0.5f, 8f));
             MovingObstacle("Moving Obstacle 2", new Vector3(24f, 0.5f, 30f));
+            CompleteDemo(host);
         }
 
         /// <summary>A box collider of that size centred at position, on the ground layer.</summary>

@@ -132,7 +132,7 @@ namespace UnityEngine
                 double cx = Math.Sqrt(m10 * m10 + m11 * m11);
                 double ax = Math.Atan2(-m12, cx);
                 double ay, az;
-                if (cx > 1e-6)
+                if (cx > 1e-4)
                 {
                     ay = Math.Atan2(m02, m22);
                     az = Math.Atan2(m10, m11);

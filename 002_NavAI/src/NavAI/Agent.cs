@@ -706,8 +706,8 @@ namespace NavAI
 
             steering.Update ();
 
-            if (!HasInput && state == State.Idle && zone.settings.agentReturnToIdle &&
-                Vector2.SquareDistance (position, idlePosition) > Math.Square (zone.settings.agentIdleReturnDistance + collisionRadius))
+            if (!HasInput && state == State.Idle && zone.ZoneSettings.agentReturnToIdle &&
+                Vector2.SquareDistance (position, idlePosition) > Math.Square (zone.ZoneSettings.agentIdleReturnDistance + collisionRadius))
             {
                 SetDestination (zone.LocalToWorld (idlePosition));
             }
@@ -751,7 +751,7 @@ namespace NavAI
                 float dt = zone.TimeStep;
                 if (Vector2.Det (newDirection, orientation) < 0)
                 {
-                    float distance = currentAngularSpeed * dt + zone.settings.agentAngularAcceleration * dt * dt / 2f;
+                    float distance = currentAngularSpeed * dt + zone.ZoneSettings.agentAngularAcceleration * dt * dt / 2f;
                     float angle = Vector2.ShortAngleNormalized (newDirection, orientation);
                     if (angle == 0)
                     {
@@ -770,12 +770,12 @@ namespace NavAI
                     {
                         orientation = orientation.Rotate (distance);
                         transform.rotation = Quaternion.LookRotation (zone.transform.TransformDirection (orientation.ToVector3()), zone.transform.up);
-                        currentAngularSpeed = Math.Min (rotationSpeed, currentAngularSpeed + zone.settings.agentAngularAcceleration * dt);
+                        currentAngularSpeed = Math.Min (rotationSpeed, currentAngularSpeed + zone.ZoneSettings.agentAngularAcceleration * dt);
                     }
                 }
                 else
                 {
-                    float distance = currentAngularSpeed * dt - zone.settings.agentAngularAcceleration * dt * dt / 2f;
+                    float distance = currentAngularSpeed * dt - zone.ZoneSettings.agentAngularAcceleration * dt * dt / 2f;
                     float angle = -Vector2.ShortAngleNormalized (newDirection, orientation);
                     if (angle == 0)
                     {
@@ -791,7 +791,7 @@ namespace NavAI
                     {
                         orientation = orientation.Rotate (distance);
                         transform.rotation = Quaternion.LookRotation (zone.transform.TransformDirection (orientation.ToVector3()), zone.transform.up);
-                        currentAngularSpeed = Math.Max (-rotationSpeed, currentAngularSpeed - zone.settings.agentAngularAcceleration * dt);
+                        currentAngularSpeed = Math.Max (-rotationSpeed, currentAngularSpeed - zone.ZoneSettings.agentAngularAcceleration * dt);
                     }
                 }
             }
@@ -807,7 +807,7 @@ namespace NavAI
                 Vector2 newPosition = position + velocity * zone.TimeStep;
 
                 // Avoid jittering when the agent has reached its destination.
-                if (path != null && path.points.count > 0 && Vector2.SquareDistance (newPosition, path.LastPoint) <= zone.settings.epsilon * zone.settings.epsilon)
+                if (path != null && path.points.count > 0 && Vector2.SquareDistance (newPosition, path.LastPoint) <= zone.ZoneSettings.epsilon * zone.ZoneSettings.epsilon)
                     newPosition = path.LastPoint;
 
                 position = newPosition;
@@ -996,7 +996,7 @@ namespace NavAI
             // agentSize grow with the period; e.g. radius 0.5, speed 3, TimeStep 0.02 and period 1
             // give an agentSize of 0.62.
             int maxNeighbors = (int)(-1.5f * (1 + (int)collisionQuality / 5) + 13.5f);
-            float neighborDist = collisionRadius + (movementSpeed + zone.settings.agentMaxSpeed) * (zone.settings.rvoTimeHorizon + (int)collisionQuality * zone.TimeStep);
+            float neighborDist = collisionRadius + (movementSpeed + zone.ZoneSettings.agentMaxSpeed) * (zone.settings.rvoTimeHorizon + (int)collisionQuality * zone.TimeStep);
             float agentSize = collisionRadius + movementSpeed * zone.TimeStep * 2 * (int)collisionQuality;
 
             // Full queries are staggered by id. With period 5, agent 7 queries on frames where

@@ -188,7 +188,7 @@ namespace NavAI
             {
                 // Selection rings are drawn slightly above the agent draw height so they are not
                 // hidden by it.
-                this.selection[i].Draw(this.selectionColor, this.selectionColor, this.zone.settings.agentDrawHeight + 0.01f, true);
+                this.selection[i].Draw(this.selectionColor, this.selectionColor, this.zone.ZoneSettings.agentDrawHeight + 0.01f, true);
                 
                 this.selection[i].Path.Draw(ColorRGB.darkGreen, this.selection[i], 0.15f);
             }
@@ -515,13 +515,13 @@ namespace NavAI
 
             // Each point is projected onto the surface from ten units above and lifted just above
             // the mesh draw height.
-            Vector3 dir2 = NavigationWorld.GetSurfacePoint(center.ToVector3() + dir.ToVector3() + Vector3.up * 10) + (Vector3.up * (this.zone.settings.meshDrawHeight + 0.01f));
+            Vector3 dir2 = NavigationWorld.GetSurfacePoint(center.ToVector3() + dir.ToVector3() + Vector3.up * 10) + (Vector3.up * (this.zone.ZoneSettings.meshDrawHeight + 0.01f));
 
             for (int i = 1; i <= segments; i++)
             {
                 Vector2 dirNew = dir.Rotate(cos, sin);
 
-                Vector3 dir2New = NavigationWorld.GetSurfacePoint(center.ToVector3() + dirNew.ToVector3() + Vector3.up * 10) + (Vector3.up * (this.zone.settings.meshDrawHeight + 0.01f));
+                Vector3 dir2New = NavigationWorld.GetSurfacePoint(center.ToVector3() + dirNew.ToVector3() + Vector3.up * 10) + (Vector3.up * (this.zone.ZoneSettings.meshDrawHeight + 0.01f));
 
                 // Segments where a point has y at or below -100 are skipped, treated as missing
                 // the surface.
@@ -815,7 +815,7 @@ namespace NavAI
                             this.idleTimers[i] = 0;
 
                             // Random target in zone-local x and z, converted to world space below.
-                            Vector2 target = new Vector2(Random.value * agent.zone.size.x, Random.value * agent.zone.size.z);
+                            Vector2 target = new Vector2(Random.value * agent.zone.Size.x, Random.value * agent.zone.Size.z);
 
                             Vector3 worldTargetPosz = agent.zone.LocalToWorld(target);
 

@@ -214,7 +214,7 @@ namespace NavAI {
 
         editTriangulation.Process(zone);
       } catch (Exception exc) {
-        if (zone.settings.debugLogErrors) {
+        if (zone.ZoneSettings.debugLogErrors) {
           UnityEngine.Debug.LogError(exc.ToString());
         }
         // On failure the partial edit is queued for later disposal. Clearing editTriangulation

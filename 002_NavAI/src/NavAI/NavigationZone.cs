@@ -81,6 +81,28 @@ namespace NavAI
         /// </summary>
         public Settings settings;
 
+        /// <summary>
+        /// The run-time settings, as most callers name them.
+        /// </summary>
+        public Settings ZoneSettings
+        {
+            get
+            {
+                return settings;
+            }
+        }
+
+        /// <summary>
+        /// The zone's box, as the demo scripts name it.
+        /// </summary>
+        public Vector3 Size
+        {
+            get
+            {
+                return size;
+            }
+        }
+
         internal Mesh mesh;
         private HeightMap heightmap;
         private Pathfinder pathfinder;

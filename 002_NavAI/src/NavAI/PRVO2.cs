@@ -230,7 +230,7 @@ namespace NavAI
 			this.orcaSolver.Initialize(desiredVelocity,
 				this.agent.movementSpeed > 0.0f
 					? this.agent.movementSpeed
-					: this.agent.zone.settings.agentMaxSpeed * 0.5f,
+					: this.agent.zone.ZoneSettings.agentMaxSpeed * 0.5f,
 				false);
 			this.GetORCALines(desiredVelocity);
 			velocity = this.orcaSolver.ComputeResult();

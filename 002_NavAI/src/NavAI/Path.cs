@@ -182,8 +182,8 @@ namespace NavAI
                     // zero still needs the agent to come within epsilon of the point before it
                     // halts.
                     if (distance > 0)
-                        effectiveMag += zone.settings.epsilon;
-                    if (mag == 0 || effectiveMag <= zone.settings.epsilon)
+                        effectiveMag += zone.ZoneSettings.epsilon;
+                    if (mag == 0 || effectiveMag <= zone.ZoneSettings.epsilon)
                         return Vector2.Zero;
                     // Speed is capped at effectiveMag / timeStep so one step never goes past the
                     // stop ring. Example: speed 5, effectiveMag 0.2, timeStep 0.1 gives a speed of
@@ -244,7 +244,7 @@ namespace NavAI
             // Unlike the steering code, this distance leaves out the agent's own radius, so the
             // path can finish before the agent itself stops.
             float effectiveStop = HasDynamicGoal ? stopDistance + dynamicTarget.collisionRadius : stopDistance;
-            effectiveStop += zone.settings.epsilon;
+            effectiveStop += zone.ZoneSettings.epsilon;
 
             // Has Agent reach the goal.
             float lengthSq = Vector2.SquareDistance(pos, LastPoint);
@@ -272,7 +272,7 @@ namespace NavAI
                         float progress = GetEstimatedRemainingLength(pos);
                         // Progress counts only when the remaining length drops below the best so
                         // far by more than epsilon. Tiny jitter does not reset the timer.
-                        if (progress + zone.settings.epsilon < bestProgress)
+                        if (progress + zone.ZoneSettings.epsilon < bestProgress)
                         {
                             bestProgress = progress;
                             timeSinceProgress = 0;

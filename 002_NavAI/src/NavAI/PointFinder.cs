@@ -783,14 +783,14 @@ namespace NavAI
                     }
                     else
                     {
-                        CutAB( t0, 1f );
+                        hasSolutionAB = CutAB( t0, 1f );
                     }
                 }
                 else
                 {
                     if ( det2 <= 0 )
                     {
-                        CutAB( 0f, t0 );
+                        hasSolutionAB = CutAB( 0f, t0 );
                     }
                     else // Totally cut
                     {

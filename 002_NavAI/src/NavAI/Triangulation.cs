@@ -288,7 +288,7 @@ namespace NavAI
                 // point outside 0..size.
                 if (t == null) // just in case
                 {
-                    if (zone.settings.debugLogWarnings)
+                    if (zone.ZoneSettings.debugLogWarnings)
                         Debug.LogWarning("Triangulation Message: Triangle not found.");
 
                     return null;
@@ -311,7 +311,7 @@ namespace NavAI
             // If we reached here, the searching failed, probably due to round 
             // off errors in tricky locations
 
-            if (zone.settings.debugLogWarnings)
+            if (zone.ZoneSettings.debugLogWarnings)
                 Debug.LogWarning("Triangulation Warning:  Oriented triangle search failed. Trying linear search.");
 
             // The second attempt walks along the line from this triangle's center toward the
@@ -400,7 +400,7 @@ namespace NavAI
                 }
             }
 
-            if (zone.settings.debugLogErrors)
+            if (zone.ZoneSettings.debugLogErrors)
                 Debug.LogError("Triangulation Error: Guided triangle search failed. Trying linear search.");
 
             // The last fallback tests every triangle. It accepts points on edges (<= 0), so a
@@ -421,7 +421,7 @@ namespace NavAI
                 }
             }
 
-            if (zone.settings.debugLogErrors)
+            if (zone.ZoneSettings.debugLogErrors)
                 Debug.LogError("Could not locate triangle.");
 
             return null; // for the compiler's silence
@@ -561,7 +561,7 @@ namespace NavAI
                 }
             }
 
-            if (zone.settings.debugLogErrors)
+            if (zone.ZoneSettings.debugLogErrors)
                 Debug.LogError("Triangulation Error: Guided triangle search failed. Trying linear search.");
 
             for (int n = 0; n < triangles.count; n++)
