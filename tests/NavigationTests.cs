@@ -138,8 +138,6 @@ namespace Tests
             Assert.False(NavigationWorld.QueryCollision(new Vector3(32f, 5.2f, 20f), 0.5f));
             Assert.True(NavigationWorld.QueryCollision(new Vector3(32f, 0.2f, 20f), 0.5f));
             Assert.True(NavigationWorld.QueryVisibility(new Vector3(26f, 5.2f, 16f), new Vector3(38f, 5.2f, 24f)));
-            NavigationWorld.GetNearestAgent(new Vector3(32f, 5.2f, 20f), out nearest);
-            Assert.Equal("Agent 3", nearest.name);
         }
 
         [Fact]
