@@ -314,6 +314,14 @@ namespace Tests
             Assert.Equal(new V2(13f, 52f), (V2)pond.GetWorldPolygon()[1]);
             Assert.Equal(MathF.Sqrt(13f), pond.ZoneRadius, 3);
 
+            // A rectangle is the unit square around its position, scaled by its transform.
+            var crate = new GameObject("Crate");
+            crate.transform.position = new Vector3(30f, 0f, 30f);
+            crate.transform.localScale = new Vector3(2f, 1f, 4f);
+            RectangleObstacle rectangle = crate.AddComponent<RectangleObstacle>();
+            rectangle.Load(zone);
+            Assert.Equal(new[] { new V2(29f, 28f), new V2(31f, 28f), new V2(31f, 32f), new V2(29f, 32f) }, rectangle.GetZonePolygon());
+
             // With the zone's own drawing off, the frame's lines are the pond's outline.
             zone.settings.meshRenderMode = zone.settings.agentRenderMode = Settings.RenderMode.Editor;
             pond.Draw(Color.green);
