@@ -30,8 +30,6 @@ namespace UnityEngine
         /// <summary>Vertical field of view in degrees (perspective).</summary>
         public float fieldOfView { get { return m_FieldOfView; } set { m_FieldOfView = value; } }
 
-        public float nearClipPlane { get { return m_NearClipPlane; } set { m_NearClipPlane = value; } }
-
         /// <summary>The part of the screen drawn to, in 0..1 of the screen.</summary>
         public Rect rect { get { return m_Rect; } set { m_Rect = value; } }
 

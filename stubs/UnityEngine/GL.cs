@@ -29,13 +29,9 @@ namespace UnityEngine
         private static Vector3 pending;
         private static Color pendingColor;
         private static Color color = UnityEngine.Color.white;
-        private static int matrixDepth;
 
         /// <summary>The lines drawn during the last completed frame.</summary>
         public static IReadOnlyList<DrawnLine> LastFrameLines { get; private set; } = new List<DrawnLine>();
-
-        /// <summary>The lines drawn so far in the frame that is running.</summary>
-        public static IReadOnlyList<DrawnLine> CurrentFrameLines { get { return current; } }
 
         public static void Begin(int mode)
         {
@@ -71,23 +67,6 @@ namespace UnityEngine
             }
         }
 
-        public static void Vertex3(float x, float y, float z)
-        {
-            Vertex(new Vector3(x, y, z));
-        }
-
-        /// <summary>Saves the transformation matrices; lines are recorded in world space, so only the depth is kept.</summary>
-        public static void PushMatrix()
-        {
-            matrixDepth++;
-        }
-
-        public static void PopMatrix()
-        {
-            if (matrixDepth > 0)
-                matrixDepth--;
-        }
-
         /// <summary>End of a frame: its lines become LastFrameLines.</summary>
         internal static void EndFrame()
         {
@@ -95,7 +74,6 @@ namespace UnityEngine
             current = new List<DrawnLine>();
             mode = 0;
             hasPending = false;
-            matrixDepth = 0;
         }
 
         internal static void Reset()
@@ -105,7 +83,6 @@ namespace UnityEngine
             mode = 0;
             hasPending = false;
             color = UnityEngine.Color.white;
-            matrixDepth = 0;
         }
     }
 }

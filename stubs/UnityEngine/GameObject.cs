@@ -15,10 +15,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         /// <summary>A new object in the scene; typeof(RectTransform) among the types gives it a RectTransform.</summary>
         public GameObject(string name, params Type[] components)
         {
@@ -34,8 +30,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; private set; }
-
-        public bool activeSelf { get { return activeSelfValue; } }
 
         public bool activeInHierarchy
         {

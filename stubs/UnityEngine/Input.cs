@@ -6,14 +6,11 @@ namespace UnityEngine
 {
     public enum KeyCode
     {
-        None = 0,
         Escape = 27,
-        Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        LeftShift = 304, LeftControl = 306,
+        Alpha1 = 49, Alpha2, Alpha3, Alpha4, Alpha5,
+        A = 97, C = 99, D, G = 103, I = 105, P = 112, R = 114, S, T, W = 119, Z = 122,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow, PageUp = 280, PageDown,
+        F1 = 282,
         Mouse0 = 323, Mouse1, Mouse2
     }
 

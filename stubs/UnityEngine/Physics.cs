@@ -20,11 +20,6 @@ namespace UnityEngine
             return Raycast(ray, out hitInfo, float.PositiveInfinity, DefaultRaycastLayers);
         }
 
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            return Raycast(ray, out hitInfo, maxDistance, DefaultRaycastLayers);
-        }
-
         /// <summary>The nearest hit within maxDistance on an enabled collider of an active object in layerMask.</summary>
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {

@@ -68,11 +68,6 @@ namespace NavAI
 			return a < b ? a : b;
 		}
 
-		public static float Min(float a, float b, float c)
-		{
-			return Min(Min(a, b), c);
-		}
-
 		public static float Min(float a, float b, float c, float d)
 		{
 			return Min(Min(a, b), Min(c, d));
@@ -81,11 +76,6 @@ namespace NavAI
 		public static float Max(float a, float b)
 		{
 			return a > b ? a : b;
-		}
-
-		public static float Max(float a, float b, float c)
-		{
-			return Max(Max(a, b), c);
 		}
 
 		public static float Max(float a, float b, float c, float d)

@@ -12,7 +12,7 @@ namespace NavAI.Collections
         private readonly bool descending;
 
         /// <summary>
-        /// The number of items held; the same value as Count.
+        /// The number of items held.
         /// </summary>
         public int count;
 
@@ -20,11 +20,6 @@ namespace NavAI.Collections
         {
             items = new T[capacity > 0 ? capacity : 16];
             this.descending = descending;
-        }
-
-        public int Count
-        {
-            get { return count; }
         }
 
         public void Add( T item )
