@@ -655,22 +655,9 @@ namespace NavAI
             }
         }
 
-        /// <summary>
-        /// A search that fails outright leaves the path Invalid.
-        /// </summary>
         private void ComputePath (Path path, Vector2 from, Vector2 to, float radius)
         {
-            try
-            {
-                pathfinder.FindPath (path, from, to, radius, mesh.currentTriangulation);
-            }
-            catch (Exception e)
-            {
-                if (settings.debugLogWarnings)
-                    UnityEngine.Debug.LogWarning (e.Message);
-                path.points.Clear ();
-                path.status = Path.Status.Invalid;
-            }
+            pathfinder.FindPath (path, from, to, radius, mesh.currentTriangulation);
         }
 
         /// <summary>
