@@ -455,5 +455,62 @@ namespace Tests
             host.Frames(1);
             Assert.Null(NavigationWorld.GetZone(1));
         }
+
+        [Fact]
+        public void ASearchThatFailsOutrightLeavesThePathInvalidAndTheAgentTakesItsNextDestination()
+        {
+            Simulation.Reset(0);
+            Scenes.Box("Ground", new Vector3(116f, -0.5f, 16f), new Vector3(32f, 1f, 32f));
+            // Pillars close enough that the narrow-passage fallback goes past its depth.
+            var rnd = new System.Random(7);
+            for (int i = 0; i < 60; i++)
+            {
+                var centre = new Vector3(101f + 30f * (float)rnd.NextDouble(), 1.5f, 1f + 30f * (float)rnd.NextDouble());
+                Scenes.Box("Pillar", centre, new Vector3(0.5f + 3f * (float)rnd.NextDouble(), 3f, 0.5f + 3f * (float)rnd.NextDouble()));
+            }
+            NewZone(new Vector3(100f, 0f, 0f), new Vector3(32f, 4f, 32f));
+            Simulation.StartScene();
+            Agent agent = Scenes.NavAgent("Agent", new Vector3(101f, 0f, 1f));
+            agent.collisionRadius = 0.9876811f;
+            agent.SetPosition(new Vector3(119.87471f, 0f, 31.263609f));
+
+            agent.SetDestination(new Vector3(115.306046f, 0f, 0.31893027f));
+            for (int i = 0; i < 5; i++)
+                Simulation.Frame();
+            Assert.Empty(Simulation.Errors);
+            Assert.True(agent.Path.IsInvalid);
+
+            agent.collisionRadius = 0.5f;
+            agent.SetPosition(new Vector3(101f, 0f, 1f));
+            agent.SetDestination(new Vector3(131f, 0f, 31f));
+            for (int i = 0; i < 1200; i++)
+                Simulation.Frame();
+            Near.Equal(new Vector3(131f, 0f, 31f), agent.WorldPosition, 0.01f);
+        }
+
+        [Fact]
+        public void NearestAgentOfTheWorldPassesOverAZoneWithoutAgents()
+        {
+            Simulation.Reset(0);
+            Scenes.Box("Ground", new Vector3(40f, -0.5f, 10f), new Vector3(80f, 1f, 20f));
+            NewZone(Vector3.zero, new Vector3(40f, 10f, 20f));
+            NewZone(new Vector3(40f, 0f, 0f), new Vector3(40f, 10f, 20f));
+            Simulation.StartScene();
+            Agent only = Scenes.NavAgent("Agent", new Vector3(10f, 0f, 10f));
+
+            Agent nearest;
+            NavigationWorld.GetNearestAgent(new Vector3(60f, 0f, 10f), out nearest);
+            Assert.Same(only, nearest);
+        }
+
+        /// <summary>A zone over the ground layer, in a scene still being built.</summary>
+        private static void NewZone(Vector3 position, Vector3 size)
+        {
+            var go = new GameObject("Zone");
+            go.transform.position = position;
+            var z = go.AddComponent<NavigationZone>();
+            z.size = size;
+            z.layers = 1 << Scenes.GroundLayer;
+        }
     }
 }

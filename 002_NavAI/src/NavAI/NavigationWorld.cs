@@ -274,8 +274,8 @@ namespace NavAI
                 {
                     Agent zoneClosest;
                     zone.GetNearestAgent(point, out zoneClosest);
-                    // The zone's result is used without a null check.
-                    float dist = (zoneClosest.WorldPosition - point).sqrMagnitude;
+                    // A zone without agents gives none.
+                    float dist = zoneClosest == null ? float.PositiveInfinity : (zoneClosest.WorldPosition - point).sqrMagnitude;
                     if (dist < closestDist)
                     {
                         closestDist = dist;

@@ -655,9 +655,20 @@ namespace NavAI
             }
         }
 
+        /// <summary>
+        /// A search that fails outright (Pathfinder throws) leaves the path Invalid.
+        /// </summary>
         private void ComputePath (Path path, Vector2 from, Vector2 to, float radius)
         {
-            pathfinder.FindPath (path, from, to, radius, mesh.currentTriangulation);
+            try
+            {
+                pathfinder.FindPath (path, from, to, radius, mesh.currentTriangulation);
+            }
+            catch (Exception)
+            {
+                path.points.Clear ();
+                path.status = Path.Status.Invalid;
+            }
         }
 
         /// <summary>
