@@ -27,10 +27,5 @@ namespace UnityEngine
             center = (lo + hi) * 0.5f;
             extents = (hi - lo) * 0.5f;
         }
-
-        public override string ToString()
-        {
-            return "Center: " + center + ", Extents: " + extents;
-        }
     }
 }

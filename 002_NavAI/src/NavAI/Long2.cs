@@ -55,16 +55,6 @@ namespace NavAI
 			return !(a == b);
 		}
 
-		public override bool Equals(object other)
-		{
-			return other is Long2 && this == (Long2)other;
-		}
-
-		public override int GetHashCode()
-		{
-			return i.GetHashCode() * 31 + j.GetHashCode();
-		}
-
 		public override string ToString()
 		{
 			return "(" + i + ", " + j + ")";
