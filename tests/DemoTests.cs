@@ -90,10 +90,11 @@ namespace Tests
             host.Run("frames 1");
             Assert.Equal(Scenes.SelectionColor * 2f, box.GetComponent<Renderer>().material.GetColor("_EmissionColor"));
             Assert.Equal(obstacles + 1, zone.ObstacleCount);
-            for (int i = 0; i < 600 && !NavigationWorld.QueryCollision(new Vector3(48f, 0f, 24f), 0.1f); i++)
+            // Real time for the re-triangulation's thread, which may wait while the pool grows.
+            for (int i = 0; i < 1000 && !NavigationWorld.QueryCollision(new Vector3(48f, 0f, 24f), 0.1f); i++)
             {
                 host.Frames(1);
-                System.Threading.Thread.Sleep(1);
+                System.Threading.Thread.Sleep(5);
             }
             Assert.True(NavigationWorld.QueryCollision(new Vector3(48f, 0f, 24f), 0.1f));
         }
@@ -278,7 +279,7 @@ namespace Tests
 
             // A few reports, while the zone's first re-triangulation (it writes MeshUpdateDelay)
             // finishes on its thread.
-            for (int i = 0; i < 30; i++)
+            for (int i = 0; i < 1000 && (i < 30 || zone.MeshUpdateDelay == 0f); i++)
             {
                 host.Frames(1);
                 System.Threading.Thread.Sleep(2);
