@@ -38,6 +38,12 @@ namespace Tests
 
             pf.Clear();
             Assert.Equal(4, pf.rangeAB.Count);
+
+            // A parallel capsule whose far side lies on the free edge blocks it from x = 3 to 8
+            // only, so P's own foot stays free.
+            pf.Setup(new V2(0f, 0f), new V2(10f, 0f), 1f, new V2(1f, 1.5f));
+            Assert.True(pf.AddStadiumConstraint(new V2(3f, 2f), new V2(8f, 2f)));
+            Assert.Equal(new V2(1f, 1f), pf.Result);
         }
 
         [Fact]

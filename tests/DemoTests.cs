@@ -97,6 +97,12 @@ namespace Tests
                 System.Threading.Thread.Sleep(5);
             }
             Assert.True(NavigationWorld.QueryCollision(new Vector3(48f, 0f, 24f), 0.1f));
+
+            // With the mouse away it loses its highlight.
+            host.Run(Mouse(48f, 30f) + "frames 1");
+            Material material = box.GetComponent<Renderer>().material;
+            Assert.Equal(Color.black, material.GetColor("_EmissionColor"));
+            Assert.Equal(0f, material.Floats["_Outline"]);
         }
 
         [Fact]
@@ -284,7 +290,11 @@ namespace Tests
                 host.Frames(1);
                 System.Threading.Thread.Sleep(2);
             }
+            // On to the next report, so that the count below spans a whole interval.
             string first = stats.GetString;
+            for (int i = 0; i < 20 && stats.GetString == first; i++)
+                host.Frames(1);
+            first = stats.GetString;
             int steps = 0;
             float sum = 0f;
             while (stats.GetString == first && steps < 20)

@@ -184,6 +184,8 @@ namespace Tests
             Agent follower = Named<Agent>("Agent 3");
             Agent immediate = Named<Agent>("Agent 4");
 
+            int reached = 0;
+            follower.OnReachDestination += a => reached++;
             follower.SetDestination(leader, 1f);
             leader.SetDestination(new Vector3(8f, 0f, 30f));
             immediate.SetDestinationImmediate(leader, 1f);
@@ -195,6 +197,15 @@ namespace Tests
             Assert.InRange(Flat(follower.WorldPosition, leader.WorldPosition), 1.5f, 2.2f);
             Assert.InRange(Flat(immediate.WorldPosition, leader.WorldPosition), 1.5f, 3f);
             Assert.False(follower.IsIdle);
+            Assert.True(reached > 0);
+
+            // On a moved zone, the goal's automatic repaths still lead to it.
+            Scenes.Box("Platform", new Vector3(32f, 4.75f, 20f), new Vector3(16f, 0.5f, 12f));
+            AddZone(new Vector3(24f, 5f, 14f), new Vector3(16f, 4f, 12f));
+            immediate.SetPosition(new Vector3(26f, 5.2f, 16f));
+            immediate.SetDestinationImmediate(new Vector3(38f, 5.2f, 24f));
+            host.Frames(600);
+            Assert.True(Flat(immediate.WorldPosition, new Vector3(38f, 0f, 24f)) < 0.01f);
         }
 
         [Fact]
@@ -233,6 +244,15 @@ namespace Tests
             agent.SetPosition(new Vector3(32f, 0f, 20.2f));
             Assert.False(NavigationWorld.QueryCollision(agent.WorldPosition, 0.49f));
             Assert.True(Flat(agent.WorldPosition, new Vector3(32f, 0f, 20.2f)) < 1.5f);
+
+            // Placed while idle on a moved zone, it stays: that is its idle spot.
+            agent.Stop();
+            Scenes.Box("Platform", new Vector3(32f, 4.75f, 20f), new Vector3(16f, 0.5f, 12f));
+            NavigationZone upper = AddZone(new Vector3(24f, 5f, 14f), new Vector3(16f, 4f, 12f));
+            upper.settings.agentReturnToIdle = true;
+            agent.SetPosition(new Vector3(30f, 5.2f, 18f));
+            host.Frames(60);
+            Assert.True(Flat(agent.WorldPosition, new Vector3(30f, 0f, 18f)) < 0.01f);
         }
 
         [Fact]
@@ -321,6 +341,10 @@ namespace Tests
             RectangleObstacle rectangle = crate.AddComponent<RectangleObstacle>();
             rectangle.Load(zone);
             Assert.Equal(new[] { new V2(29f, 28f), new V2(31f, 28f), new V2(31f, 32f), new V2(29f, 32f) }, rectangle.GetZonePolygon());
+            // Its own angle adds to its transform's in the world.
+            crate.transform.rotation = Quaternion.Euler(0f, 10f, 0f);
+            rectangle.EditorSetup(V2.Zero, 30f, new V2(1f, 1f), null, ObstacleType.Dynamic, CarveType.DontCarve, 0.5f, 1f, true);
+            Assert.Equal(40f, rectangle.WorldAngle, 3);
 
             // With the zone's own drawing off, the frame's lines are the pond's outline.
             zone.settings.meshRenderMode = zone.settings.agentRenderMode = Settings.RenderMode.Editor;
@@ -501,6 +525,19 @@ namespace Tests
             Agent nearest;
             NavigationWorld.GetNearestAgent(new Vector3(60f, 0f, 10f), out nearest);
             Assert.Same(only, nearest);
+        }
+
+        [Fact]
+        public void AnAgentPlacedWhereNoZoneIsStandsAtThatPoint()
+        {
+            Simulation.Reset(0);
+            Simulation.StartScene();
+            Agent agent = Scenes.NavAgent("Agent", new Vector3(5f, 0f, 7f));
+            Assert.Null(agent.Zone);
+            Assert.Equal(new Vector3(5f, 0f, 7f), agent.transform.position);
+            Object.Destroy(agent.gameObject);
+            Simulation.Frame();
+            Assert.Empty(Simulation.Errors);
         }
 
         /// <summary>A zone over the ground layer, in a scene still being built.</summary>

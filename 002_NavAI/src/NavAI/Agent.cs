@@ -243,7 +243,7 @@ namespace NavAI
         {
             // This flag is shared with OnDestroy, so disabling and then destroying removes the
             // agent only once.
-            if (active)
+            if (active && zone != null)
             {
                 zone.RemoveAgent (this);
                 active = false;
@@ -252,7 +252,7 @@ namespace NavAI
 
         private void OnDestroy ()
         {
-            if (active)
+            if (active && zone != null)
             {
                 zone.RemoveAgent (this);
                 active = false;
@@ -488,11 +488,11 @@ namespace NavAI
             // position keeps the planar part, and the local y goes to height.
             height = localPosition.y;
 
-            orientation = ((Vector2)zone.transform.InverseTransformDirection (transform.forward)).Normalized;
+            orientation = ((Vector2)(zone == null ? transform.forward : zone.transform.InverseTransformDirection (transform.forward))).Normalized;
 
-            transform.position = zone.LocalToWorld (this.position.ToVector3 (height));
+            transform.position = zone == null ? position : zone.LocalToWorld (this.position.ToVector3 (height));
             if(IsIdle)
-                idlePosition = position;
+                idlePosition = this.position;
             
             // Any repositioning resets the steering state.
             ResetAgent ();
@@ -542,7 +542,7 @@ namespace NavAI
             path.requestId = pathRequest.requestID + 1;
             path.zone = zone;
             path.flexGoal = flexGoal;
-            path.goal = point;
+            path.goal = zone.WorldToLocal(point);
             path.dynamicTarget = null;
             path.stopDistance = stopDistance;
             pathRequestQueued = false;
@@ -785,7 +785,7 @@ namespace NavAI
                     {
                         orientation = newDirection;
                         transform.rotation = Quaternion.LookRotation (zone.transform.TransformDirection (orientation.ToVector3()), zone.transform.up);
-                        currentAngularSpeed = Math.Max (-rotationSpeed, currentAngularSpeed + 2f * (-angle + currentAngularSpeed * dt) / dt);
+                        currentAngularSpeed = Math.Max (-rotationSpeed, currentAngularSpeed + 2f * (angle - currentAngularSpeed * dt) / dt);
                     }
                     else
                     {

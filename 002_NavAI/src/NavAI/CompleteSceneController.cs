@@ -871,8 +871,8 @@ namespace NavAI
             Renderer render = t.GetComponent<Renderer>();
             if (render != null)
             {
-                // Only Zombunny meshes are restored; other highlighted renderers keep their
-                // highlight colours.
+                // Zombunny meshes get their own colours back; other renderers lose their emission
+                // and outline.
                 if (t.name == "Zombunny")
                 {
                     // Assumes the Zombunny mesh sits directly under the object holding
@@ -882,6 +882,11 @@ namespace NavAI
                     render.material.SetFloat("_Outline", 0.00f);
 
                     render.materials[1].color = (c + Color.white) * 0.5f;
+                }
+                else
+                {
+                    render.material.SetColor("_EmissionColor", Color.black);
+                    render.material.SetFloat("_Outline", 0.00f);
                 }
             }
 

@@ -141,11 +141,12 @@ namespace NavAI {
       // While a background rebuild is running, nothing else is done this frame. This ensures only
       // one worker ever touches editTriangulation and editPolygons. A finished rebuild is swapped
       // in on the main thread, and the replaced triangulation waits in oldTriangulations for
-      // disposal.
-      if (editTriangulation != null) {
-        if (editTriangulation.Ready) {
+      // disposal. The worker may clear editTriangulation at any time, so it is read once.
+      Triangulation edit = editTriangulation;
+      if (edit != null) {
+        if (edit.Ready) {
           Triangulation oldTri = currentTriangulation;
-          currentTriangulation = editTriangulation;
+          currentTriangulation = edit;
           currentTriangulation.PostProcess(zone, this);
           editTriangulation = null;
           oldTriangulations.Add(oldTri);

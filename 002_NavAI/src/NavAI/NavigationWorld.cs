@@ -159,9 +159,7 @@ namespace NavAI
             NavigationZone closestZone = GetZone(point);
 
             Vector3 outside = closestZone == null ? point : closestZone.GetMeshPoint(point, radius);
-            // The first distance is measured in 2D, but candidates are compared by full 3D
-            // distance, so the starting zone and the others are scored in different ways.
-            float closestDist = closestZone == null ? float.PositiveInfinity : Vector2.SquareDistance((Vector2)outside, (Vector2)point);
+            float closestDist = closestZone == null ? float.PositiveInfinity : (outside - point).sqrMagnitude;
 
             for (int i = 0; i < zones.count; i++)
             {
@@ -259,8 +257,8 @@ namespace NavAI
         }
 
         /// <summary>
-        /// The search circle shrinks to the best squared distance found so far, so zones farther
-        /// away are skipped.
+        /// The search circle shrinks to the best distance found so far, so zones farther away are
+        /// skipped.
         /// </summary>
         public static void GetNearestAgent(Vector3 point, out Agent agent)
         {
@@ -270,7 +268,7 @@ namespace NavAI
             for (int i = 0; i < zones.count; i++)
             {
                 NavigationZone zone = zones[i];
-                if (zone.ContainsCircle(point, closestDist))
+                if (zone.ContainsCircle(point, Math.Sqrt(closestDist)))
                 {
                     Agent zoneClosest;
                     zone.GetNearestAgent(point, out zoneClosest);

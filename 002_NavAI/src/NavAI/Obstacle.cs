@@ -84,7 +84,7 @@ namespace NavAI
 
 		// World getters - rarely used
 		public Vector3 WorldPosition => transform.TransformPoint(localPosition);			// Actual position in world space
-		public float WorldAngle => transform.rotation.eulerAngles.y - localAngle;						// Actual angle in world space
+		public float WorldAngle => transform.rotation.eulerAngles.y + localAngle;						// Actual angle in world space
 		public Vector3 WorldScale => new Vector3(transform.lossyScale.x * localScale.x, transform.lossyScale.y, transform.lossyScale.z * localScale.y);                   // Actual scale in world space
 		public float WorldRadius => Mathf.Max(WorldScale.x, WorldScale.z) * localRadius;                // Actual radius in world space
 

@@ -50,8 +50,8 @@ namespace NavAI
 		public void OnEnable()
 		{
 			// Reallocate only when the configured size changes, so re-enabling the agent does not
-			// create garbage.
-			if (this.previousPositions == null || this.previousPositions.Length != this.agent.zone.settings.agentAngularStability)
+			// create garbage. An agent outside every zone has no size to take.
+			if (this.agent.zone != null && (this.previousPositions == null || this.previousPositions.Length != this.agent.zone.settings.agentAngularStability))
 			{
 				this.previousPositions = new Vector2[this.agent.zone.settings.agentAngularStability];
 			}
@@ -518,7 +518,7 @@ namespace NavAI
 						radA *= radA;
 						float radN = nearbyAgent.collisionRadius + radius;
 						radN *= radN;
-						float k = radA - radN + distanceSq / (2.0f * distance);
+						float k = (radA - radN + distanceSq) / (2.0f * distance);
 						float h = radA - k * k;
 
 						Vector2 pointB = pointA + newVelN * (dist - stopDist);
@@ -1720,7 +1720,7 @@ namespace NavAI
 									? 0.5f
 									: 0.0f;
 				}
-				else if (otherAgent.currentSpeed <= this.agent.zone.settings.rvoZeroSpeed * movementSpeed)
+				else if (otherAgent.currentSpeed <= this.agent.zone.settings.rvoZeroSpeed * otherAgent.movementSpeed)
 				{	// We are moving, they are stationary. 
 					posFactor = 1.0f;
 				}

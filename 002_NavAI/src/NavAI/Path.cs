@@ -241,9 +241,9 @@ namespace NavAI
 
             Vector2 pos = agent.position;
 
-            // Unlike the steering code, this distance leaves out the agent's own radius, so the
-            // path can finish before the agent itself stops.
-            float effectiveStop = HasDynamicGoal ? stopDistance + dynamicTarget.collisionRadius : stopDistance;
+            // As in the steering code, a dynamic goal's stop distance is measured between the two
+            // radii, so the path finishes where the agent stops.
+            float effectiveStop = HasDynamicGoal ? stopDistance + agent.collisionRadius + dynamicTarget.collisionRadius : stopDistance;
             effectiveStop += zone.ZoneSettings.epsilon;
 
             // Has Agent reach the goal.

@@ -977,7 +977,7 @@ namespace NavAI
 							// A point apex going directly to the goal is a straight segment, with
 							// no arc to add.
 							path.points.Add(new Path.Point(P1, P1, Path.Point.Type.Point));
-							path.points.Add(new Path.Point(P0, P0, Path.Point.Type.Left));
+							path.points.Add(new Path.Point(P0, P0, Path.Point.Type.Point));
 							path.length += Vector2.Distance(P1, P0);
 						}
 						else if (apexType == Path.Point.Type.Left)

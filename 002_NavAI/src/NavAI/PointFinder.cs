@@ -223,12 +223,12 @@ namespace NavAI
                             if ( AB.x != 0 )
                             {
                                 n = ( C2 - A1 ).x / AB.x;
-                                o = f.x / AB.x;
+                                o = ( D0 - CN - A1 ).x / AB.x;
                             }
                             else
                             {
                                 n = ( C2 - A1 ).y / AB.y;
-                                o = f.y / AB.y;
+                                o = ( D0 - CN - A1 ).y / AB.y;
                             }
                             // Puts the larger value first; min and max are taken over all six
                             // values below, so this order only decides the clamped pair.
