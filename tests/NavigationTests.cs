@@ -199,7 +199,7 @@ namespace Tests
             Assert.False(follower.IsIdle);
             Assert.True(reached > 0);
 
-            // On a moved zone, the goal's automatic repaths still lead to it.
+            // On a moved zone, an immediate goal's automatic repaths still lead to it.
             Scenes.Box("Platform", new Vector3(32f, 4.75f, 20f), new Vector3(16f, 0.5f, 12f));
             AddZone(new Vector3(24f, 5f, 14f), new Vector3(16f, 4f, 12f));
             immediate.SetPosition(new Vector3(26f, 5.2f, 16f));
