@@ -884,25 +884,25 @@ namespace NavAI
                         }
                         else
                         {
-                            Path p = path;
+                            Path oldPath = path;
 
-                            bool localPath = true;
+                            bool newDestination = true;
 
                             // Automatic repaths reuse path.id, so a matching id means the same
                             // destination: progress tracking carries over and steering is not
                             // reset. A new id means a new destination and makes the agent Active.
-                            if (newPath.id == p.id)
+                            if (newPath.id == oldPath.id)
                             {
-                                newPath.bestProgress = p.bestProgress;
-                                newPath.timeSinceProgress = p.timeSinceProgress;
-                                localPath = false;
+                                newPath.bestProgress = oldPath.bestProgress;
+                                newPath.timeSinceProgress = oldPath.timeSinceProgress;
+                                newDestination = false;
                             }
 
                             path = newPath;
-                            p.Clear ();
-                            newPath = p;
+                            oldPath.Clear ();
+                            newPath = oldPath;
 
-                            if (localPath)
+                            if (newDestination)
                             {
                                 ResetAgent ();
                                 state = State.Active;
