@@ -506,8 +506,7 @@ namespace NavAI
             // requestID grows with every call. Until the queued request is served, later calls
             // only overwrite pathRequest, so the last destination is the one computed. The point
             // is stored zone-local.
-            var request = new PathRequest (pathRequest.requestID + 1, pathIDCounter += 1, zone.WorldToLocal(point), stopDistance, flexGoal);
-            pathRequest = request;
+            pathRequest = new PathRequest (pathRequest.requestID + 1, pathIDCounter += 1, zone.WorldToLocal(point), stopDistance, flexGoal);
 
             if (!pathRequestQueued)
                 zone.QueuePathRequest (this, 50 + pathfindingQueuePriority);
@@ -520,8 +519,7 @@ namespace NavAI
         /// </summary>
         public void SetDestination (Agent target, float stopDistance = 0)
         {
-            var request = new PathRequest (pathRequest.requestID + 1, pathIDCounter += 1, target, stopDistance);
-            pathRequest = request;
+            pathRequest = new PathRequest (pathRequest.requestID + 1, pathIDCounter += 1, target, stopDistance);
 
             // We wait until the end of the frame to process all path requests.
             // If no path is calculated this frame, queue a new path request.
