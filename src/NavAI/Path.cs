@@ -300,8 +300,8 @@ namespace NavAI
                     float searchRadius = zone.settings.pfOccupiedGoalStopDistance * agent.collisionRadius;
                     for (int i = 0; i < agent.nearbyAgents.count; ++i)
                     {
-                        var next = agent.nearbyAgents[i].Value;
-                        if (next == agent)
+                        var other = agent.nearbyAgents[i].Value;
+                        if (other == agent)
                             continue;
 
                         float distance = agent.nearbyAgents[i].Key - agent.collisionRadius;
@@ -310,8 +310,8 @@ namespace NavAI
                         if (distance > searchRadius)
                             break;
 
-                        float distSum = agent.collisionRadius + next.collisionRadius;
-                        if (Vector2.SquareDistance(next.position, LastPoint) <= distSum * distSum)
+                        float distSum = agent.collisionRadius + other.collisionRadius;
+                        if (Vector2.SquareDistance(other.position, LastPoint) <= distSum * distSum)
                         {
                             complete = true;
                             return true;
