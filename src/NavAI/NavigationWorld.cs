@@ -158,8 +158,8 @@ namespace NavAI
         {
             NavigationZone closestZone = GetZone(point);
 
-            Vector3 outside = closestZone == null ? point : closestZone.GetMeshPoint(point, radius);
-            float closestDist = closestZone == null ? float.PositiveInfinity : (outside - point).sqrMagnitude;
+            Vector3 closestPoint = closestZone == null ? point : closestZone.GetMeshPoint(point, radius);
+            float closestDist = closestZone == null ? float.PositiveInfinity : (closestPoint - point).sqrMagnitude;
 
             for (int i = 0; i < zones.count; i++)
             {
@@ -175,13 +175,13 @@ namespace NavAI
                     if (sqrDist < closestDist)
                     {
                         closestZone = zone;
-                        outside = p;
+                        closestPoint = p;
                         closestDist = sqrDist;
                     }
                 }
             }
 
-            return outside;
+            return closestPoint;
         }
 
         /// <summary>
@@ -192,8 +192,8 @@ namespace NavAI
         {
             zone = GetZone(point);
 
-            Vector3 outside = zone == null ? point : zone.GetMeshPoint(point, radius);
-            float closestDist = zone == null ? float.PositiveInfinity : (outside - point).sqrMagnitude;
+            Vector3 closestPoint = zone == null ? point : zone.GetMeshPoint(point, radius);
+            float closestDist = zone == null ? float.PositiveInfinity : (closestPoint - point).sqrMagnitude;
 
             for (int i = 0; i < zones.count; i++)
             {
@@ -209,13 +209,13 @@ namespace NavAI
                     if (sqrDist < closestDist)
                     {
                         zone = z;
-                        outside = p;
+                        closestPoint = p;
                         closestDist = sqrDist;
                     }
                 }
             }
 
-            return outside;
+            return closestPoint;
         }
 
         /// <summary>
