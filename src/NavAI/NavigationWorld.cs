@@ -56,9 +56,9 @@ namespace NavAI
 
         /// <summary>
         /// Same choice as the agent overload, using the world position directly; with overlapping
-        /// floors at 0 and 5 and P.y = 4, the floor at 5 wins (distance 1 against 4).
+        /// floors at 0 and 5 and point.y = 4, the floor at 5 wins (distance 1 against 4).
         /// </summary>
-        public static NavigationZone GetZone(Vector3 P)
+        public static NavigationZone GetZone(Vector3 point)
         {
             NavigationZone closestZone = null;
             float closestDist = float.PositiveInfinity;
@@ -66,9 +66,9 @@ namespace NavAI
             for (int i = 0; i < zones.count; i++)
             {
                 NavigationZone zone = zones[i];
-                if (zone.ContainsPoint(P))
+                if (zone.ContainsPoint(point))
                 {
-                    float dist = Math.Abs(P.y - zone.GetHeight(P));
+                    float dist = Math.Abs(point.y - zone.GetHeight(point));
                     if (dist < closestDist)
                     {
                         closestZone = zone;
