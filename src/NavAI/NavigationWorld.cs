@@ -2,7 +2,7 @@ using NavAI.Collections;
 using System;
 using System.Threading;
 using UnityEngine;
-using V = System.Collections.Generic;
+using System.Collections.Generic;
 
 namespace NavAI
 {
@@ -287,7 +287,7 @@ namespace NavAI
         /// Results are added to the caller's list without clearing it, so matches from several
         /// zones build up in that list.
         /// </summary>
-        public static void GetAllAgentsInRange(Vector3 point, float range, V.IList<Agent> agents)
+        public static void GetAllAgentsInRange(Vector3 point, float range, IList<Agent> agents)
         {
             for (int i = 0; i < zones.count; i++)
             {
