@@ -1035,13 +1035,13 @@ namespace NavAI
         #endregion
         
         #region Utility
-        public void Draw (Color color1, Color color2, float y = 0.1f, bool drawArrow = true)
+        public void Draw (Color circleColor, Color arrowColor, float y = 0.1f, bool drawArrow = true)
         {
             Vector3 centerPoint = position.ToVector3 (height + y);
             if (zone != null)
                 centerPoint = zone.LocalToWorld (centerPoint);  
 
-            LineDrawings.DrawCircle (centerPoint, collisionRadius, color1);
+            LineDrawings.DrawCircle (centerPoint, collisionRadius, circleColor);
 
             if (drawArrow)
             {
@@ -1058,10 +1058,10 @@ namespace NavAI
                     rightPoint = zone.LocalToWorld (rightPoint);    
                 }
 
-                LineDrawings.DrawLine (forwardPoint, leftPoint, color2);
-                LineDrawings.DrawLine (forwardPoint, rightPoint, color2);
-                LineDrawings.DrawLine (centerPoint, leftPoint, color2);
-                LineDrawings.DrawLine (centerPoint, rightPoint, color2);
+                LineDrawings.DrawLine (forwardPoint, leftPoint, arrowColor);
+                LineDrawings.DrawLine (forwardPoint, rightPoint, arrowColor);
+                LineDrawings.DrawLine (centerPoint, leftPoint, arrowColor);
+                LineDrawings.DrawLine (centerPoint, rightPoint, arrowColor);
             }
         }
 
