@@ -29,7 +29,7 @@ namespace NavAI
 
 			public int from;
 			
-			public int hash_1;
+			public int parentEdge;
 
 			public float G = 0, H = 0, F = 0;
 
@@ -1194,12 +1194,12 @@ namespace NavAI
 			/// <param name="triangle">The triangle containing the new node.</param>
 			/// <param name="parent">The node's parent node.</param>
 			/// <param name="from">The edge that the node is located at.</param>
-			/// <param name="hash_1">The parent triangle's id times 3 plus the edge the parent triangle is connected to.</param>
+			/// <param name="parentEdge">The parent triangle's id times 3 plus the edge the parent triangle is connected to.</param>
 			/// <param name="radius">The local radius of the new node.</param>
 			/// <param name="goal">The destination or goal position.</param>
 			/// <returns></returns>
 			public EdgePointNode NewEdgePointNode(
-				Triangle triangle, EdgePointNode parent, int from, int hash_1, float radius, Vector2 goal)
+				Triangle triangle, EdgePointNode parent, int from, int parentEdge, float radius, Vector2 goal)
 			{
 				var node = edgePointNodesPool.count > 0 ? edgePointNodesPool.Pop() : new EdgePointNode();
 				edgePointNodesStack.Add(node);
@@ -1207,7 +1207,7 @@ namespace NavAI
 				node.triangle = triangle;
 				node.parent = parent;
 				node.from = from;
-				node.hash_1 = hash_1;
+				node.parentEdge = parentEdge;
 				// index is the depth of the node in its chain; a root node has index 0.
 				node.index = parent.index + 1;
 				
@@ -1565,7 +1565,7 @@ namespace NavAI
 
 				// Both the entry key and the parent-side key of the same portal are checked, so a
 				// portal closed from either side is skipped.
-				if (closedSet.Contains(edge) || closedSet.Contains(parent.hash_1))
+				if (closedSet.Contains(edge) || closedSet.Contains(parent.parentEdge))
 					continue;
 
 				// Push this triangle to the closed set.
@@ -1636,10 +1636,10 @@ namespace NavAI
 				var node = narrowNodes[n];
 				var triangle = node.triangle;
 
-				// Narrow nodes whose portal was already closed are skipped. A hash_1 that belongs
+				// Narrow nodes whose portal was already closed are skipped. A parentEdge that belongs
 				// to the start triangle is exempt, because the start key was just added above.
 				if (closedSet.Contains(triangle.id * 3 + node.from) ||
-					(node.hash_1 != startTriangle.id * 3 && closedSet.Contains(node.hash_1)))
+					(node.parentEdge != startTriangle.id * 3 && closedSet.Contains(node.parentEdge)))
 					continue;
 
 
@@ -1667,7 +1667,7 @@ namespace NavAI
 				// costs from the narrow passage instead of from the start.
 				narrowNode.parent = null;
 				narrowNode.from = -1;
-				narrowNode.hash_1 = -1;
+				narrowNode.parentEdge = -1;
 				//Initialize G to 0 for clarity.
 				narrowNode.G = 0;
 				narrowNode.H = Vector2.Distance(channelEntry, goal_);
@@ -1727,7 +1727,7 @@ namespace NavAI
 
 				var edge = triangle.id * 3 + parent.from;
 
-				if (closedSet.Contains(edge) || closedSet.Contains(parent.hash_1))
+				if (closedSet.Contains(edge) || closedSet.Contains(parent.parentEdge))
 					continue;
 
 				// Push this triangle to the closed set.
