@@ -1581,15 +1581,15 @@ namespace NavAI
 					if (neighbor == null || !neighbor.walkable)
 						continue;
 
-					var indexOfEdgePoint_Ceon = neighbor.IndexOf(triangle);
+					var indexInNeighbor = neighbor.IndexOf(triangle);
 					// The same portal has a different key when seen from the neighbor; both forms
 					// must be tested.
-					var _edge = neighbor.id * 3 + indexOfEdgePoint_Ceon;
-					if (closedSet.Contains(edge) || closedSet.Contains(_edge))
+					var neighborEdge = neighbor.id * 3 + indexInNeighbor;
+					if (closedSet.Contains(edge) || closedSet.Contains(neighborEdge))
 						continue;
 
 					var node = factory.NewEdgePointNode(
-						neighbor, parent, indexOfEdgePoint_Ceon, edge, radius_, goal_);
+						neighbor, parent, indexInNeighbor, edge, radius_, goal_);
 
 					// Given entry edge parent.from and exit edge j, k ends up as the third index.
 					// For example, from=0 and j=1 gives k=2, while from=2 and j=1 first gives 2
@@ -1743,15 +1743,15 @@ namespace NavAI
 					if (neighbor == null || !neighbor.walkable)
 						continue;
 
-					var indexOfEdgePoint_Ceon = neighbor.IndexOf(triangle);
-					var _edge = neighbor.id * 3 + indexOfEdgePoint_Ceon;
-					if (closedSet.Contains(edge) || closedSet.Contains(_edge))
+					var indexInNeighbor = neighbor.IndexOf(triangle);
+					var neighborEdge = neighbor.id * 3 + indexInNeighbor;
+					if (closedSet.Contains(edge) || closedSet.Contains(neighborEdge))
 						continue;
 
 					// A radius of 0 lets edge points sit anywhere along the edge, up to its
 					// vertices, during this fallback search.
 					var node = factory.NewEdgePointNode(
-						neighbor, parent, indexOfEdgePoint_Ceon, edge, 0, goal_);
+						neighbor, parent, indexInNeighbor, edge, 0, goal_);
 
 					openQueue.Add(node);
 				}
