@@ -176,12 +176,12 @@ namespace NavAI
 					return true;		// P2 is crossing an edge.
 
 				// Remove the last 2 points which form the edge from apex to tail.
-				var local = path.points.SecondLast;
+				var departure = path.points.SecondLast;
 				// Path points are always appended in pairs (the departure point of one corner and
 				// the arrival at the next), so undoing a segment removes two.
 				path.points.RemoveLast(); path.points.RemoveLast();
-				apex = local.center;
-				apexType = local.type;
+				apex = departure.center;
+				apexType = departure.type;
 
 				// Remove the vertexes being passed, and replace with the new apex.
 				if (side == Path.Point.Type.Left)
@@ -197,15 +197,15 @@ namespace NavAI
 
 				// The subtracted lengths mirror what was added for this segment: the straight
 				// tangent plus, for a bend apex, the arc length angle·r.
-				var local_1 = local.point;
+				var departurePoint = departure.point;
 
 				// Bias path length with the removed edge's length.
-				path.length -= Vector2.Distance(tail, local_1);
+				path.length -= Vector2.Distance(tail, departurePoint);
 
 				// If the apex is a circle bend adjust the distance to circle height * angle.
 				if (apexType != Path.Point.Type.Point)
 					path.length -= Vector2.FastShortAngleNormalized(
-						(local_1 - apex) / r, (path.points.Last.point - apex) / r) * r;
+						(departurePoint - apex) / r, (path.points.Last.point - apex) / r) * r;
 
 				return false;
 			}
