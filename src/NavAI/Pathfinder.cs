@@ -461,11 +461,11 @@ namespace NavAI
 							else
 							{
 								var R_prep = -d_.Perpendicular * r / d_mag;
-								var local = P1 + R_prep;
+								var T = P1 + R_prep;
 
-								if (TryAdd(local, Path.Point.Type.Left))
+								if (TryAdd(T, Path.Point.Type.Left))
 								{
-									path.points.Add(new Path.Point(local, P1, Path.Point.Type.Right));
+									path.points.Add(new Path.Point(T, P1, Path.Point.Type.Right));
 									path.points.Add(new Path.Point(P0 + R_prep, P0, Path.Point.Type.Right));
 
 									path.length +=
