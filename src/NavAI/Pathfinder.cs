@@ -1142,13 +1142,13 @@ namespace NavAI
 			/// </summary>
 			private void Draw()
 			{
-				var rightIndex = deque.LeftIndexOf(apex);
+				var apexIndex = deque.LeftIndexOf(apex);
 				for (int j = 1; j < deque.Count; j++)
 				{
 					var P1 = deque.PeekLeft(j - 1);
 					var P2 = deque.PeekLeft(j);
 
-					if (j <= rightIndex)
+					if (j <= apexIndex)
 						// Dir of height.
 						LineDrawings.DrawArrow(P2.ToVector3(3), P1.ToVector3(3), ColorRGB.blue);
 					else
