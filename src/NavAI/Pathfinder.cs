@@ -1232,7 +1232,7 @@ namespace NavAI
 				float det0 = Vector2.Det(BA, GH);
 
 				if (det0 == 0)
-					node.point = Vector2.SquareDistance(A, (Vector2)goal) <= Vector2.SquareDistance(B, goal) ?
+					node.point = Vector2.SquareDistance(A, goal) <= Vector2.SquareDistance(B, goal) ?
 						A + R :
 						B - R;
 				else
@@ -1256,7 +1256,7 @@ namespace NavAI
 							node.point = A + u * BA;
 					}
 					else
-						node.point = Vector2.SquareDistance(A, (Vector2)goal) <= Vector2.SquareDistance(B, goal) ?
+						node.point = Vector2.SquareDistance(A, goal) <= Vector2.SquareDistance(B, goal) ?
 							A + R :
 							B - R;
 				}
