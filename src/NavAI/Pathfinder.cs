@@ -1815,31 +1815,31 @@ namespace NavAI
 			if (channel.count == 2)
 			{
 				var curr = channel[0];
-				var currCpt = curr.IndexOf(channel[1]);
+				var portalEdge = curr.IndexOf(channel[1]);
 				// This removes the last triangle from the shared channel list, so the list is
 				// altered for the caller.
 				channel.RemoveLast();
 
-				// llClearance and the clearance two ahead of it are the two indices other than the
+				// rightClearance and the clearance two ahead of it are the two indices other than the
 				// portal toward channel[1].
-				var llClearance = (currCpt + 1) % 3;
-				if (curr.sqrClearance[llClearance] < sqrDiameter &&
-					Vector2.Det(start_ - curr.vertices[llClearance], curr.chokePoints[llClearance] - curr.vertices[llClearance]) <= 0)
+				var rightClearance = (portalEdge + 1) % 3;
+				if (curr.sqrClearance[rightClearance] < sqrDiameter &&
+					Vector2.Det(start_ - curr.vertices[rightClearance], curr.chokePoints[rightClearance] - curr.vertices[rightClearance]) <= 0)
 				{
-					var leftClearance = (currCpt + 2) % 3;
-					if (curr.sqrClearance[leftClearance] < curr.sqrClearance[llClearance] &&
+					var leftClearance = (portalEdge + 2) % 3;
+					if (curr.sqrClearance[leftClearance] < curr.sqrClearance[rightClearance] &&
 						Vector2.Det(start_ - curr.vertices[leftClearance], curr.chokePoints[leftClearance] - curr.vertices[leftClearance]) >= 0)
 						return SerchFailurePoint(curr, curr.chokePoints[leftClearance], curr.vertices[leftClearance]);
 					else
-						return SerchFailurePoint(curr, curr.vertices[llClearance], curr.chokePoints[llClearance]);
+						return SerchFailurePoint(curr, curr.vertices[rightClearance], curr.chokePoints[rightClearance]);
 				}
 
-				var leftClearance_ = (currCpt + 2) % 3;
-				if (curr.sqrClearance[leftClearance_] < curr.sqrClearance[llClearance] &&
+				var leftClearance_ = (portalEdge + 2) % 3;
+				if (curr.sqrClearance[leftClearance_] < curr.sqrClearance[rightClearance] &&
 					Vector2.Det(start_ - curr.vertices[leftClearance_], curr.chokePoints[leftClearance_] - curr.vertices[leftClearance_]) >= 0)
 					return SerchFailurePoint(curr, curr.chokePoints[leftClearance_], curr.vertices[leftClearance_]);
 				else
-					return SerchFailurePoint(curr, curr.vertices[llClearance], curr.vertices[leftClearance_]);
+					return SerchFailurePoint(curr, curr.vertices[rightClearance], curr.vertices[leftClearance_]);
 			}
 
 			var count = channel.count;
