@@ -1912,7 +1912,7 @@ namespace NavAI
 			var radiusBuffer = radius_ * RADIUS_K_EPSILON;
 			// The midpoint of the choke segment is the reference point; both the search distance
 			// and the scoring of candidates are measured from it.
-			var maxPassSegment = chokeA + (chokeB - chokeA) / 2;
+			var midpoint = chokeA + (chokeB - chokeA) / 2;
 
 			var sortedOpenQueue = SortedQueue;
 			var nodeHash = IntHashSet;
@@ -1947,7 +1947,7 @@ namespace NavAI
 					var start = t.vertices[(j + 1) % 3].point;
 					var end = t.vertices[(j + 2) % 3].point;
 
-					float distanceApexSqr = (float)Geometry.Point.SquareDistanceToSegment(maxPassSegment, start, end);
+					float distanceApexSqr = (float)Geometry.Point.SquareDistanceToSegment(midpoint, start, end);
 					if (distanceApexSqr < leftArea)
 					{
 						var neighbor = t.neighbors[j];
@@ -1961,7 +1961,7 @@ namespace NavAI
 							((neighbor == null || !neighbor.walkable) && closedSet.Contains(t.id * 3)) ||
 							(closedSet.Contains(t.id * 3 + 1) || closedSet.Contains(t.id * 3 + 2)))
 						{
-							constraint.Setup(start, end, radiusBuffer, maxPassSegment);
+							constraint.Setup(start, end, radiusBuffer, midpoint);
 							constraint.AddLineConstraint(chokeA, chokeB);
 
 							if (!constraint.HasSolution)
@@ -2037,7 +2037,7 @@ namespace NavAI
 								// The score is the distance from the midpoint plus the buffered
 								// radius, squared so it is comparable with the squared queue keys.
 								// For example, a distance of 1 and a buffer of 0.5 give 2.25.
-								var error = Vector2.Distance(Pr, maxPassSegment) + radiusBuffer;
+								var error = Vector2.Distance(Pr, midpoint) + radiusBuffer;
 								error *= error;
 
 								if (error < leftArea)
