@@ -1926,8 +1926,8 @@ namespace NavAI
 			nodeHash.Add(t.id);
 			sortedOpenQueue.Add(0, t);
 
-			var nullArea = Vector2.NaN;
-			var leftArea = float.PositiveInfinity;
+			var bestPoint = Vector2.NaN;
+			var bestScore = float.PositiveInfinity;
 			// tanget is the squared diameter built from radiusBuffer, which is radius_ scaled by
 			// the factor a second time. Boundary segments farther than this from the candidate
 			// edge cannot constrain the agent.
@@ -1938,7 +1938,7 @@ namespace NavAI
 			{
 				// Triangles are popped in order of their squared distance to the midpoint. Once
 				// the nearest one is farther than the best score, no better point remains.
-				if (sortedOpenQueue.PeekKey() > leftArea)
+				if (sortedOpenQueue.PeekKey() > bestScore)
 					break;
 
 				t = sortedOpenQueue.Pop();
@@ -1948,7 +1948,7 @@ namespace NavAI
 					var end = t.vertices[(j + 2) % 3].point;
 
 					float distanceApexSqr = (float)Geometry.Point.SquareDistanceToSegment(midpoint, start, end);
-					if (distanceApexSqr < leftArea)
+					if (distanceApexSqr < bestScore)
 					{
 						var neighbor = t.neighbors[j];
 						if (neighbor != null && !nodeHash.Contains(neighbor.id))
@@ -2040,10 +2040,10 @@ namespace NavAI
 								var error = Vector2.Distance(Pr, midpoint) + radiusBuffer;
 								error *= error;
 
-								if (error < leftArea)
+								if (error < bestScore)
 								{
-									leftArea = error;
-									nullArea = Pr;
+									bestScore = error;
+									bestPoint = Pr;
 								}
 								main++;
 							}
@@ -2051,14 +2051,14 @@ namespace NavAI
 							// The search stops after three candidates have produced a solution and
 							// returns the best of them.
 							if (main > 2)
-								return nullArea;
+								return bestPoint;
 						}
 					}
 				}
 			}
 
 			// NaN is returned when no candidate satisfied the constraints.
-			return nullArea;
+			return bestPoint;
 		}
 
 		#endregion
