@@ -1928,10 +1928,10 @@ namespace NavAI
 
 			var bestPoint = Vector2.NaN;
 			var bestScore = float.PositiveInfinity;
-			// tanget is the squared diameter built from radiusBuffer, which is radius_ scaled by
+			// maxSqrDistance is the squared diameter built from radiusBuffer, which is radius_ scaled by
 			// the factor a second time. Boundary segments farther than this from the candidate
 			// edge cannot constrain the agent.
-			var tanget = 4 * radiusBuffer * radiusBuffer;
+			var maxSqrDistance = 4 * radiusBuffer * radiusBuffer;
 
 			int main = 0;
 			while (sortedOpenQueue.Count > 0)
@@ -2013,7 +2013,7 @@ namespace NavAI
 
 									float distance =
 										(float)Geometry.Segment.SegmentSquareDistance(start, end, start_, end_);
-									if (distance > tanget)
+									if (distance > maxSqrDistance)
 										continue;
 
 									if (neighbor == null || !neighbor.walkable)
