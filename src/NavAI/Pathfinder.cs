@@ -1933,7 +1933,7 @@ namespace NavAI
 			// edge cannot constrain the agent.
 			var maxSqrDistance = 4 * radiusBuffer * radiusBuffer;
 
-			int main = 0;
+			int solutions = 0;
 			while (sortedOpenQueue.Count > 0)
 			{
 				// Triangles are popped in order of their squared distance to the midpoint. Once
@@ -2045,12 +2045,12 @@ namespace NavAI
 									bestScore = error;
 									bestPoint = Pr;
 								}
-								main++;
+								solutions++;
 							}
 
 							// The search stops after three candidates have produced a solution and
 							// returns the best of them.
-							if (main > 2)
+							if (solutions > 2)
 								return bestPoint;
 						}
 					}
