@@ -1947,13 +1947,13 @@ namespace NavAI
 					var start = t.vertices[(j + 1) % 3].point;
 					var end = t.vertices[(j + 2) % 3].point;
 
-					float distanceApexSqr = (float)Geometry.Point.SquareDistanceToSegment(midpoint, start, end);
-					if (distanceApexSqr < bestScore)
+					float sqrDistance = (float)Geometry.Point.SquareDistanceToSegment(midpoint, start, end);
+					if (sqrDistance < bestScore)
 					{
 						var neighbor = t.neighbors[j];
 						if (neighbor != null && !nodeHash.Contains(neighbor.id))
 						{
-							sortedOpenQueue.Add(distanceApexSqr, neighbor);
+							sortedOpenQueue.Add(sqrDistance, neighbor);
 							nodeHash.Add(neighbor.id);
 						}
 
