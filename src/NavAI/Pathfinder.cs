@@ -2087,12 +2087,12 @@ namespace NavAI
 			// (idx+2) is the left side and vertex (idx+1) is the right side.
 			for (var j = 1; j < channel.count - 1; ++j)
 			{
-				var currEdge = channel[j];
-				var currIndex = currEdge.IndexOf(channel[j + 1]);
+				var triangle = channel[j];
+				var currIndex = triangle.IndexOf(channel[j + 1]);
 
 				rFunnel.Add(
-					currEdge.vertices[(currIndex + 2) % 3],
-					currEdge.vertices[(currIndex + 1) % 3], G, 
+					triangle.vertices[(currIndex + 2) % 3],
+					triangle.vertices[(currIndex + 1) % 3], G, 
 					channel.Last);
 			}
 
