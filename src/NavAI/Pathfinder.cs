@@ -2114,11 +2114,11 @@ namespace NavAI
 		/// <param name="G">Goal point.</param>
 		private void FunnelChannel(FastList<Triangle> channel, Vector2 S, Vector2 G)
 		{
-			// tth is the index of the last triangle; 0 means start and goal share one triangle.
-			var tth = channel.count - 1;
+			// lastIndex is the index of the last triangle; 0 means start and goal share one triangle.
+			var lastIndex = channel.count - 1;
 
 			// If start & goal is in same Triangle; push start & goal points.
-			if (tth == 0)
+			if (lastIndex == 0)
 			{
 				path_.points.Add(new Path.Point(S, S, Path.Point.Type.Point));
 				path_.points.Add(new Path.Point(G, G, Path.Point.Type.Point));
@@ -2145,7 +2145,7 @@ namespace NavAI
 			funnel.AddLeft(initTri.vertices[(indexOfEdgePointInNextTriangle + 2) % 3].point);
 			funnel.AddRight(initTri.vertices[(indexOfEdgePointInNextTriangle + 1) % 3].point);
 
-			for (int j = 1; j < tth; ++j)
+			for (int j = 1; j < lastIndex; ++j)
 			{
 				var triangle = channel[j];
 				var indexOfEdgePoint = triangle.IndexOf(channel[j + 1]);
