@@ -2246,8 +2246,7 @@ namespace NavAI
 					{
 						vectorList.Add(currPeek_);
 
-						var cshrp = funnel.PeekLeft(++peekIdx);
-						currPeek_ = cshrp;
+						currPeek_ = funnel.PeekLeft(++peekIdx);
 					}
 
 					vectorList.Add(apex);
@@ -2257,8 +2256,7 @@ namespace NavAI
 					break;
 				}
 
-				var cshrp_ = funnel.PeekLeft(++peekIdx);
-				peek = cshrp_;
+				peek = funnel.PeekLeft(++peekIdx);
 			}
 			#endregion
 
@@ -2283,8 +2281,7 @@ namespace NavAI
 						{
 							vectorList.Add(currPeek_);
 
-							var cshrp = funnel.PeekRight(++peekIdx);
-							currPeek_ = cshrp;
+							currPeek_ = funnel.PeekRight(++peekIdx);
 						}
 
 						vectorList.Add(apex);
@@ -2292,8 +2289,7 @@ namespace NavAI
 						break;
 					}
 
-					var cshrp_ = funnel.PeekRight(++peekIdx);
-					peek = cshrp_;
+					peek = funnel.PeekRight(++peekIdx);
 				}
 			}
 			#endregion
