@@ -479,9 +479,9 @@ namespace NavAI {
         return;
       }
 
-      Vector3 up = zoneT.TransformDirection(Vector3.down);
+      Vector3 down = zoneT.TransformDirection(Vector3.down);
       int xMin, zMin, xMax, zMax;
-      float cornersAvgHeight = float.NaN; // For optimization if the obstacle is
+      float boxTopHeight = float.NaN;     // For optimization if the obstacle is
                                           // a box collider
       if (zoneT.rotation != Quaternion.identity) {  // The zone is rotated.
         Vector3 aabbSize = col.bounds.max - col.bounds.min;
@@ -540,15 +540,15 @@ namespace NavAI {
         if (obsCol && t.rotation == zoneT.rotation) {
           Ray r = new Ray(zone.LocalToWorld(
             new Vector3((xMin + (xMax - xMin) * 0.5f) * cellW, hmSize.y+1,
-                        (zMin + (zMax - zMin) * 0.5f) * cellH)), up);
-          // Raycast hit from the center of the squarebase along the up vector
+                        (zMin + (zMax - zMin) * 0.5f) * cellH)), down);
+          // Raycast hit from the center of the squarebase along the down vector
           RaycastHit hit;
           if (col.Raycast(r, out hit, hmSize.y * 2)) {
-            cornersAvgHeight = zone.WorldToLocal(hit.point).y;
+            boxTopHeight = zone.WorldToLocal(hit.point).y;
           }
         }
       }
-      bool boxOpt = !float.IsNaN(cornersAvgHeight); // Is the center hit optimization on?
+      bool boxOpt = !float.IsNaN(boxTopHeight); // Is the center hit optimization on?
 
       for (int i = zMin; i < zMax; i++) {
         if (i < 0 || i >= heightmap.Resolution) {
@@ -564,7 +564,7 @@ namespace NavAI {
             // offset so that no backface culling problems arise with
             // concave (type inside) colliders.
             Ray r = new Ray(zone.LocalToWorld(new Vector3(j * cellW, hmSize.y + 1,
-                                                          i * cellH)), up);
+                                                          i * cellH)), down);
             RaycastHit hit;
             // No backface culling
             if (col.Raycast(r, out hit, hmSize.y * 2)) {
@@ -576,9 +576,9 @@ namespace NavAI {
               }
             }
           } else {  // Using box collider optimization
-            if (cornersAvgHeight >= 0 && cornersAvgHeight <= hmSize.y) {
+            if (boxTopHeight >= 0 && boxTopHeight <= hmSize.y) {
               heightmap.SetHeight(j, i,
-                 Math.Max(heightmap.GetRawHeight(j, i), cornersAvgHeight));
+                 Math.Max(heightmap.GetRawHeight(j, i), boxTopHeight));
             }
           }
         }
