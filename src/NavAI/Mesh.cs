@@ -601,14 +601,14 @@ namespace NavAI {
       float tileW = zone.size.x / tileRes, tileH = zone.size.z / tileRes;
       // Example: a 45 degree maxSlope gives tan = 1, so 1m tiles give co-slopes of 1.01 (with 1%
       // error) and a diagonal limit of about 1.43.
-      float tanMaxSlope = (float)Math.Tan(zone.maxSlope * Mathf.Deg2Rad);
+      float tanMaxSlope = Math.Tan(zone.maxSlope * Mathf.Deg2Rad);
       float maxErr = tileW * 0.01f;
       // co-slope is the max height difference (vertex to vertex) along either
       // west-east or south-north edges of a tile.
       float coSlopeWE = (tileW * tanMaxSlope + maxErr);
       float coSlopeSN = (tileH * tanMaxSlope + maxErr);
       // Side lengths, face diagonals and cube body diagonals for a single tile.
-      float coSlopeSide = (float)Math.Sqrt(coSlopeWE * coSlopeWE +
+      float coSlopeSide = Math.Sqrt(coSlopeWE * coSlopeWE +
                           coSlopeSN * coSlopeSN);
 
       bool[,] tiles = new bool[tileRes, tileRes];
