@@ -694,17 +694,17 @@ namespace NavAI {
             }
             // Computes height differences on the sides.
             float southP = Math.Abs(v00 - v10);
-            float eastP = Math.Abs(v01 - v11);
+            float northP = Math.Abs(v01 - v11);
             float westP = Math.Abs(v00 - v01);
-            float northP = Math.Abs(v10 - v11);
+            float eastP = Math.Abs(v10 - v11);
             float westEastP = Math.Abs(v00 - v11);
             float eastWestP = Math.Abs(v01 - v10);
 
             bool T, G, Y;
             T =  // Neighbours along the first index
-              (southP <= coSlopeWE && eastP <= coSlopeWE) || // First condition
+              (southP <= coSlopeWE && northP <= coSlopeWE) || // First condition
               (southP <= maxSteepnessRestrained &&
-               eastP <= maxSteepnessRestrained &&  // Second.
+               northP <= maxSteepnessRestrained &&  // Second.
                i > 0 && (!tiles[i-1, j] || (j > 0 && !tiles[i-1, j-1]) ||
                         (j < tileResLess1 && !tiles[i-1, j+1])) &&
                // The opposite side also needs to be considered.
@@ -715,9 +715,9 @@ namespace NavAI {
             }
 
             G =  // Neighbours along the second index
-              (westP <= coSlopeSN && northP <= coSlopeSN) ||
+              (westP <= coSlopeSN && eastP <= coSlopeSN) ||
               (westP <= maxSteepnessRestrained &&
-               northP <= maxSteepnessRestrained && // Second.
+               eastP <= maxSteepnessRestrained && // Second.
                j > 0 && (!tiles[i, j-1] || (i > 0 && !tiles[i-1, j-1]) ||
                          (i < tileResLess1 && !tiles[i+1, j-1])) &&
                // The opposite side also needs to be considered.
