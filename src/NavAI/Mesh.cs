@@ -700,8 +700,8 @@ namespace NavAI {
             float westEastP = Math.Abs(v00 - v11);
             float eastWestP = Math.Abs(v01 - v10);
 
-            bool T, G, Y;
-            T =  // Neighbours along the first index
+            bool okAlongI, okAlongJ, okDiagonal;
+            okAlongI =  // Neighbours along the first index
               (southP <= coSlopeWE && northP <= coSlopeWE) || // First condition
               (southP <= maxSteepnessRestrained &&
                northP <= maxSteepnessRestrained &&  // Second.
@@ -710,11 +710,11 @@ namespace NavAI {
                // The opposite side also needs to be considered.
                i < tileResLess1 && (!tiles[i+1, j] || (j > 0 && !tiles[i+1, j-1]) ||
                         (j < tileResLess1 && !tiles[i+1, j+1])));
-            if (!T) {
+            if (!okAlongI) {
               continue;
             }
 
-            G =  // Neighbours along the second index
+            okAlongJ =  // Neighbours along the second index
               (westP <= coSlopeSN && eastP <= coSlopeSN) ||
               (westP <= maxSteepnessRestrained &&
                eastP <= maxSteepnessRestrained && // Second.
@@ -723,11 +723,11 @@ namespace NavAI {
                // The opposite side also needs to be considered.
                j < tileResLess1 && (!tiles[i, j+1] || (i > 0 && !tiles[i-1, j+1]) ||
                          (i < tileResLess1 && !tiles[i+1, j+1])));
-            if (!G) {
+            if (!okAlongJ) {
               continue;
             }
 
-            Y =  // Diagonal neighbours
+            okDiagonal =  // Diagonal neighbours
               (westEastP <= coSlopeSide && eastWestP <= coSlopeSide) ||
               (westEastP <= maxSteepnessRestrained &&
                eastWestP <= maxSteepnessRestrained &&
@@ -736,7 +736,7 @@ namespace NavAI {
                ((i < tileResLess1 && j < tileResLess1 && !tiles[i+1, j+1]) ||
                 (j < tileResLess1 && !tiles[i, j+1]) ||
                 (i < tileResLess1 && !tiles[i+1, j])));
-            if (!Y) {
+            if (!okDiagonal) {
               continue;
             }
 
