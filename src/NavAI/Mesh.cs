@@ -663,7 +663,7 @@ namespace NavAI {
       if (zone.stepHeight > coSlopeWE || zone.stepHeight > coSlopeSN ||
           zone.stepHeight > coSlopeSide) {
         int tileResLess1 = tileRes - 1;
-        bool[,] mults = new bool[tileRes, tileRes];
+        bool[,] stepWalkable = new bool[tileRes, tileRes];
         float maxSteepnessRestrained = zone.stepHeight;
 
         for (int j = 0; j < tileRes; j++) {
@@ -740,14 +740,14 @@ namespace NavAI {
               continue;
             }
 
-            mults[i, j] = true;
+            stepWalkable[i, j] = true;
           }
         }
 
         // Makes the listed tiles walkable.
         for (int j = 0; j < tileRes; j++) {
           for (int i = 0; i < tileRes; i++) {
-            if (mults[i, j]) {
+            if (stepWalkable[i, j]) {
               tiles[i, j] = false;
             }
           }
