@@ -608,7 +608,7 @@ namespace NavAI {
       float coSlopeWE = (tileW * tanMaxSlope + maxErr);
       float coSlopeSN = (tileH * tanMaxSlope + maxErr);
       // Side lengths, face diagonals and cube body diagonals for a single tile.
-      float coSlopeSide = Math.Sqrt(coSlopeWE * coSlopeWE +
+      float coSlopeDiagonal = Math.Sqrt(coSlopeWE * coSlopeWE +
                           coSlopeSN * coSlopeSN);
 
       bool[,] tiles = new bool[tileRes, tileRes];
@@ -650,8 +650,8 @@ namespace NavAI {
               Math.Abs(v01 - v11) > coSlopeWE ||
               Math.Abs(v00 - v01) > coSlopeSN ||
               Math.Abs(v10 - v11) > coSlopeSN ||
-              Math.Abs(v00 - v11) > coSlopeSide ||
-              Math.Abs(v01 - v10) > coSlopeSide) {
+              Math.Abs(v00 - v11) > coSlopeDiagonal ||
+              Math.Abs(v01 - v10) > coSlopeDiagonal) {
             tiles[i, j] = true;
           }
         }
@@ -661,7 +661,7 @@ namespace NavAI {
       // bigger than co-slopes, because in this case, having step height clearance
       // is overlapping.
       if (zone.stepHeight > coSlopeWE || zone.stepHeight > coSlopeSN ||
-          zone.stepHeight > coSlopeSide) {
+          zone.stepHeight > coSlopeDiagonal) {
         int tileResLess1 = tileRes - 1;
         bool[,] stepWalkable = new bool[tileRes, tileRes];
         float maxSteepnessRestrained = zone.stepHeight;
@@ -728,7 +728,7 @@ namespace NavAI {
             }
 
             okDiagonal =  // Diagonal neighbours
-              (westEastP <= coSlopeSide && eastWestP <= coSlopeSide) ||
+              (westEastP <= coSlopeDiagonal && eastWestP <= coSlopeDiagonal) ||
               (westEastP <= maxSteepnessRestrained &&
                eastWestP <= maxSteepnessRestrained &&
                ((i > 0 && j > 0 && !tiles[i-1, j-1]) ||
