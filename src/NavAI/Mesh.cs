@@ -397,7 +397,7 @@ namespace NavAI {
 
     internal void Draw(ColorRGB color, bool drawObstacles = false,
                      bool drawInside = true, float offset = 0.01f) {
-      Vector3 zOffset = new Vector3(0, offset, 0);
+      Vector3 yOffset = new Vector3(0, offset, 0);
       for (int i = 0; i < currentTriangulation.triangles.count; i++) {
         Triangle t = currentTriangulation.triangles[i];
         if (!t.walkable && !drawObstacles) {
@@ -416,7 +416,7 @@ namespace NavAI {
         Vector3 v1 = ((Vector2)t.vertices[1]).ToVector3(height1);
         Vector3 v2 = ((Vector2)t.vertices[2]).ToVector3(height2);
 
-        v0 += zOffset; v1 += zOffset; v2 += zOffset;
+        v0 += yOffset; v1 += yOffset; v2 += yOffset;
         v0 = zone.LocalToWorld(v0);
         v1 = zone.LocalToWorld(v1);
         v2 = zone.LocalToWorld(v2);

@@ -140,10 +140,10 @@ namespace NavAI
         public void Draw(ColorRGB color, float y = 0.1f)
         {
             // The y offset lifts the drawing above the surface at each vertex height.
-            var vec = new Vector3(0, y, 0);
-            var coord1 = ((Vector2)vertices[0]).ToVector3(vertices[0].height) + vec;
-            var coord2 = ((Vector2)vertices[1]).ToVector3(vertices[1].height) + vec;
-            var coord3 = ((Vector2)vertices[2]).ToVector3(vertices[2].height) + vec;
+            var yOffset = new Vector3(0, y, 0);
+            var coord1 = ((Vector2)vertices[0]).ToVector3(vertices[0].height) + yOffset;
+            var coord2 = ((Vector2)vertices[1]).ToVector3(vertices[1].height) + yOffset;
+            var coord3 = ((Vector2)vertices[2]).ToVector3(vertices[2].height) + yOffset;
             ShapeDrawings.DrawInnerTriangle(coord1, coord2, coord3,
                 new Color(color.r, color.g, color.b, color.a * 0.3f));
             // Edge 0-1 is opposite vertex 2, so its colour follows neighbors[2]; edges bordering
