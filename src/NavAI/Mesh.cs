@@ -182,7 +182,7 @@ namespace NavAI {
         // obstacles simply disappear from the copy.
         editTriangulation = Triangulation.New(factory, baseTriangulation);
         // Asynchronous update of the triangulation.
-        ThreadPool.QueueUserWorkItem(EditTriangulation2);
+        ThreadPool.QueueUserWorkItem(RebuildEditTriangulation);
 
         this.Version++;
       }
@@ -193,7 +193,7 @@ namespace NavAI {
     void EditTriangulation(object o) {
     }
 
-    void EditTriangulation2(object o) {
+    void RebuildEditTriangulation(object o) {
       Stopwatch sw = new Stopwatch();
       sw.Start();
       try {
