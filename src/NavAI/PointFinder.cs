@@ -1017,12 +1017,12 @@ namespace NavAI
                     {
                         // Turns the unit normal by the angle whose sine is x, then scales it to
                         // the circle.
-                        optA = A0 + unitNormal.Rotate( (float)Math.Sqrt( 1f - x * x ), x ) * radius;
+                        optA = A0 + unitNormal.Rotate( Math.Sqrt( 1f - x * x ), x ) * radius;
                     }
                 }
                 else
                 {
-                    optA = A0 + unitNormal.Rotate( (float)Math.Sqrt( 1f - tA * tA ), tA ) * radius;
+                    optA = A0 + unitNormal.Rotate( Math.Sqrt( 1f - tA * tA ), tA ) * radius;
                 }
             }
 
@@ -1034,12 +1034,12 @@ namespace NavAI
                     float x = ( tB - a ) < ( b - tB ) ? a : b;
                     if ( x >= 0f && x <= 1f )
                     {
-                        optB = B0 + unitNormal.Rotate( (float)Math.Sqrt( 1f - x * x ), -x ) * radius;
+                        optB = B0 + unitNormal.Rotate( Math.Sqrt( 1f - x * x ), -x ) * radius;
                     }
                 }
                 else
                 {
-                    optB = B0 + unitNormal.Rotate( (float)Math.Sqrt( 1f - tB * tB ), -tB ) * radius;
+                    optB = B0 + unitNormal.Rotate( Math.Sqrt( 1f - tB * tB ), -tB ) * radius;
                 }
             }
 
