@@ -120,8 +120,8 @@ namespace NavAI
             Vector2 AP = P - A;
             Vector2 unitAP = AP.Normalized;
             Vector2 AT = A + unitAP * radius;
-            Vector2 PB = P - B;
-            Vector2 unitBP = PB.Normalized;
+            Vector2 BP = P - B;
+            Vector2 unitBP = BP.Normalized;
             Vector2 BT = B + unitBP * radius;
 
             Vector2 w = AT - A;
