@@ -88,7 +88,7 @@ namespace NavAI
 
             Vector2 AB = B - A;
             Vector2 unitAB = AB.Normalized;
-            Vector2 perpA = unitAB * radius;
+            Vector2 alongAB = unitAB * radius;
             Vector2 unitNormal = -unitAB.Perpendicular;
             Vector2 normalA = unitNormal * radius;
 
@@ -142,7 +142,7 @@ namespace NavAI
             {
                 // Otherwise snaps to the arc end nearer to P: 0 at the normal point A1, 1 at the
                 // point behind A along -AB.
-                tA = ( Vector2.SquareDistance( P, A1 ) < Vector2.SquareDistance( P, A - perpA ) ? 0 : 1 );
+                tA = ( Vector2.SquareDistance( P, A1 ) < Vector2.SquareDistance( P, A - alongAB ) ? 0 : 1 );
             }
 
             // Angle B
@@ -153,7 +153,7 @@ namespace NavAI
             else
             {
                 // Mirrors the A case; 1 now means the point beyond B along +AB.
-                tB = ( Vector2.SquareDistance( P, B1 ) < Vector2.SquareDistance( P, B + perpA ) ? 0 : 1 );
+                tB = ( Vector2.SquareDistance( P, B1 ) < Vector2.SquareDistance( P, B + alongAB ) ? 0 : 1 );
             }
         }
 
