@@ -868,9 +868,9 @@ namespace NavAI
                 Vector2 normalCH = CC0.Perpendicular / magnCH;
                 // Half-chord length from the midpoint H: sqrt( r² - |CC0|² / 4 ); e.g. r = 1,
                 // distance 1 gives about 0.866.
-                float proj = Math.Sqrt( sqrRadius - magnCH2 / 4f );
-                x1 = H - normalCH * proj;
-                x2 = H + normalCH * proj;
+                float halfChord = Math.Sqrt( sqrRadius - magnCH2 / 4f );
+                x1 = H - normalCH * halfChord;
+                x2 = H + normalCH * halfChord;
                 return true;
             }
             x1 = Vector2.NaN;
