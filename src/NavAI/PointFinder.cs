@@ -1001,7 +1001,7 @@ namespace NavAI
             return ( rangeAB.Count > 2 );
         }
 
-        private Vector2 CalculateResult( float optPoint )
+        private Vector2 CalculateResult( float tEdge )
         {
             if ( !HasSolution ) { return Vector2.NaN; }
 
@@ -1046,9 +1046,9 @@ namespace NavAI
             Vector2 optAB = Vector2.NaN;
             if ( hasSolutionAB )
             {
-                if ( rangeAB.QueryItemBoundaries( optPoint, out float a, out float b ) )
+                if ( rangeAB.QueryItemBoundaries( tEdge, out float a, out float b ) )
                 {
-                    float x = ( optPoint - a ) < ( b - optPoint ) ? a : b;
+                    float x = ( tEdge - a ) < ( b - tEdge ) ? a : b;
                     if ( x >= 0f && x <= 1f )
                     {
                         optAB = A1 + x * AB;
@@ -1056,7 +1056,7 @@ namespace NavAI
                 }
                 else
                 {
-                    optAB = A1 + optPoint * AB;
+                    optAB = A1 + tEdge * AB;
                 }
             }
 
