@@ -755,18 +755,18 @@ namespace NavAI
 
         public bool AddLineConstraint( Vector2 C, Vector2 D )
         {
-            Vector2 sC = D - C;
+            Vector2 CD = D - C;
 
             // AB seg
 
-            float det = Vector2.Det( AB, sC );
-            float det1 = Vector2.Det( A1 - C, sC );
-            float det2 = Vector2.Det( B1 - C, sC );
+            float det = Vector2.Det( AB, CD );
+            float det1 = Vector2.Det( A1 - C, CD );
+            float det2 = Vector2.Det( B1 - C, CD );
 
             // AB is parallel to the segment
             if ( Math.Abs( det ) < EPSILON )
             {
-                if ( Vector2.Det( A1 - C, sC ) >= 0f )
+                if ( Vector2.Det( A1 - C, CD ) >= 0f )
                 {
                     hasSolutionAB = false;
                 }
@@ -802,14 +802,14 @@ namespace NavAI
             // B0 circle
 
             Vector2 w = C - B0;
-            float _xx = Vector2.Dot( sC, sC );
-            float _xy = Vector2.Dot( sC, w );
+            float _xx = Vector2.Dot( CD, CD );
+            float _xy = Vector2.Dot( CD, w );
             float _yy = Vector2.Dot( w, w ) - sqrRadius;
             float discriminant = _xy * _xy - _xx * _yy;
 
             if ( discriminant <= 0 )
             {
-                if ( Vector2.Det( w, sC ) <= 0f )
+                if ( Vector2.Det( w, CD ) <= 0f )
                 {
                     hasSolutionB = false;
                 }
@@ -818,8 +818,8 @@ namespace NavAI
             {
                 discriminant = Math.Sqrt( discriminant );
 
-                Vector2 E = C + sC * ( -_xy - discriminant ) / _xx;
-                Vector2 F = C + sC * ( -_xy + discriminant ) / _xx;
+                Vector2 E = C + CD * ( -_xy - discriminant ) / _xx;
+                Vector2 F = C + CD * ( -_xy + discriminant ) / _xx;
 
                 CutCircleB( F, E );
             }
@@ -827,13 +827,13 @@ namespace NavAI
             // A0 circle
 
             w = C - A0;
-            _xy = Vector2.Dot( sC, w );
+            _xy = Vector2.Dot( CD, w );
             _yy = Vector2.Dot( w, w ) - sqrRadius;
             discriminant = _xy * _xy - _xx * _yy;
 
             if ( discriminant <= 0 )
             {
-                if ( Vector2.Det( w, sC ) <= 0f )
+                if ( Vector2.Det( w, CD ) <= 0f )
                 {
                     hasSolutionA = false;
                 }
@@ -842,8 +842,8 @@ namespace NavAI
             {
                 discriminant = Math.Sqrt( discriminant );
 
-                Vector2 E = C + sC * ( -_xy - discriminant ) / _xx;
-                Vector2 F = C + sC * ( -_xy + discriminant ) / _xx;
+                Vector2 E = C + CD * ( -_xy - discriminant ) / _xx;
+                Vector2 F = C + CD * ( -_xy + discriminant ) / _xx;
 
                 CutCircleA( E, F );
             }
