@@ -307,10 +307,10 @@ namespace NavAI
 
 			// Test for if should re-carve yet
 
-			float angleRadians = zoneAngle - zoneCarvedAngle;
+			float angleDelta = zoneAngle - zoneCarvedAngle;
 
 			float posDist = Vector2.SquareDistance(zonePosition, zoneCarvedPosition);
-			float angleDist = angleRadians * angleRadians;
+			float angleDist = angleDelta * angleDelta;
 			float scaleDist = (zoneScale - zoneCarvedScale).SquareMagnitude;
 
 			float threshold = (moveThreshold + EPSILON) * (moveThreshold + EPSILON);				// Add some epsilon for float inaccuracy
