@@ -201,9 +201,9 @@ namespace NavAI
 			this.timeToStationary = timeToStationary;
 			this.carveOnlyStationary = carveOnlyStationary;
 
-			float angl = 6.283186f / noVertices;
-			deltaCos = Mathf.Cos(angl);
-			deltaSin = Mathf.Sin(angl);
+			float deltaAngle = 6.283186f / noVertices;
+			deltaCos = Mathf.Cos(deltaAngle);
+			deltaSin = Mathf.Sin(deltaAngle);
 		}
 		public override void Load(NavigationZone zone = null)
 		{
