@@ -69,15 +69,15 @@ namespace NavAI
 
 			Vector2[] polygon = new Vector2[noVertices];
 
-			Vector2 vector = Vector2.Up;
-			polygon[0] = zonePosition + new Vector2(vector.x * localScale.x * zoneScale.x, vector.y * localScale.y * zoneScale.y).Rotate(zoneCos, zoneSin);
+			Vector2 direction = Vector2.Up;
+			polygon[0] = zonePosition + new Vector2(direction.x * localScale.x * zoneScale.x, direction.y * localScale.y * zoneScale.y).Rotate(zoneCos, zoneSin);
 
 			for (int i = 1; i < noVertices; i++)
 			{
 				// Each vertex is rotated from the previous one, so there is no trig per vertex.
 				// Rounding builds up slightly along the ring.
-				vector = vector.Rotate(deltaCos, deltaSin);
-				polygon[i] = zonePosition + new Vector2(vector.x * localScale.x * zoneScale.x, vector.y * localScale.y * zoneScale.y).Rotate(zoneCos, zoneSin);
+				direction = direction.Rotate(deltaCos, deltaSin);
+				polygon[i] = zonePosition + new Vector2(direction.x * localScale.x * zoneScale.x, direction.y * localScale.y * zoneScale.y).Rotate(zoneCos, zoneSin);
 			}
 			return polygon;
 		}
@@ -89,13 +89,13 @@ namespace NavAI
 			if (noVertices < 3)
 				return;
 
-			Vector2 vector = Vector2.Up;
-			polygon[0] = zonePosition + new Vector2(vector.x * localScale.x * zoneScale.x, vector.y * localScale.y * zoneScale.y).Rotate(zoneCos, zoneSin);
+			Vector2 direction = Vector2.Up;
+			polygon[0] = zonePosition + new Vector2(direction.x * localScale.x * zoneScale.x, direction.y * localScale.y * zoneScale.y).Rotate(zoneCos, zoneSin);
 
 			for (int i = 1; i < noVertices; i++)
 			{
-				vector = vector.Rotate(deltaCos, deltaSin);
-				polygon[i] = zonePosition + new Vector2(vector.x * localScale.x * zoneScale.x, vector.y * localScale.y * zoneScale.y).Rotate(zoneCos, zoneSin);
+				direction = direction.Rotate(deltaCos, deltaSin);
+				polygon[i] = zonePosition + new Vector2(direction.x * localScale.x * zoneScale.x, direction.y * localScale.y * zoneScale.y).Rotate(zoneCos, zoneSin);
 			}
 		}
 		/// <summary>
@@ -106,13 +106,13 @@ namespace NavAI
 			if (noVertices < 3)
 				return;
 
-			Vector2 vector = Vector2.Up;
-			polygon.Add(zonePosition + new Vector2(vector.x * localScale.x * zoneScale.x, vector.y * localScale.y * zoneScale.y).Rotate(zoneCos, zoneSin));
+			Vector2 direction = Vector2.Up;
+			polygon.Add(zonePosition + new Vector2(direction.x * localScale.x * zoneScale.x, direction.y * localScale.y * zoneScale.y).Rotate(zoneCos, zoneSin));
 
 			for (int i = 1; i < noVertices; i++)
 			{
-				vector = vector.Rotate(deltaCos, deltaSin);
-				polygon.Add(zonePosition + new Vector2(vector.x * localScale.x * zoneScale.x, vector.y * localScale.y * zoneScale.y).Rotate(zoneCos, zoneSin));
+				direction = direction.Rotate(deltaCos, deltaSin);
+				polygon.Add(zonePosition + new Vector2(direction.x * localScale.x * zoneScale.x, direction.y * localScale.y * zoneScale.y).Rotate(zoneCos, zoneSin));
 			}
 		}
 
@@ -123,17 +123,17 @@ namespace NavAI
 
 			Vector3[] polygon = new Vector3[noVertices];
 
-			Vector2 vector = Vector2.Up;
+			Vector2 direction = Vector2.Up;
 			Vector3 position = transform.TransformPoint(localPosition);
 			Vector2 scale = transform.lossyScale;
 			scale.x *= localScale.x;
 			scale.y *= localScale.y;
-			polygon[0] = position + transform.TransformDirection(new Vector3(vector.x * scale.x, 0, vector.y * scale.y));
+			polygon[0] = position + transform.TransformDirection(new Vector3(direction.x * scale.x, 0, direction.y * scale.y));
 
 			for (int i = 1; i < noVertices; i++)
 			{
-				vector = vector.Rotate(deltaCos, deltaSin);
-				polygon[i] = position + transform.TransformDirection(new Vector3(vector.x * scale.x, 0, vector.y * scale.y));
+				direction = direction.Rotate(deltaCos, deltaSin);
+				polygon[i] = position + transform.TransformDirection(new Vector3(direction.x * scale.x, 0, direction.y * scale.y));
 			}
 
 			return polygon;
@@ -143,17 +143,17 @@ namespace NavAI
 			if (noVertices < 3)
 				return;
 
-			Vector2 vector = Vector2.Up;
+			Vector2 direction = Vector2.Up;
 			Vector3 position = transform.TransformPoint(localPosition);
 			Vector2 scale = transform.lossyScale;
 			scale.x *= localScale.x;
 			scale.y *= localScale.y;
-			polygon[0] = position + transform.TransformDirection(new Vector3(vector.x * scale.x, 0, vector.y * scale.y));
+			polygon[0] = position + transform.TransformDirection(new Vector3(direction.x * scale.x, 0, direction.y * scale.y));
 
 			for (int i = 1; i < noVertices; i++)
 			{
-				vector = vector.Rotate(deltaCos, deltaSin);
-				polygon[i] = position + transform.TransformDirection(new Vector3(vector.x * scale.x, 0, vector.y * scale.y));
+				direction = direction.Rotate(deltaCos, deltaSin);
+				polygon[i] = position + transform.TransformDirection(new Vector3(direction.x * scale.x, 0, direction.y * scale.y));
 			}
 		}
 		public override void GetWorldPolygon(System.Collections.Generic.IList<Vector3> polygon)
@@ -161,17 +161,17 @@ namespace NavAI
 			if (noVertices < 3)
 				return;
 
-			Vector2 vector = Vector2.Up;
+			Vector2 direction = Vector2.Up;
 			Vector3 position = transform.TransformPoint(localPosition);
 			Vector2 scale = transform.lossyScale;
 			scale.x *= localScale.x;
 			scale.y *= localScale.y;
-			polygon.Add(position + transform.TransformDirection(new Vector3(vector.x * scale.x, 0, vector.y * scale.y)));
+			polygon.Add(position + transform.TransformDirection(new Vector3(direction.x * scale.x, 0, direction.y * scale.y)));
 
 			for (int i = 1; i < noVertices; i++)
 			{
-				vector = vector.Rotate(deltaCos, deltaSin);
-				polygon.Add(position + transform.TransformDirection(new Vector3(vector.x * scale.x, 0, vector.y * scale.y)));
+				direction = direction.Rotate(deltaCos, deltaSin);
+				polygon.Add(position + transform.TransformDirection(new Vector3(direction.x * scale.x, 0, direction.y * scale.y)));
 			}
 		}
 
