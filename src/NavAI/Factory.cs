@@ -79,11 +79,11 @@ namespace NavAI
         {
             // Only the vertices are assigned; neighbors, constraints and the other fields rely on
             // Dispose( Triangle ) having reset them.
-            Triangle Triangle = ( trianglePool.count > 0 ) ? trianglePool.Pop() : new Triangle();
-            Triangle.vertices[0] = A;
-            Triangle.vertices[1] = B;
-            Triangle.vertices[2] = C;
-            return Triangle;
+            Triangle triangle = ( trianglePool.count > 0 ) ? trianglePool.Pop() : new Triangle();
+            triangle.vertices[0] = A;
+            triangle.vertices[1] = B;
+            triangle.vertices[2] = C;
+            return triangle;
         }
 
         public FastList<Triangle> NewTriangleList()
