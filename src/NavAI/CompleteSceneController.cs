@@ -64,7 +64,7 @@ namespace NavAI
         /// <summary>
         /// Time when the destination key was pressed.
         /// </summary>
-        private float keyReleaseTime;
+        private float keyPressTime;
 
         /// <summary>
         /// Current camera controller.
@@ -726,16 +726,16 @@ namespace NavAI
             if (Input.GetKeyDown(KeyCode.Mouse1))
             {
                 // Press time is recorded so a long hold can be told apart from a click.
-                this.keyReleaseTime = Time.realtimeSinceStartup;
+                this.keyPressTime = Time.realtimeSinceStartup;
             }
 
             if (Input.GetKeyUp(KeyCode.Mouse1))
             {
                 // deal with release and simple press
-                float time = Time.realtimeSinceStartup - this.keyReleaseTime;
+                float holdTime = Time.realtimeSinceStartup - this.keyPressTime;
 
                 // if pressed for too long (not a "simple press"), quit function
-                if (time > 0.15f)
+                if (holdTime > 0.15f)
                 {
                     return;
                 }
