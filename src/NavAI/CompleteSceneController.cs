@@ -412,7 +412,7 @@ namespace NavAI
         /// <returns>Return IEnumerator for Coroutines.</returns>
         IEnumerator CircleSelect()
         {
-            Vector3 centerOfRadious = this.cam.GetMousePosition();
+            Vector3 startPoint = this.cam.GetMousePosition();
             int frame = 0;
             // A release within 0.1 s counts as a single click on the hovered agent instead of a
             // circle.
@@ -454,12 +454,12 @@ namespace NavAI
 
                 Vector3 finalPoint = this.cam.GetMousePosition();
 
-                Vector3 dir = finalPoint - centerOfRadious;
+                Vector3 dir = finalPoint - startPoint;
 
-                Vector3 center = centerOfRadious + (dir / 2.0f);
+                Vector3 center = startPoint + (dir / 2.0f);
                 // The drag spans the circle's diameter; for a 4 unit drag the radius is 2, centred
                 // midway.
-                float radius = Vector2.Distance(centerOfRadious, finalPoint) / 2.0f;
+                float radius = Vector2.Distance(startPoint, finalPoint) / 2.0f;
 
                 // variables for radius drawing
                 this.circleCenter = center;
