@@ -275,7 +275,7 @@ namespace NavAI
                 }
                 else
                 {
-                    this.Hightlight(this.mouseTarget.transform, this.selectionColor, this.outlineWidth);
+                    this.Highlight(this.mouseTarget.transform, this.selectionColor, this.outlineWidth);
                 }
             }
 
@@ -315,7 +315,7 @@ namespace NavAI
                 if ((obs != null && !obs.IsStatic) || target.GetComponent<Agent>())
                 {
                     this.mouseTarget = target;
-                    this.Hightlight(this.mouseTarget.transform, this.selectionColor, this.outlineWidth);
+                    this.Highlight(this.mouseTarget.transform, this.selectionColor, this.outlineWidth);
                 }
             } 
         }
@@ -442,7 +442,7 @@ namespace NavAI
                             this.selection.Clear();
 
                             this.selection.Add(a);
-                            this.Hightlight(a.transform, this.selectionColor, this.outlineWidth);
+                            this.Highlight(a.transform, this.selectionColor, this.outlineWidth);
                         }
 
                         // clear variables for circle visualization
@@ -480,7 +480,7 @@ namespace NavAI
 
                     for (int i = 0; i < this.selection.count; i++)
                     {
-                        this.Hightlight(this.selection[i].transform, this.selectionColor, this.outlineWidth);
+                        this.Highlight(this.selection[i].transform, this.selectionColor, this.outlineWidth);
                     }
                 }
 
@@ -836,7 +836,7 @@ namespace NavAI
         /// <param name="t">Transform to be highlighted.</param>
         /// <param name="color">Color of the feedback.</param>
         /// <param name="width">Width of the outline.</param>
-        private void Hightlight(Transform t, Color color, float width)
+        private void Highlight(Transform t, Color color, float width)
         {
             // change color if there is renderer
             Renderer render = t.GetComponent<Renderer>();
@@ -857,7 +857,7 @@ namespace NavAI
             // pass for all children
             foreach (Transform child in t)
             {
-                this.Hightlight(child, color, width);
+                this.Highlight(child, color, width);
             }
         }
 
