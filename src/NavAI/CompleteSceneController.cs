@@ -515,23 +515,23 @@ namespace NavAI
 
             // Each point is projected onto the surface from ten units above and lifted just above
             // the mesh draw height.
-            Vector3 dir2 = NavigationWorld.GetSurfacePoint(center.ToVector3() + dir.ToVector3() + Vector3.up * 10) + (Vector3.up * (this.zone.ZoneSettings.meshDrawHeight + 0.01f));
+            Vector3 point = NavigationWorld.GetSurfacePoint(center.ToVector3() + dir.ToVector3() + Vector3.up * 10) + (Vector3.up * (this.zone.ZoneSettings.meshDrawHeight + 0.01f));
 
             for (int i = 1; i <= segments; i++)
             {
                 Vector2 dirNew = dir.Rotate(cos, sin);
 
-                Vector3 dir2New = NavigationWorld.GetSurfacePoint(center.ToVector3() + dirNew.ToVector3() + Vector3.up * 10) + (Vector3.up * (this.zone.ZoneSettings.meshDrawHeight + 0.01f));
+                Vector3 pointNew = NavigationWorld.GetSurfacePoint(center.ToVector3() + dirNew.ToVector3() + Vector3.up * 10) + (Vector3.up * (this.zone.ZoneSettings.meshDrawHeight + 0.01f));
 
                 // Segments where a point has y at or below -100 are skipped, treated as missing
                 // the surface.
-                if (dir2New.y > -100 && dir2.y > -100)
+                if (pointNew.y > -100 && point.y > -100)
                 {
-                    LineDrawings.DrawLine(dir2New, dir2, color);
+                    LineDrawings.DrawLine(pointNew, point, color);
                 }
 
                 dir = dirNew;
-                dir2 = dir2New;
+                point = pointNew;
             }
         }
 
