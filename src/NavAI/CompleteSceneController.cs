@@ -817,9 +817,9 @@ namespace NavAI
                             // Random target in zone-local x and z, converted to world space below.
                             Vector2 target = new Vector2(Random.value * agent.zone.Size.x, Random.value * agent.zone.Size.z);
 
-                            Vector3 worldTargetPosz = agent.zone.LocalToWorld(target);
+                            Vector3 worldTarget = agent.zone.LocalToWorld(target);
 
-                            agent.SetDestination(worldTargetPosz);
+                            agent.SetDestination(worldTarget);
                         }
                     }
                     else
