@@ -325,36 +325,36 @@ namespace NavAI
         /// </summary>
         private void CreateAgents()
         {
-            int createAgent = 0;
+            int newAgentCount = 0;
 
             // Later keys win if several are released in the same frame; the value is how many
             // agents to spawn.
             if (Input.GetKeyUp(KeyCode.Alpha1))
             {
-                createAgent = 1;
+                newAgentCount = 1;
             }
             if (Input.GetKeyUp(KeyCode.Alpha2))
             {
-                createAgent = 2;
+                newAgentCount = 2;
             }
             if (Input.GetKeyUp(KeyCode.Alpha3))
             {
-                createAgent = 3;
+                newAgentCount = 3;
             }
             if (Input.GetKeyUp(KeyCode.Alpha4))
             {
-                createAgent = 4;
+                newAgentCount = 4;
             }
             if (Input.GetKeyUp(KeyCode.Alpha5))
             {
-                createAgent = 5;
+                newAgentCount = 5;
             }
 
-            if (createAgent > 0)
+            if (newAgentCount > 0)
             {
                 Vector3 creationPosition = this.cam.GetMousePosition();
 
-                for (int i = 0; i < createAgent; i++)
+                for (int i = 0; i < newAgentCount; i++)
                 {
                     Agent a = Agent.Instantiate(this.defaultAgent, creationPosition, Quaternion.identity).GetComponent<Agent>();
                     // Names use the current count, so after removals two agents can share a name.
