@@ -217,23 +217,23 @@ namespace NavAI
 
                 if (timer < 0)
                 {
-                    var localEulerAngles = transform.eulerAngles;
+                    var eulerAngles = transform.eulerAngles;
                     var delta = -Input.GetAxis("Mouse Y") * sensitivity * Time.deltaTime;
                     //limit movement mouse up and down 
-                    if (localEulerAngles.x + delta > 10 && localEulerAngles.x + delta < 90)
+                    if (eulerAngles.x + delta > 10 && eulerAngles.x + delta < 90)
                     {
                         transform.RotateAround(mousePosition, transform.right, delta);
                     }
                     transform.RotateAround(mousePosition, Vector3.up, Input.GetAxis("Mouse X") * sensitivity * Time.deltaTime);
 
                     // Force the pitch back into the 10 to 90 range if the orbit left it outside.
-                    if (localEulerAngles.x < 10)
+                    if (eulerAngles.x < 10)
                     {
-                        transform.eulerAngles = new Vector3(10, localEulerAngles.y, localEulerAngles.z);
+                        transform.eulerAngles = new Vector3(10, eulerAngles.y, eulerAngles.z);
                     }
-                    else if (localEulerAngles.x > 90)
+                    else if (eulerAngles.x > 90)
                     {
-                        transform.eulerAngles = new Vector3(90, localEulerAngles.y, localEulerAngles.z);
+                        transform.eulerAngles = new Vector3(90, eulerAngles.y, eulerAngles.z);
                     }
                 }
 
