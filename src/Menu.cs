@@ -5,14 +5,14 @@ public class Menu : MonoBehaviour
 {
     private NavAI.CompleteSceneController sceneController;
     private NavAIStats navConsole;
-    private RectTransform pivot;
+    private RectTransform controlPanel;
     private bool controlsOpen = true;
 
     private void Start ()
     {
         navConsole = FindObjectOfType<NavAIStats>();
         sceneController = FindObjectOfType<NavAI.CompleteSceneController>();
-        pivot = transform.Find("Control Panel").GetComponent<RectTransform>();
+        controlPanel = transform.Find("Control Panel").GetComponent<RectTransform>();
     }
 
     private void Update ()
@@ -28,22 +28,22 @@ public class Menu : MonoBehaviour
     {   
         if (sceneController.SelectionCount > 0)
         {
-            var transform = pivot.transform.Find("Agent Controls");
+            var transform = controlPanel.transform.Find("Agent Controls");
             foreach (Transform t in transform.transform)
                 if (t.name != "Select Agents" && t.name != "Idle Mode")
                     SetUIColor(t, Color.white);
         }
         else
         {
-            var transform = pivot.transform.Find("Agent Controls");
+            var transform = controlPanel.transform.Find("Agent Controls");
             foreach (Transform t in transform.transform)
                 if (t.name != "Select Agents" && t.name != "Idle Mode")
                     SetUIColor(t, Color.gray);
         }
 
-        pivot.transform.Find("Agent Controls").Find("Idle Mode").GetComponent<Image>().color = sceneController.IdleMode ? Color.green : Color.white;
+        controlPanel.transform.Find("Agent Controls").Find("Idle Mode").GetComponent<Image>().color = sceneController.IdleMode ? Color.green : Color.white;
 
-        pivot.transform.Find("Stats").Find("Console").Find("Text").GetComponent<Text>().text = navConsole.GetString;
+        controlPanel.transform.Find("Stats").Find("Console").Find("Text").GetComponent<Text>().text = navConsole.GetString;
     }
 
     public void OnButtonClick ()
@@ -54,20 +54,20 @@ public class Menu : MonoBehaviour
     private void ShowControls ()
     {
         // Scale is relative to a 1440x900 layout, e.g. a 2880x1800 screen gives a scale of 2.
-        pivot.transform.localScale = new Vector3 (Screen.width / 1440f, Screen.height / 900f, 1);
+        controlPanel.transform.localScale = new Vector3 (Screen.width / 1440f, Screen.height / 900f, 1);
 
-        if (controlsOpen && pivot.position.x < 0)
+        if (controlsOpen && controlPanel.position.x < 0)
         {
-            var posX = NavAI.Math.Min (0, pivot.position.x + 1000 * Time.deltaTime);
-            pivot.position = new Vector3(posX, pivot.position.y, pivot.position.z);
+            var posX = NavAI.Math.Min (0, controlPanel.position.x + 1000 * Time.deltaTime);
+            controlPanel.position = new Vector3(posX, controlPanel.position.y, controlPanel.position.z);
         }
 
         // When closed, the panel rests 290 scaled units left of zero. It slides at 1000 units per
         // second, clamped so it stops exactly at either end.
-        if (!controlsOpen && pivot.transform.position.x > -290 * pivot.transform.localScale.x)
+        if (!controlsOpen && controlPanel.transform.position.x > -290 * controlPanel.transform.localScale.x)
         {
-            var posX = NavAI.Math.Max (-290 * pivot.transform.localScale.x, pivot.position.x - 1000 * Time.deltaTime);
-            pivot.position = new Vector3(posX, pivot.position.y, pivot.position.z);
+            var posX = NavAI.Math.Max (-290 * controlPanel.transform.localScale.x, controlPanel.position.x - 1000 * Time.deltaTime);
+            controlPanel.position = new Vector3(posX, controlPanel.position.y, controlPanel.position.z);
         }
     }
 
