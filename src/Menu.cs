@@ -28,15 +28,15 @@ public class Menu : MonoBehaviour
     {   
         if (sceneController.SelectionCount > 0)
         {
-            var transform = controlPanel.transform.Find("Agent Controls");
-            foreach (Transform t in transform.transform)
+            var agentControls = controlPanel.transform.Find("Agent Controls");
+            foreach (Transform t in agentControls)
                 if (t.name != "Select Agents" && t.name != "Idle Mode")
                     SetUIColor(t, Color.white);
         }
         else
         {
-            var transform = controlPanel.transform.Find("Agent Controls");
-            foreach (Transform t in transform.transform)
+            var agentControls = controlPanel.transform.Find("Agent Controls");
+            foreach (Transform t in agentControls)
                 if (t.name != "Select Agents" && t.name != "Idle Mode")
                     SetUIColor(t, Color.gray);
         }
