@@ -76,13 +76,13 @@ public class Menu : MonoBehaviour
     /// </summary>
     private void SetUIColor (Transform t, Color c)
     {
-        var i = t.GetComponent<Image>();
-        if (i != null) i.color = c;
+        var image = t.GetComponent<Image>();
+        if (image != null) image.color = c;
 
         var text = t.GetComponent<Text>();
         if (text != null) text.color = c;
 
-        foreach (Transform a in t)
-            SetUIColor(a, c);
+        foreach (Transform child in t)
+            SetUIColor(child, c);
     }
 }
