@@ -1,5 +1,3 @@
-// Filename: FloatingPlatformController.Fields.cs
-
 using UnityEngine;
 
 namespace NavAI

@@ -1,5 +1,3 @@
-// Filename: FloatingPlatformController.cs
-
 using UnityEngine;
 
 namespace NavAI
