@@ -685,12 +685,12 @@ namespace NavAI
 			float timeHorizon = currentSpeed == 0	? this.agent.zone.settings.rvoTimeHorizon
 													: Vector2.Distance(position, goal) / currentSpeed;
 			
-			float invHeuristicTimeHorizon = this.agent.IsAvoidingCollisions
+			float heuristicTimeHorizon = this.agent.IsAvoidingCollisions
 				? Math.Max(2.0f * timeStep, timeHorizon < this.agent.zone.settings.rvoTimeHorizon
 					? timeHorizon : this.agent.zone.settings.rvoTimeHorizon)
 				: 2.0f * timeStep;
 			
-			float invTimeHorizon = 1.0f / invHeuristicTimeHorizon; // TimeHorizon
+			float invTimeHorizon = 1.0f / heuristicTimeHorizon; // TimeHorizon
 			// Obstacles use a fixed horizon of two steps, so invTimeStep is 1/(2·TimeStep). For
 			// example, TimeStep 0.02 gives 25.
 			float timeHorizonObst = 2.0f * timeStep;
@@ -698,8 +698,8 @@ namespace NavAI
 
 			// Obstacle edges farther than radius plus one step of travel are skipped. The value is
 			// squared to compare with squared distances.
-			float sqrTimeHorizon = radius + movementSpeed * timeStep; // TimeHorizonT
-			sqrTimeHorizon *= sqrTimeHorizon;
+			float sqrObstacleReach = radius + movementSpeed * timeStep;
+			sqrObstacleReach *= sqrObstacleReach;
 
 			for (int j = 0; j < this.agent.nearbyObstacles.count; ++j)
 			{
@@ -718,7 +718,7 @@ namespace NavAI
 					float distSq = Vector2.SquareDistance(position,
 														  pointA + circumvention * Math.Clamp01(projection));
 
-					if (distSq > sqrTimeHorizon)
+					if (distSq > sqrObstacleReach)
 					{
 						/* No interference */
 						continue;
@@ -1109,7 +1109,7 @@ namespace NavAI
 						float projection = Vector2.Dot(position - pointA, circumvention) / circumvSq;
 						float distSq = Vector2.SquareDistance(position, pointA + circumvention * Math.Clamp01(projection));
 
-						if (distSq > sqrTimeHorizon)
+						if (distSq > sqrObstacleReach)
 						{
 							/* No interference */
 							continue;
@@ -1327,7 +1327,7 @@ namespace NavAI
 						float projection = Vector2.Dot(position - pointA, circumvention) / circumvSq;
 						float distSq = Vector2.SquareDistance(position, pointA + circumvention * Math.Clamp01(projection));
 
-						if (distSq > sqrTimeHorizon)
+						if (distSq > sqrObstacleReach)
 						{
 							/* No interference */
 							continue;
@@ -1631,13 +1631,13 @@ namespace NavAI
 
 					// Use the short horizon when goals overlap or this agent has precedence, so
 					// avoidance reacts only at the last moment.
-					float smallTimeStep = Vector2.SquareDistance(goal, otherAgent.position) <= Math.Square(combinedRadius + path.stopDistance)
+					float invHorizon = Vector2.SquareDistance(goal, otherAgent.position) <= Math.Square(combinedRadius + path.stopDistance)
 										|| (otherAgent.path.IsReady && Vector2.SquareDistance(otherAgent.path.goal, position) <= Math.Square(combinedRadius + otherAgent.path.stopDistance))
 										|| actionVeloc > 0 // gk or precedence
 										? invTimeStep
 										: invTimeHorizon;
 					
-					Vector2 w = relativeVelocity - smallTimeStep * relativePosition; // w
+					Vector2 w = relativeVelocity - invHorizon * relativePosition; // w
 					float wLengthSq = w.SquareMagnitude; // wLengthSq
 					float dotProductMagP = Vector2.Dot(w, relativePosition); // dotProductOneW, dpOneW
 
@@ -1647,7 +1647,7 @@ namespace NavAI
 						Vector2 unitW = w / wLength;
 
 						direction = -unitW.Perpendicular;
-						u = (combinedRadius * smallTimeStep - wLength) * unitW;
+						u = (combinedRadius * invHorizon - wLength) * unitW;
 					}
 					else
 					{	// Project on cone, or smalltimestep
