@@ -755,7 +755,7 @@ namespace NavAI
 					 * Not yet covered. Check for collisions.
 					 */
 					bool isLeftLeg = false, isRightLeg = false;
-					bool globalConvexityUndecided = false;
+					bool oneNeighborFound = false;
 					Vector2 leftNeighborVertexIfValid = Vector2.NaN, // LeftNeighborVertexIfValid
 							rightNeighborVertexIfValid = Vector2.NaN; // RightNeighborVertexIfValid
 
@@ -786,12 +786,12 @@ namespace NavAI
 							isLeftLeg = (Vector2.Det(pointB - otherA, pointA - otherA) <= 0.0f);
 
 							// Stop once both neighbors are found
-							if (globalConvexityUndecided)
+							if (oneNeighborFound)
 							{
 								break;
 							}
 							
-							globalConvexityUndecided = true;
+							oneNeighborFound = true;
 						}
 						else if (otherA == pointB)
 						{	// Segment starting in B
@@ -801,12 +801,12 @@ namespace NavAI
 							isRightLeg = (Vector2.Det(otherB - pointA, circumvention) <= 0.0f);
 							
 							// Stop once both neighbors are found
-							if (globalConvexityUndecided)
+							if (oneNeighborFound)
 							{
 								break;
 							}
 							
-							globalConvexityUndecided = true;
+							oneNeighborFound = true;
 						}
 					}
 
