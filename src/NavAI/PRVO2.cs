@@ -1569,7 +1569,7 @@ namespace NavAI
 				
 				Vector2 relativePosition = otherAgent.position - position;
 				Vector2 relativeVelocity = velocity - otherAgent.velocity; // relativeVelocity
-				float distanceSq = this.agent.nearbyAgents[i].Key + otherAgent.collisionRadius; // DistSq
+				float distance = this.agent.nearbyAgents[i].Key + otherAgent.collisionRadius;
 				float combinedRadius = otherAgent.collisionRadius + radius;
 				float combinedRadiusSq = combinedRadius * combinedRadius;
 				int actionVeloc = 0;
@@ -1594,7 +1594,7 @@ namespace NavAI
 						actionVeloc = 1;
 					}
 					// We are close to each other
-					else if (distanceSq < combinedRadius * this.agent.zone.settings.rvoPriorityRadiusMultiplier &&
+					else if (distance < combinedRadius * this.agent.zone.settings.rvoPriorityRadiusMultiplier &&
 							((this.agent.zone.settings.rvoUnstuckPriority &&
 							this.crowdPriority_chained > 0 &&
 							((PRVO2)otherAgent.steering).crowdPriority_chained == this.crowdPriority_chained &&
@@ -1608,13 +1608,13 @@ namespace NavAI
 						 * low - high avoid.
 						 * */
 						float low = this.agent.zone.settings.rvoPriorityRange * combinedRadius;
-						float high = distanceSq - otherAgent.collisionRadius;
+						float high = distance - otherAgent.collisionRadius;
 						float scaleFactor = (this.agent.zone.settings.rvoPriorityRadiusMultiplier - 1) / (high - low);
 						float constant = 1 - scaleFactor * low;
-						float factor = scaleFactor * distanceSq + constant;
+						float factor = scaleFactor * distance + constant;
 
 						combinedRadius *= factor;
-						combinedRadius = Math.Max(combinedRadius, distanceSq);
+						combinedRadius = Math.Max(combinedRadius, distance);
 						combinedRadiusSq = combinedRadius * combinedRadius;
 
 						/* Low priority - default action */
@@ -1626,7 +1626,7 @@ namespace NavAI
 				Vector2 u;
 				bool alreadyCovered = false;
 
-				if (distanceSq > combinedRadius)
+				if (distance > combinedRadius)
 				{   // Calculate collision time in future
 
 					// Use the short horizon when goals overlap or this agent has precedence, so
@@ -1651,7 +1651,7 @@ namespace NavAI
 					}
 					else
 					{	// Project on cone, or smalltimestep
-						float distSq = distanceSq * distanceSq;
+						float distSq = distance * distance;
 						float dist = Math.Sqrt(distSq - combinedRadiusSq);
 
 						if (Vector2.Det(relativePosition, w) > 0.0f)
