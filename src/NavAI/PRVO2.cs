@@ -1624,7 +1624,7 @@ namespace NavAI
 
 				Vector2 direction; //u
 				Vector2 u;
-				bool alreadyCovered = false;
+				bool inCollision = false;
 
 				if (distance > combinedRadius)
 				{   // Calculate collision time in future
@@ -1704,7 +1704,7 @@ namespace NavAI
 					direction = -unitW.Perpendicular;
 
 					actionVeloc = -1;
-					alreadyCovered = true;
+					inCollision = true;
 				}
 
 				// posFactor is this agent's share of the avoidance: 1 against a stationary agent,
@@ -1730,7 +1730,7 @@ namespace NavAI
 				}
 
 				Vector2 point = velocity + u * posFactor;
-				this.orcaSolver.AddLine(point, direction, alreadyCovered);
+				this.orcaSolver.AddLine(point, direction, inCollision);
 			}
 		}
 
