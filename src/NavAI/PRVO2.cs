@@ -261,7 +261,7 @@ namespace NavAI
 					float minSpeed = this.agent.zone.settings.rvoLowSpeed * this.agent.movementSpeed * usedSamples * this.agent.zone.TimeStep * (this.facingVel ? 0.8f : 1.25f);
 					minSpeed *= minSpeed;
 
-					float zeros = this.agent.zone.settings.rvoZeroSpeed * this.agent.movementSpeed;
+					float zeroSpeed = this.agent.zone.settings.rvoZeroSpeed * this.agent.movementSpeed;
 
 					if (sqMagnitude >= minSpeed && sqMagnitude > 0.0f)
 					{
@@ -272,7 +272,7 @@ namespace NavAI
 					{
 						// Not moving enough, so face the next path point, but only when the solver
 						// also chose a near-zero velocity.
-						if (this.agent.path.IsReady && this.agent.path.NextPoint.point != this.agent.position && velocity.SquareMagnitude <= zeros * zeros)
+						if (this.agent.path.IsReady && this.agent.path.NextPoint.point != this.agent.position && velocity.SquareMagnitude <= zeroSpeed * zeroSpeed)
 						{
 							direction = (this.agent.path.NextPoint.point - this.agent.position).Normalized;
 							this.facingVel = false;
@@ -287,17 +287,17 @@ namespace NavAI
 				else
 				{
 					float sqMagnitude = velocity.SquareMagnitude;
-					float zeros = this.agent.zone.settings.rvoZeroSpeed * this.agent.movementSpeed;
+					float zeroSpeed = this.agent.zone.settings.rvoZeroSpeed * this.agent.movementSpeed;
 
 					// Without position history, face the solver velocity unless it is below the
 					// zero-speed threshold.
-					if (sqMagnitude > zeros * zeros)
+					if (sqMagnitude > zeroSpeed * zeroSpeed)
 					{
 						direction = velocity / Math.Sqrt(sqMagnitude);
 					}
 					else
 					{
-						if (this.agent.path.IsReady && this.agent.path.NextPoint.point != this.agent.position && sqMagnitude <= zeros * zeros)
+						if (this.agent.path.IsReady && this.agent.path.NextPoint.point != this.agent.position && sqMagnitude <= zeroSpeed * zeroSpeed)
 						{
 							direction = (this.agent.path.NextPoint.point - this.agent.position).Normalized;
 						}
