@@ -250,22 +250,22 @@ namespace NavAI
 			{
 				if (this.previousPositions.Length > 1 && usedSamples > 1)
 				{
-					Vector2 distance = this.previousPositions[this.previousPositionsHead] -
+					Vector2 displacement = this.previousPositions[this.previousPositionsHead] -
 										this.previousPositions[this.previousPositionsTail];
-					float sqMagnitude = distance.SquareMagnitude;
+					float sqMagnitude = displacement.SquareMagnitude;
 					// This is the distance a low-speed agent covers across the sampled window. The
 					// 0.8 and 1.25 factors make entering and leaving velocity-facing use different
 					// thresholds, so orientation does not flicker. Example: rvoLowSpeed 0.1, speed
 					// 5, 4 samples, TimeStep 0.05 gives 0.1, which becomes 0.08 when already
 					// facing velocity, and is squared for comparison.
-					float minSpeed = this.agent.zone.settings.rvoLowSpeed * this.agent.movementSpeed * usedSamples * this.agent.zone.TimeStep * (this.facingVel ? 0.8f : 1.25f);
-					minSpeed *= minSpeed;
+					float sqrMinDistance = this.agent.zone.settings.rvoLowSpeed * this.agent.movementSpeed * usedSamples * this.agent.zone.TimeStep * (this.facingVel ? 0.8f : 1.25f);
+					sqrMinDistance *= sqrMinDistance;
 
 					float zeroSpeed = this.agent.zone.settings.rvoZeroSpeed * this.agent.movementSpeed;
 
-					if (sqMagnitude >= minSpeed && sqMagnitude > 0.0f)
+					if (sqMagnitude >= sqrMinDistance && sqMagnitude > 0.0f)
 					{
-						direction = distance / Math.Sqrt(sqMagnitude);
+						direction = displacement / Math.Sqrt(sqMagnitude);
 						this.facingVel = true;
 					}
 					else
