@@ -404,12 +404,12 @@ namespace NavAI
 				}
 				else
 				{
-					// temp is the tangent point on the circle of radius inflatedRadius around the
-					// blocker, and dt is the tangent length. temp - position has length dt, so
+					// tangentPoint lies on the circle of radius inflatedRadius around the
+					// blocker, and dt is the tangent length. tangentPoint - position has length dt, so
 					// dividing by dt and multiplying by speed gives a velocity of magnitude speed.
 					float invSqrDistance = inflatedRadius / sqrDistance;
 					float dt = Math.Sqrt(sqrDistance - inflatedSqrRadius);
-					Vector2 temp = new Vector2(
+					Vector2 tangentPoint = new Vector2(
 						this.bugPrevAvoided.position.x + (
 							inflatedRadius * vector.x +
 							dt * vector.y) * invSqrDistance,
@@ -418,7 +418,7 @@ namespace NavAI
 							inflatedRadius * vector.y -
 							dt * vector.x) * invSqrDistance
 					);
-					newVelocity = (temp - position) * speed / dt;
+					newVelocity = (tangentPoint - position) * speed / dt;
 				}
 			}
 			else
@@ -437,7 +437,7 @@ namespace NavAI
 				{
 					float invSqrDistance = inflatedRadius / sqrDistance;
 					float dt = Math.Sqrt(sqrDistance - inflatedSqrRadius);
-					Vector2 temp = new Vector2(
+					Vector2 tangentPoint = new Vector2(
 						this.bugPrevAvoided.position.x + (
 							inflatedRadius * vector.x -
 							dt * vector.y) * invSqrDistance,
@@ -446,7 +446,7 @@ namespace NavAI
 							inflatedRadius * vector.y +
 							dt * vector.x) * invSqrDistance
 					);
-					newVelocity = (temp - position) * speed / dt;
+					newVelocity = (tangentPoint - position) * speed / dt;
 				}
 			}
 
@@ -592,7 +592,7 @@ namespace NavAI
 						float invSqrDistance = surroundRadius / surroundSqrDistance;
 						float dt = Math.Sqrt(surroundSqrDistance - surroundSqrRadius);
 
-						Vector2 temp = new Vector2(
+						Vector2 tangentPoint = new Vector2(
 							nearbyAgent.position.x + (
 								surroundRadius * toCenter.x +
 								dt * toCenter.y) * invSqrDistance,
@@ -602,14 +602,14 @@ namespace NavAI
 								dt * toCenter.x) * invSqrDistance
 							);
 
-						newVelocity = (temp - position) * speed / dt;
+						newVelocity = (tangentPoint - position) * speed / dt;
 					}
 					else
 					{   // Left
 						float invSqrDistance = surroundRadius / surroundSqrDistance;
 						float dt = Math.Sqrt(surroundSqrDistance - surroundSqrRadius);
 
-						Vector2 temp = new Vector2(
+						Vector2 tangentPoint = new Vector2(
 							nearbyAgent.position.x + (
 								 surroundRadius * toCenter.x -
 								 dt * toCenter.y) * invSqrDistance,
@@ -619,7 +619,7 @@ namespace NavAI
 								 dt * toCenter.x) * invSqrDistance
 							);
 						
-						newVelocity = (temp - position) * speed / dt;
+						newVelocity = (tangentPoint - position) * speed / dt;
 					}
 
 					this.bugPrevAvoided = nearbyAgent;
