@@ -871,9 +871,9 @@ namespace NavAI
 							continue;
 						}
 						/* Project on left vertex. */
-						float invLengthBA = Math.Sqrt(sqrMagToA - radiusSqr);
-						leftLegDirection = new Vector2(toA.x * invLengthBA - toA.y * radius, toA.x * radius + toA.y * invLengthBA) / sqrMagToA;
-						rightLegDirection = new Vector2(toA.x * invLengthBA + toA.y * radius, -toA.x * radius + toA.y * invLengthBA) / sqrMagToA;
+						float legLength = Math.Sqrt(sqrMagToA - radiusSqr);
+						leftLegDirection = new Vector2(toA.x * legLength - toA.y * radius, toA.x * radius + toA.y * legLength) / sqrMagToA;
+						rightLegDirection = new Vector2(toA.x * legLength + toA.y * radius, -toA.x * radius + toA.y * legLength) / sqrMagToA;
 
 						pointB = pointA;
 						isobstVertex = true;
@@ -886,9 +886,9 @@ namespace NavAI
 							continue;
 						}
 						/* Project on right vertex. */
-						float invLengthBA = Math.Sqrt(sqrMagToB - radiusSqr);
-						leftLegDirection = new Vector2(toB.x * invLengthBA - toB.y * radius, toB.x * radius + toB.y * invLengthBA) / sqrMagToB;
-						rightLegDirection = new Vector2(toB.x * invLengthBA + toB.y * radius, -toB.x * radius + toB.y * invLengthBA) / sqrMagToB;
+						float legLength = Math.Sqrt(sqrMagToB - radiusSqr);
+						leftLegDirection = new Vector2(toB.x * legLength - toB.y * radius, toB.x * radius + toB.y * legLength) / sqrMagToB;
+						rightLegDirection = new Vector2(toB.x * legLength + toB.y * radius, -toB.x * radius + toB.y * legLength) / sqrMagToB;
 						pointA = pointB;
 						isobstVertex = true;
 					}
@@ -897,8 +897,8 @@ namespace NavAI
 						/* Project on left leg, right leg, or obstacle edge. */
 						if (isLeftLeg)
 						{   // Calculate left leg?
-							float invLengthBA = Math.Sqrt(sqrMagToA - radiusSqr);
-							leftLegDirection = new Vector2(toA.x * invLengthBA - toA.y * radius, toA.x * radius + toA.y * invLengthBA) / sqrMagToA;
+							float legLength = Math.Sqrt(sqrMagToA - radiusSqr);
+							leftLegDirection = new Vector2(toA.x * legLength - toA.y * radius, toA.x * radius + toA.y * legLength) / sqrMagToA;
 						}
 						else
 						{   // Invert lastleg;
@@ -907,8 +907,8 @@ namespace NavAI
 
 						if (isRightLeg)
 						{   // Calculate right leg?
-							float invLengthBA = Math.Sqrt(sqrMagToB - radiusSqr);
-							rightLegDirection = new Vector2(toB.x * invLengthBA + toB.y * radius, -toB.x * radius + toB.y * invLengthBA) / sqrMagToB;
+							float legLength = Math.Sqrt(sqrMagToB - radiusSqr);
+							rightLegDirection = new Vector2(toB.x * legLength + toB.y * radius, -toB.x * radius + toB.y * legLength) / sqrMagToB;
 						}
 						else
 						{   // Invert lastleg
@@ -1202,9 +1202,9 @@ namespace NavAI
 								continue;
 							}
 							/* Project on left leg. */
-							float invLengthBA = Math.Sqrt(sqrMagToA - radiusSqr);
-							leftLegDirN = new Vector2(toA.x * invLengthBA - toA.y * radius, toA.x * radius + toA.y * invLengthBA) / sqrMagToA;
-							rightLegDirN = new Vector2(toA.x * invLengthBA + toA.y * radius, -toA.x * radius + toA.y * invLengthBA) / sqrMagToA;
+							float legLength = Math.Sqrt(sqrMagToA - radiusSqr);
+							leftLegDirN = new Vector2(toA.x * legLength - toA.y * radius, toA.x * radius + toA.y * legLength) / sqrMagToA;
+							rightLegDirN = new Vector2(toA.x * legLength + toA.y * radius, -toA.x * radius + toA.y * legLength) / sqrMagToA;
 
 							pointB = pointA;
 							isobstVertex = true;
@@ -1217,9 +1217,9 @@ namespace NavAI
 							}
 
 							/* Project on right leg. */
-							float invLengthBA = Math.Sqrt(sqrMagToB - radiusSqr);
-							leftLegDirN = new Vector2(toB.x * invLengthBA - toB.y * radius, toB.x * radius + toB.y * invLengthBA) / sqrMagToB;
-							rightLegDirN = new Vector2(toB.x * invLengthBA + toB.y * radius, -toB.x * radius + toB.y * invLengthBA) / sqrMagToB;
+							float legLength = Math.Sqrt(sqrMagToB - radiusSqr);
+							leftLegDirN = new Vector2(toB.x * legLength - toB.y * radius, toB.x * radius + toB.y * legLength) / sqrMagToB;
+							rightLegDirN = new Vector2(toB.x * legLength + toB.y * radius, -toB.x * radius + toB.y * legLength) / sqrMagToB;
 
 							pointA = pointB;
 							isobstVertex = true;
@@ -1229,8 +1229,8 @@ namespace NavAI
 
 							if (isLeftLeg)
 							{
-								float invLengthBA = Math.Sqrt(sqrMagToA - radiusSqr);
-								leftLegDirN = new Vector2(toA.x * invLengthBA - toA.y * radius, toA.x * radius + toA.y * invLengthBA) / sqrMagToA;
+								float legLength = Math.Sqrt(sqrMagToA - radiusSqr);
+								leftLegDirN = new Vector2(toA.x * legLength - toA.y * radius, toA.x * radius + toA.y * legLength) / sqrMagToA;
 							}
 							else
 							{	// Invert lastleg;
@@ -1239,10 +1239,10 @@ namespace NavAI
 
 							if (isRightLeg)
 							{
-								float invLengthBA = Math.Sqrt(sqrMagToB - radiusSqr);
+								float legLength = Math.Sqrt(sqrMagToB - radiusSqr);
 								rightLegDirN = new Vector2(
-												toB.x * invLengthBA + toB.y * radius,
-												-toB.x * radius + toB.y * invLengthBA) / sqrMagToB;
+												toB.x * legLength + toB.y * radius,
+												-toB.x * radius + toB.y * legLength) / sqrMagToB;
 							}
 							else
 							{	// Invert lastleg
@@ -1415,13 +1415,13 @@ namespace NavAI
 								continue;
 							}
 							/* Project on left leg. */
-							float invLengthBA = Math.Sqrt(sqrMagToA - radiusSqr);
+							float legLength = Math.Sqrt(sqrMagToA - radiusSqr);
 							leftLegDirN = new Vector2(
-								toA.x * invLengthBA - toA.y * radius,
-								toA.x * radius + toA.y * invLengthBA) / sqrMagToA;
+								toA.x * legLength - toA.y * radius,
+								toA.x * radius + toA.y * legLength) / sqrMagToA;
 							rightLegDirN = new Vector2(
-								toA.x * invLengthBA + toA.y * radius,
-								-toA.x * radius + toA.y * invLengthBA) / sqrMagToA;
+								toA.x * legLength + toA.y * radius,
+								-toA.x * radius + toA.y * legLength) / sqrMagToA;
 
 							pointB = pointA;
 							isobstVertex = true;
@@ -1434,13 +1434,13 @@ namespace NavAI
 							}
 
 							/* Project on right leg. */
-							float invLengthBA = Math.Sqrt(sqrMagToB - radiusSqr);
+							float legLength = Math.Sqrt(sqrMagToB - radiusSqr);
 							leftLegDirN = new Vector2(
-											toB.x * invLengthBA - toB.y * radius,
-											toB.x * radius + toB.y * invLengthBA) / sqrMagToB;
+											toB.x * legLength - toB.y * radius,
+											toB.x * radius + toB.y * legLength) / sqrMagToB;
 							rightLegDirN = new Vector2(
-											toB.x * invLengthBA + toB.y * radius,
-											-toB.x * radius + toB.y * invLengthBA) / sqrMagToB;
+											toB.x * legLength + toB.y * radius,
+											-toB.x * radius + toB.y * legLength) / sqrMagToB;
 
 							pointA = pointB;
 							isobstVertex = true;
@@ -1450,10 +1450,10 @@ namespace NavAI
 
 							if (isLeftLeg)
 							{
-								float invLengthBA = Math.Sqrt(sqrMagToA - radiusSqr);
+								float legLength = Math.Sqrt(sqrMagToA - radiusSqr);
 								leftLegDirN = new Vector2(
-												toA.x * invLengthBA - toA.y * radius,
-												toA.x * radius + toA.y * invLengthBA) / sqrMagToA;
+												toA.x * legLength - toA.y * radius,
+												toA.x * radius + toA.y * legLength) / sqrMagToA;
 							}
 							else
 							{	// Invert lastleg;
@@ -1462,10 +1462,10 @@ namespace NavAI
 
 							if (isRightLeg)
 							{
-								float invLengthBA = Math.Sqrt(sqrMagToB - radiusSqr);
+								float legLength = Math.Sqrt(sqrMagToB - radiusSqr);
 								rightLegDirN = new Vector2(
-												toB.x * invLengthBA + toB.y * radius,
-												-toB.x * radius + toB.y * invLengthBA) / sqrMagToB;
+												toB.x * legLength + toB.y * radius,
+												-toB.x * radius + toB.y * legLength) / sqrMagToB;
 							}
 							else
 							{	// Invert lastleg
