@@ -726,8 +726,8 @@ namespace NavAI
 
 					Vector2 toA = pointA - position; // A
 					Vector2 toB = pointB - position; // B
-					Vector2 temp1 = toA * invTimeStep; // A, relativePositionA
-					Vector2 temp2 = toB * invTimeStep; // B, relativePositionB
+					Vector2 cutoffA = toA * invTimeStep;
+					Vector2 cutoffB = toB * invTimeStep;
 					bool alreadyCovered = false;
 
 					// Skip this edge when both endpoints already lie at least a radius beyond an
@@ -738,8 +738,8 @@ namespace NavAI
 						Vector2 orcaLinePoint = line.point;
 						Vector2 orcaLineDir = line.direction;
 
-						if (Vector2.Det(temp1 - orcaLinePoint, orcaLineDir) <= -radius * invTimeStep &&
-							Vector2.Det(temp2 - orcaLinePoint, orcaLineDir) <= -radius * invTimeStep)
+						if (Vector2.Det(cutoffA - orcaLinePoint, orcaLineDir) <= -radius * invTimeStep &&
+							Vector2.Det(cutoffB - orcaLinePoint, orcaLineDir) <= -radius * invTimeStep)
 						{
 							alreadyCovered = true;
 							break;
@@ -824,7 +824,7 @@ namespace NavAI
 							if (isLeftLeg)
 							{
 								Vector2 dir = -toA / Math.Sqrt(sqrMagToA);
-								this.orcaSolver.AddLine(temp1 + dir * radius * invTimeStep, -dir.Perpendicular);
+								this.orcaSolver.AddLine(cutoffA + dir * radius * invTimeStep, -dir.Perpendicular);
 							}
 
 							continue;
@@ -839,7 +839,7 @@ namespace NavAI
 							if (isRightLeg)
 							{
 								Vector2 dir = -toB / Math.Sqrt(sqrMagToB);
-								this.orcaSolver.AddLine(temp2 + dir * radius * invTimeStep, -dir.Perpendicular);
+								this.orcaSolver.AddLine(cutoffB + dir * radius * invTimeStep, -dir.Perpendicular);
 							}
 
 							continue;
@@ -849,7 +849,7 @@ namespace NavAI
 					{
 						/* Project on obstacle points */
 						Vector2 dir = circumvention / Math.Sqrt(circumvSq);
-						this.orcaSolver.AddLine(temp1 + dir.Perpendicular * radius * invTimeStep, dir);
+						this.orcaSolver.AddLine(cutoffA + dir.Perpendicular * radius * invTimeStep, dir);
 						continue;
 					}
 
@@ -939,52 +939,52 @@ namespace NavAI
 					}
 
 					// Execute orca
-					temp1 = (pointA - position) * invTimeStep; // A, left(A), relativePositionA, left
-					temp2 = (pointB - position) * invTimeStep; // B, right(A), relativePositionB, right
+					cutoffA = (pointA - position) * invTimeStep;
+					cutoffB = (pointB - position) * invTimeStep;
 
-					Vector2 diff = temp2 - temp1;
+					Vector2 diff = cutoffB - cutoffA;
 
 					// A vertex cone has no edge to project on, so 0.5 keeps the edge test in
 					// range.
-					float proj0p = isobstVertex ? 0.5f : Vector2.Dot(velocity - temp1, diff) / diff.SquareMagnitude; // t
-					float proj0Left = Vector2.Dot(velocity - temp1, leftLegDirection); // t
-					float proj0Right = Vector2.Dot(velocity - temp2, rightLegDirection); // t
+					float proj0p = isobstVertex ? 0.5f : Vector2.Dot(velocity - cutoffA, diff) / diff.SquareMagnitude; // t
+					float proj0Left = Vector2.Dot(velocity - cutoffA, leftLegDirection); // t
+					float proj0Right = Vector2.Dot(velocity - cutoffB, rightLegDirection); // t
 
 					if ((proj0p < 0.0f && proj0Left < 0.0f) ||
 						(isobstVertex && proj0Left < 0.0f && proj0Right < 0.0f))
 					{   // Project on left vertex.
-						Vector2 unitW = (velocity - temp1).Normalized;
+						Vector2 unitW = (velocity - cutoffA).Normalized;
 						Vector2 normal = unitW.Perpendicular;
 						
-						Vector2 dir = temp1 + radius * invTimeStep * unitW;
+						Vector2 dir = cutoffA + radius * invTimeStep * unitW;
 						this.orcaSolver.AddLine(dir, -normal);
 					}
 					else if (proj0p > 1.0f && proj0Right < 0.0f)
 					{   // Project on right vertex.
-						Vector2 unitr = (velocity - temp2).Normalized;
+						Vector2 unitr = (velocity - cutoffB).Normalized;
 						Vector2 normal = unitr.Perpendicular;
 
-						Vector2 dir = temp2 + radius * invTimeStep * unitr;
+						Vector2 dir = cutoffB + radius * invTimeStep * unitr;
 						this.orcaSolver.AddLine(dir, -normal);
 					}
 					else
 					{
 						float dist0Point = (proj0p < 0.0f || proj0p > 1.0f || isobstVertex)
 							? float.PositiveInfinity
-							: (velocity - (temp1 + proj0p * diff)).SquareMagnitude;
+							: (velocity - (cutoffA + proj0p * diff)).SquareMagnitude;
 
 						float distSqLeft = proj0Left < 0.0f
 										? float.PositiveInfinity
-										: (velocity - (temp1 + proj0Left * leftLegDirection)).SquareMagnitude;
+										: (velocity - (cutoffA + proj0Left * leftLegDirection)).SquareMagnitude;
 
 						float distSqRight = proj0Right < 0.0f
 										? float.PositiveInfinity
-										: (velocity - (temp2 + proj0Right * rightLegDirection)).SquareMagnitude;
+										: (velocity - (cutoffB + proj0Right * rightLegDirection)).SquareMagnitude;
 
 						if (dist0Point <= distSqLeft && dist0Point <= distSqRight)
 						{	// Project on default edge
 							Vector2 unitW = -circumvention.Normalized;
-							Vector2 dir = temp1 + radius * invTimeStep * -unitW.Perpendicular;
+							Vector2 dir = cutoffA + radius * invTimeStep * -unitW.Perpendicular;
 							this.orcaSolver.AddLine(dir, -unitW);
 						}
 						else if (distSqLeft <= distSqRight)
@@ -995,7 +995,7 @@ namespace NavAI
 							}
 
 							Vector2 dir = leftLegDirection;
-							Vector2 aprox = temp1 + radius * invTimeStep * -dir.Perpendicular;
+							Vector2 aprox = cutoffA + radius * invTimeStep * -dir.Perpendicular;
 							this.orcaSolver.AddLine(aprox, -dir);
 						}
 						else
@@ -1006,7 +1006,7 @@ namespace NavAI
 							}
 
 							Vector2 dir = -rightLegDirection;
-							Vector2 aprox = temp2 + radius * invTimeStep * -dir.Perpendicular;
+							Vector2 aprox = cutoffB + radius * invTimeStep * -dir.Perpendicular;
 							this.orcaSolver.AddLine(aprox, -dir);
 						}
 					}
@@ -1117,8 +1117,8 @@ namespace NavAI
 
 						Vector2 toA = pointA - position; // A
 						Vector2 toB = pointB - position; // B
-						Vector2 temp1 = toA * invTimeStep; // A, relativePositionA
-						Vector2 temp2 = toB * invTimeStep; // B, relativePositionB
+						Vector2 cutoffA = toA * invTimeStep;
+						Vector2 cutoffB = toB * invTimeStep;
 						bool alreadyCovered = false;
 
 						for (int ix = 0; ix < this.orcaSolver.lines.count; ++ix)
@@ -1127,8 +1127,8 @@ namespace NavAI
 							Vector2 linePoint = line.point;
 							Vector2 lineDirN = line.direction;
 
-							if (Vector2.Det(temp1 - linePoint, lineDirN) <= -radius * invTimeStep &&
-								Vector2.Det(temp2 - linePoint, lineDirN) <= -radius * invTimeStep)
+							if (Vector2.Det(cutoffA - linePoint, lineDirN) <= -radius * invTimeStep &&
+								Vector2.Det(cutoffB - linePoint, lineDirN) <= -radius * invTimeStep)
 							{	// OrcaLine already covered
 								alreadyCovered = true;
 								break;
@@ -1156,7 +1156,7 @@ namespace NavAI
 								if (isLeftLeg)
 								{
 									Vector2 dir = -toA / Math.Sqrt(sqrMagToA);
-									this.orcaSolver.AddLine(temp1 + dir * radius * invTimeStep, -dir.Perpendicular);
+									this.orcaSolver.AddLine(cutoffA + dir * radius * invTimeStep, -dir.Perpendicular);
 								}
 
 								continue;
@@ -1170,7 +1170,7 @@ namespace NavAI
 								if (isRightLeg)
 								{
 									Vector2 dir = -toB / Math.Sqrt(sqrMagToB);
-									this.orcaSolver.AddLine(temp2 + dir * radius * invTimeStep, -dir.Perpendicular);
+									this.orcaSolver.AddLine(cutoffB + dir * radius * invTimeStep, -dir.Perpendicular);
 								}
 
 								continue;
@@ -1180,7 +1180,7 @@ namespace NavAI
 						{
 							/* Project on edge. */
 							Vector2 dir = circumvention / Math.Sqrt(circumvSq);
-							this.orcaSolver.AddLine(temp1 + dir.Perpendicular * radius * invTimeStep, dir);
+							this.orcaSolver.AddLine(cutoffA + dir.Perpendicular * radius * invTimeStep, dir);
 							continue;
 						}
 
@@ -1250,64 +1250,64 @@ namespace NavAI
 							}
 						}
 
-						temp1 = (pointA - position) * invTimeStep; // A, left(A), relativePositionA, left
-						temp2 = (pointB - position) * invTimeStep; // B, right(A), relativePositionB, right
-						Vector2 diff = temp2 - temp1;
+						cutoffA = (pointA - position) * invTimeStep;
+						cutoffB = (pointB - position) * invTimeStep;
+						Vector2 diff = cutoffB - cutoffA;
 						float proj0p = isobstVertex 
 										? 0.5f
-										: Vector2.Dot(velocity - temp1, diff) / diff.SquareMagnitude; // t
-						float proj0Left = Vector2.Dot(velocity - temp1, leftLegDirN); // t
-						float proj0Right = Vector2.Dot(velocity - temp2, rightLegDirN); // t
+										: Vector2.Dot(velocity - cutoffA, diff) / diff.SquareMagnitude; // t
+						float proj0Left = Vector2.Dot(velocity - cutoffA, leftLegDirN); // t
+						float proj0Right = Vector2.Dot(velocity - cutoffB, rightLegDirN); // t
 
 						if ((proj0p < 0.0f && proj0Left < 0.0f) ||
 							(isobstVertex && proj0Left < 0.0f && proj0Right < 0.0f))
 						{   // Project on left vertex.
-							Vector2 unitW = (velocity - temp1).Normalized;
+							Vector2 unitW = (velocity - cutoffA).Normalized;
 							Vector2 normal = unitW.Perpendicular;
 							
-							Vector2 dir = temp1 + radius * invTimeStep * unitW;
+							Vector2 dir = cutoffA + radius * invTimeStep * unitW;
 							this.orcaSolver.AddLine(dir, -normal);
 						}
 						else if (proj0p > 1.0f && proj0Right < 0.0f)
 						{   // Project on right vertex.
-							Vector2 unitr = (velocity - temp2).Normalized;
+							Vector2 unitr = (velocity - cutoffB).Normalized;
 							Vector2 normal = unitr.Perpendicular;
 							
-							Vector2 dir = temp2 + radius * invTimeStep * unitr;
+							Vector2 dir = cutoffB + radius * invTimeStep * unitr;
 							this.orcaSolver.AddLine(dir, -normal);
 						}
 						else
 						{
 							float dist0Point = (proj0p < 0.0f || proj0p > 1.0f || isobstVertex)
 												? float.PositiveInfinity
-												: (velocity - (temp1 + proj0p * diff)).SquareMagnitude;
+												: (velocity - (cutoffA + proj0p * diff)).SquareMagnitude;
 
 							float distSqLeft = proj0Left < 0.0f
 											? float.PositiveInfinity
-											: (velocity - (temp1 + proj0Left * leftLegDirN)).SquareMagnitude;
+											: (velocity - (cutoffA + proj0Left * leftLegDirN)).SquareMagnitude;
 
 							float distSqRight = proj0Right < 0.0f
 												? float.PositiveInfinity
-												: (velocity - (temp2 + proj0Right * rightLegDirN)).SquareMagnitude;
+												: (velocity - (cutoffB + proj0Right * rightLegDirN)).SquareMagnitude;
 
 							if (dist0Point <= distSqLeft && dist0Point <= distSqRight)
 							{
 								Vector2 unitW = -circumvention.Normalized;
-								Vector2 dir = temp1 + radius * invTimeStep * -unitW.Perpendicular;
+								Vector2 dir = cutoffA + radius * invTimeStep * -unitW.Perpendicular;
 								this.orcaSolver.AddLine(dir, -unitW);
 							}
 							else if (distSqLeft <= distSqRight)
 							{
 								/* Project on left leg. */
 								Vector2 dir = leftLegDirN;
-								Vector2 aprox = temp1 + radius * invTimeStep * -dir.Perpendicular;
+								Vector2 aprox = cutoffA + radius * invTimeStep * -dir.Perpendicular;
 								this.orcaSolver.AddLine(aprox, -dir);
 							}
 							else
 							{
 								/* Project on right leg. */
 								Vector2 dir = -rightLegDirN;
-								Vector2 aprox = temp2 + radius * invTimeStep * -dir.Perpendicular;
+								Vector2 aprox = cutoffB + radius * invTimeStep * -dir.Perpendicular;
 								this.orcaSolver.AddLine(aprox, -dir);
 							}
 						}
@@ -1335,8 +1335,8 @@ namespace NavAI
 
 						Vector2 toA = pointA - position; // A
 						Vector2 toB = pointB - position; // B
-						Vector2 temp1 = toA * invTimeStep; // A, relativePositionA
-						Vector2 temp2 = toB * invTimeStep; // B, relativePositionB
+						Vector2 cutoffA = toA * invTimeStep;
+						Vector2 cutoffB = toB * invTimeStep;
 						bool alreadyCovered = false;
 
 						for (int ix = 0; ix < this.orcaSolver.lines.count; ++ix)
@@ -1345,7 +1345,7 @@ namespace NavAI
 							Vector2 orcaLinePoint = line.point;
 							Vector2 orcaLineDir = line.direction;
 
-							if (Vector2.Det(temp1 - orcaLinePoint, orcaLineDir) <= -radius * invTimeStep && Vector2.Det(temp2 - orcaLinePoint, orcaLineDir) <= -radius * invTimeStep)
+							if (Vector2.Det(cutoffA - orcaLinePoint, orcaLineDir) <= -radius * invTimeStep && Vector2.Det(cutoffB - orcaLinePoint, orcaLineDir) <= -radius * invTimeStep)
 							{	// OrcaLine already covered
 								alreadyCovered = true;
 								break;
@@ -1372,7 +1372,7 @@ namespace NavAI
 								if (isLeftLeg)
 								{
 									Vector2 dir = -toA / Math.Sqrt(sqrMagToA);
-									this.orcaSolver.AddLine(temp1 + dir * radius * invTimeStep, -dir.Perpendicular);
+									this.orcaSolver.AddLine(cutoffA + dir * radius * invTimeStep, -dir.Perpendicular);
 								}
 
 								continue;
@@ -1386,7 +1386,7 @@ namespace NavAI
 								if (isRightLeg)
 								{
 									Vector2 dir = -toB / Math.Sqrt(sqrMagToB);
-									this.orcaSolver.AddLine(temp2 + dir * radius * invTimeStep, -dir.Perpendicular);
+									this.orcaSolver.AddLine(cutoffB + dir * radius * invTimeStep, -dir.Perpendicular);
 								}
 
 								continue;
@@ -1396,7 +1396,7 @@ namespace NavAI
 						{
 							/* Project on edge. */
 							Vector2 dir = circumvention / Math.Sqrt(circumvSq);
-							this.orcaSolver.AddLine(temp1 + dir.Perpendicular * radius * invTimeStep, dir);
+							this.orcaSolver.AddLine(cutoffA + dir.Perpendicular * radius * invTimeStep, dir);
 							continue;
 						}
 
@@ -1473,65 +1473,65 @@ namespace NavAI
 							}
 						}
 
-						temp1 = (pointA - position) * invTimeStep; // A, left(A), relativePositionA, left
-						temp2 = (pointB - position) * invTimeStep; // B, right(A), relativePositionB, right
+						cutoffA = (pointA - position) * invTimeStep;
+						cutoffB = (pointB - position) * invTimeStep;
 
-						Vector2 diff = temp2 - temp1;
-						float proj0p = isobstVertex ? 0.5f : Vector2.Dot(velocity - temp1, diff) / diff.SquareMagnitude;
-						float proj0Left = Vector2.Dot(velocity - temp1, leftLegDirN);
-						float proj0Right = Vector2.Dot(velocity - temp2, rightLegDirN);
+						Vector2 diff = cutoffB - cutoffA;
+						float proj0p = isobstVertex ? 0.5f : Vector2.Dot(velocity - cutoffA, diff) / diff.SquareMagnitude;
+						float proj0Left = Vector2.Dot(velocity - cutoffA, leftLegDirN);
+						float proj0Right = Vector2.Dot(velocity - cutoffB, rightLegDirN);
 
 						if ((proj0p < 0.0f && proj0Left < 0.0f) ||
 							(isobstVertex && proj0Left < 0.0f && proj0Right < 0.0f))
 						{   // Project on left vertex.
-							Vector2 unitW = (velocity - temp1).Normalized;
+							Vector2 unitW = (velocity - cutoffA).Normalized;
 							Vector2 normal = unitW.Perpendicular;
 							
-							Vector2 dir = temp1 + radius * invTimeStep * unitW;
+							Vector2 dir = cutoffA + radius * invTimeStep * unitW;
 							this.orcaSolver.AddLine(dir, -normal);
 						}
 						else if (proj0p > 1.0f && proj0Right < 0.0f)
 						{   // Project on right vertex.
-							Vector2 unitr = (velocity - temp2).Normalized;
+							Vector2 unitr = (velocity - cutoffB).Normalized;
 							Vector2 normal = unitr.Perpendicular;
 
-							Vector2 dir = temp2 + radius * invTimeStep * unitr;
+							Vector2 dir = cutoffB + radius * invTimeStep * unitr;
 							this.orcaSolver.AddLine(dir, -normal);
 						}
 						else
 						{
 							float dist0Point = (proj0p < 0.0f || proj0p > 1.0f || isobstVertex)
 												? float.PositiveInfinity
-												: (velocity - (temp1 + proj0p * diff)).SquareMagnitude; // disti0
+												: (velocity - (cutoffA + proj0p * diff)).SquareMagnitude; // disti0
 
 							/* Project on left leg. */
 							float distSqLeft = proj0Left < 0.0f
 											? float.PositiveInfinity
-											: (velocity - (temp1 + proj0Left * leftLegDirN)).SquareMagnitude;
+											: (velocity - (cutoffA + proj0Left * leftLegDirN)).SquareMagnitude;
 
 							/* Project on right leg. */
 							float distSqRight = proj0Right < 0.0f
 												? float.PositiveInfinity
-												: (velocity - (temp2 + proj0Right * rightLegDirN)).SquareMagnitude;
+												: (velocity - (cutoffB + proj0Right * rightLegDirN)).SquareMagnitude;
 
 							if (dist0Point <= distSqLeft && dist0Point <= distSqRight)
 							{	// Project on default edge
 								Vector2 unitW = -circumvention.Normalized;
-								Vector2 dir = temp1 + radius * invTimeStep * -unitW.Perpendicular;
+								Vector2 dir = cutoffA + radius * invTimeStep * -unitW.Perpendicular;
 								this.orcaSolver.AddLine(dir, -unitW);
 							}
 							else if (distSqLeft <= distSqRight)
 							{
 								/* Project on left leg. */
 								Vector2 dir = leftLegDirN;
-								Vector2 aprox = temp1 + radius * invTimeStep * -dir.Perpendicular;
+								Vector2 aprox = cutoffA + radius * invTimeStep * -dir.Perpendicular;
 								this.orcaSolver.AddLine(aprox, -dir);
 							}
 							else
 							{
 								/* Project on right leg. */
 								Vector2 dir = -rightLegDirN;
-								Vector2 aprox = temp2 + radius * invTimeStep * -dir.Perpendicular;
+								Vector2 aprox = cutoffB + radius * invTimeStep * -dir.Perpendicular;
 								this.orcaSolver.AddLine(aprox, -dir);
 							}
 						}
