@@ -1464,14 +1464,14 @@ namespace NavAI
 
 			#endregion
 
-			FindPath_TA0(depth);
+			TriangleAStar(depth);
 		}
 
 		/// <summary>
 		/// An optimized <see cref="Triangle"/> traversing algoithm for finding the shortest path
 		/// in a triangulation based on the modified and optimized A* algorithm.
 		/// </summary>
-		private void FindPath_TA0(int depth)
+		private void TriangleAStar(int depth)
 		{
 			#region Early Exit If Start And Goal Share A Triangle
 
