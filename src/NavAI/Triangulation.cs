@@ -1335,12 +1335,12 @@ namespace NavAI
 
                 for (int i = 0; i < 3; i++)
                 {
-                    Vector2 CB = (Vector2)t.vertices[(i + 2) % 3];
-                    Vector2 DB = (Vector2)t.vertices[(i + 1) % 3];
-                    Vector2 CD = DB - CB;
+                    Vector2 C = (Vector2)t.vertices[(i + 2) % 3];
+                    Vector2 D = (Vector2)t.vertices[(i + 1) % 3];
+                    Vector2 CD = D - C;
 
-                    float ACD = Vector2.Det(A - CB, CD);
-                    float BCD = Vector2.Det(B - CB, CD);
+                    float ACD = Vector2.Det(A - C, CD);
+                    float BCD = Vector2.Det(B - C, CD);
 
                     // Skip edges the segment cannot leave through. A must be on the inner side of
                     // CD, B must be on the far side or on it, and CD's endpoints must lie on
@@ -1348,8 +1348,8 @@ namespace NavAI
                     if (ACD < 0 || BCD > 0)
                         continue;
 
-                    float CAB = Vector2.Det(CB - A, AB);
-                    float DAB = Vector2.Det(DB - A, AB);
+                    float CAB = Vector2.Det(C - A, AB);
+                    float DAB = Vector2.Det(D - A, AB);
 
                     if (CAB > 0 || DAB < 0)
                         continue;
@@ -1407,10 +1407,10 @@ namespace NavAI
 
                 for (int i = 0; i < 3; i++)
                 {
-                    Vector2 CB = (Vector2)t.vertices[(i + 2) % 3];
-                    Vector2 DB = (Vector2)t.vertices[(i + 1) % 3];
+                    Vector2 C = (Vector2)t.vertices[(i + 2) % 3];
+                    Vector2 D = (Vector2)t.vertices[(i + 1) % 3];
                     
-                    if (Geometry.Segment.SegmentSquareDistance(A, B, CB, DB) <= r2)
+                    if (Geometry.Segment.SegmentSquareDistance(A, B, C, D) <= r2)
                     {
                         Triangle t1 = t.neighbors[i];
                         if (t1 == null || !t1.walkable)
