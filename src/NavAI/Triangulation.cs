@@ -2903,12 +2903,9 @@ namespace NavAI
                 Vector2 B = (Vector2)t.vertices[1];
                 Vector2 C = (Vector2)t.vertices[2];
 
-                // AB2 holds |BC|², BC2 holds |CA|², and CA2 holds |AB|², that is, each squared
-                // side is named after the edge opposite it. The branches below use them in that
-                // sense.
-                float AB2 = Vector2.SquareDistance(B, C);
-                float BC2 = Vector2.SquareDistance(C, A);
-                float CA2 = Vector2.SquareDistance(A, B);
+                float BC2 = Vector2.SquareDistance(B, C);
+                float CA2 = Vector2.SquareDistance(C, A);
+                float AB2 = Vector2.SquareDistance(A, B);
 
                 bool obtuseA = Vector2.Dot(C - A, B - A) <= 0f;
                 bool obtuseB = Vector2.Dot(A - B, C - B) <= 0f;
@@ -2925,12 +2922,12 @@ namespace NavAI
                 if (obtuseB)
                 {
                     chokePoint = B;
-                    W1 = CA2;
+                    W1 = AB2;
                 }
                 else if (obtuseC)
                 {
                     chokePoint = C;
-                    W1 = BC2;
+                    W1 = CA2;
                 }
                 else if (t0 == null || !t0.walkable)
                 {
@@ -2942,14 +2939,14 @@ namespace NavAI
                     int e0 = t0.IndexOf(t);
                     Vertex vertexCA = t.vertices[0];
                     float width;
-                    if (BC2 < CA2)
+                    if (CA2 < AB2)
                     {
-                        width = BC2;
+                        width = CA2;
                         chokePoint = C;
                     }
                     else
                     {
-                        width = CA2;
+                        width = AB2;
                         chokePoint = B;
                     }
                     // Otherwise the search continues into the neighbor to find a closer blocking
@@ -2963,12 +2960,12 @@ namespace NavAI
                 if (obtuseC)
                 {
                     chokePoint1 = C;
-                    W2 = AB2;
+                    W2 = BC2;
                 }
                 else if (obtuseA)
                 {
                     chokePoint1 = A;
-                    W2 = CA2;
+                    W2 = AB2;
                 }
                 else if (t1 == null || !t1.walkable)
                 {
@@ -2980,15 +2977,15 @@ namespace NavAI
                     int e1 = t1.IndexOf(t);
                     Vertex vertexAB = t.vertices[1];
                     float width;
-                    if (CA2 < AB2)
+                    if (AB2 < BC2)
                     {
                         chokePoint1 = A;
-                        width = CA2;
+                        width = AB2;
                     }
                     else
                     {
                         chokePoint1 = C;
-                        width = AB2;
+                        width = BC2;
                     }
                     W2 = SearchWidth(t1, vertexAB, (e1 + 1) % 3, SearchWidth(t1, vertexAB, (e1 + 2) % 3, width, ref chokePoint1), ref chokePoint1);
                 }
@@ -2998,12 +2995,12 @@ namespace NavAI
                 if (obtuseA)
                 {
                     chokePoint2 = A;
-                    W3 = BC2;
+                    W3 = CA2;
                 }
                 else if (obtuseB)
                 {
                     chokePoint2 = B;
-                    W3 = AB2;
+                    W3 = BC2;
                 }
                 else if (t2 == null || !t2.walkable)
                 {
@@ -3015,14 +3012,14 @@ namespace NavAI
                     int e2 = t2.IndexOf(t);
                     Vertex vertexBC = t.vertices[2];
                     float width;
-                    if (BC2 < AB2)
+                    if (CA2 < BC2)
                     {
-                        width = BC2;
+                        width = CA2;
                         chokePoint2 = A;
                     }
                     else
                     {
-                        width = AB2;
+                        width = BC2;
                         chokePoint2 = B;
                     }
                     W3 = SearchWidth(t2, vertexBC, (e2 + 1) % 3, SearchWidth(t2, vertexBC, (e2 + 2) % 3, width, ref chokePoint2), ref chokePoint2);
