@@ -2937,7 +2937,7 @@ namespace NavAI
                 else
                 {
                     int e0 = t0.IndexOf(t);
-                    Vertex vertexCA = t.vertices[0];
+                    Vertex vertexA = t.vertices[0];
                     float width;
                     if (CA2 < AB2)
                     {
@@ -2952,7 +2952,7 @@ namespace NavAI
                     // Otherwise the search continues into the neighbor to find a closer blocking
                     // edge. It starts from the shorter adjacent side as the upper bound, and both
                     // far edges of the neighbor are searched.
-                    W1 = SearchWidth(t0, vertexCA, (e0 + 1) % 3, SearchWidth(t0, vertexCA, (e0 + 2) % 3, width, ref chokePoint), ref chokePoint);
+                    W1 = SearchWidth(t0, vertexA, (e0 + 1) % 3, SearchWidth(t0, vertexA, (e0 + 2) % 3, width, ref chokePoint), ref chokePoint);
                 }
 
                 Vector2 chokePoint1;
@@ -2975,7 +2975,7 @@ namespace NavAI
                 else
                 {
                     int e1 = t1.IndexOf(t);
-                    Vertex vertexAB = t.vertices[1];
+                    Vertex vertexB = t.vertices[1];
                     float width;
                     if (AB2 < BC2)
                     {
@@ -2987,7 +2987,7 @@ namespace NavAI
                         chokePoint1 = C;
                         width = BC2;
                     }
-                    W2 = SearchWidth(t1, vertexAB, (e1 + 1) % 3, SearchWidth(t1, vertexAB, (e1 + 2) % 3, width, ref chokePoint1), ref chokePoint1);
+                    W2 = SearchWidth(t1, vertexB, (e1 + 1) % 3, SearchWidth(t1, vertexB, (e1 + 2) % 3, width, ref chokePoint1), ref chokePoint1);
                 }
 
                 Vector2 chokePoint2;
@@ -3010,7 +3010,7 @@ namespace NavAI
                 else
                 {
                     int e2 = t2.IndexOf(t);
-                    Vertex vertexBC = t.vertices[2];
+                    Vertex vertexC = t.vertices[2];
                     float width;
                     if (CA2 < BC2)
                     {
@@ -3022,7 +3022,7 @@ namespace NavAI
                         width = BC2;
                         chokePoint2 = B;
                     }
-                    W3 = SearchWidth(t2, vertexBC, (e2 + 1) % 3, SearchWidth(t2, vertexBC, (e2 + 2) % 3, width, ref chokePoint2), ref chokePoint2);
+                    W3 = SearchWidth(t2, vertexC, (e2 + 1) % 3, SearchWidth(t2, vertexC, (e2 + 2) % 3, width, ref chokePoint2), ref chokePoint2);
                 }
 
                 // The choke point is stored only when it lies inside the edge. If the width is set
