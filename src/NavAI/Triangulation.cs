@@ -3223,7 +3223,7 @@ namespace NavAI
                     // if triangle is not oriented in the correct position, don't bother analysing it
                     continue;
 
-                bool isEar = false; // can form a triangle without any other vertices within the triangle?
+                bool notEar = false; // does another vertex lie within the triangle's circumcircle?
 
                 int ic = (ib + 1) % n;
                 // Any remaining polygon vertex inside the candidate's circumcircle rejects the
@@ -3232,14 +3232,14 @@ namespace NavAI
                 {
                     if (InCircle(pa, pi, pb, polygonEdges[ic].A)) // not an "ear"
                     {
-                        isEar = true;
+                        notEar = true;
                         break;
                     }
 
                     ic = (ic + 1) % n;
                 }
 
-                if (isEar)
+                if (notEar)
                     continue;
 
                 Triangle t = factory.NewTriangle(pa, pi, pb);
