@@ -47,7 +47,7 @@ namespace NavAI
         // Temporary lists used to avoid allocations. Name refers to the Type
         // It allows us to keep track of the memory allocated
         private FastList<Long2> long2List_1 = new FastList<Long2>();
-        private FastList<Long2> longList_2 = new FastList<Long2>();
+        private FastList<Long2> long2List_2 = new FastList<Long2>();
         private FastList<OTri> otriList_1 = new FastList<OTri>();
         private FastList<Edge> edgeList_1 = new FastList<Edge>();
         private FastList<Edge> edgeList_2 = new FastList<Edge>();
@@ -1733,8 +1733,8 @@ namespace NavAI
         {
             // The result is one of the class's scratch lists. It is overwritten by the next call,
             // so callers must use it before clipping again.
-            longList_2.Clear();
-            FastList<Long2> result = longList_2; // output list
+            long2List_2.Clear();
+            FastList<Long2> result = long2List_2; // output list
 
             long2List_1.Clear();
             FastList<Long2> polygon = long2List_1; // input list
@@ -1895,11 +1895,11 @@ namespace NavAI
         */
         private FastList<Long2> InboundPolygon(IList<Long2> localPolygon)
         {
-            longList_2.Clear();
+            long2List_2.Clear();
             FastList<Long2> polygon = long2List_1; // input list
 
             long2List_1.Clear();
-            FastList<Long2> result = longList_2; // output list
+            FastList<Long2> result = long2List_2; // output list
 
             for (int i = 0; i < localPolygon.Count; i++)
             {
