@@ -2456,9 +2456,9 @@ namespace NavAI
                         int crep_ = t.constraints[e0];
 
                         t.constraints[e0] = int.MinValue;
-                        Triangle ntx = t.neighbors[e0];
-                        if (ntx != null)
-                            ntx.constraints[ntx.IndexOf(t)] = int.MinValue;
+                        Triangle nb = t.neighbors[e0];
+                        if (nb != null)
+                            nb.constraints[nb.IndexOf(t)] = int.MinValue;
 
                         refID = t.id;
                         FlipEdge(t, e0);
