@@ -644,7 +644,7 @@ namespace NavAI
             // For example, r = 0.5 gives a squared limit of 1.0.
             float areaSqrMagnitude = 4f * radius * radius;
 
-            int i = 0;
+            int solutionCount = 0;
             while (queue.Count > 0)
             {
                 // Stop once every remaining triangle is farther than the best answer, measured as
@@ -765,12 +765,12 @@ namespace NavAI
                                         closest = solution;
                                     }
 
-                                    i++;
+                                    solutionCount++;
                                 }
 
                                 // After three solutions the best of them is returned without
                                 // finishing the search.
-                                if (i > 2)
+                                if (solutionCount > 2)
                                     return closest;
                             }
                         }
@@ -833,7 +833,7 @@ namespace NavAI
             float lowestKey = float.PositiveInfinity;
             float areaSqrMagnitude = 4f * radius * radius;
 
-            int i = 0;
+            int solutionCount = 0;
             while (queue.Count > 0)
             {
                 if (queue.PeekKey() > lowestKey)
@@ -939,10 +939,10 @@ namespace NavAI
                                         closest = solution;
                                     }
 
-                                    i++;
+                                    solutionCount++;
                                 }
 
-                                if (i > 2)
+                                if (solutionCount > 2)
                                 {
                                     // The result triangle is located afresh because the solution
                                     // may lie in any triangle near the one searched.
@@ -1003,7 +1003,7 @@ namespace NavAI
             float lowestKey = float.PositiveInfinity;
             float areaSqrMagnitude = 4f * radius * radius;
 
-            int i = 0;
+            int solutionCount = 0;
             while (queue.Count > 0)
             {
                 if (queue.PeekKey() > lowestKey)
@@ -1112,10 +1112,10 @@ namespace NavAI
                                         closest = solution;
                                     }
 
-                                    i++;
+                                    solutionCount++;
                                 }
 
-                                if (i > 2)
+                                if (solutionCount > 2)
                                     return closest;
                             }
                         }
@@ -1173,7 +1173,7 @@ namespace NavAI
             float lowestKey = float.PositiveInfinity;
             float areaSqrMagnitude = 4f * radius * radius;
 
-            int i = 0;
+            int solutionCount = 0;
             while (queue.Count > 0)
             {
                 if (queue.PeekKey() > lowestKey)
@@ -1279,10 +1279,10 @@ namespace NavAI
                                         closest = solution;
                                     }
 
-                                    i++;
+                                    solutionCount++;
                                 }
 
-                                if (i > 2)
+                                if (solutionCount > 2)
                                 {
                                     resultTriangle = QueryTriangle(closest);
                                     return closest;
