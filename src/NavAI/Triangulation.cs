@@ -124,8 +124,7 @@ namespace NavAI
         // Construct a triangulation with approx. the same number of vertices of another.
         public static Triangulation New(Factory factory, Triangulation other)
         {
-            Triangulation given = factory.NewTriangulation((int)((float)other.vertices.Count));
-            return given;
+            return factory.NewTriangulation((int)((float)other.vertices.Count));
         }
 
         // Build a serialized triangulation with custom serialization
