@@ -89,27 +89,27 @@ namespace NavAI
         {
             // Capacity is about 1.5 times the expected vertices. Inserts mostly append triangles,
             // and starting larger avoids regrowth.
-            Triangulation given = factory.NewTriangulation((int)((float)noVertices * 1.5f));
-            given.size = size; // need to know where the outer growing boundaries are to prevent crawling
+            Triangulation result = factory.NewTriangulation((int)((float)noVertices * 1.5f));
+            result.size = size; // need to know where the outer growing boundaries are to prevent crawling
             // One grid unit is size / 32769. Coordinate 32769 is the far edge, so grid coordinates
             // run from 0 to RESOLUTION inclusive.
-            given.dx = size.x / (float)RESOLUTION; // so we can convert local x coordinate values to our long-based integers
-            given.dy = size.y / (float)RESOLUTION;
-            given.dxGrid = size.x / GRID_RESOLUTION;
-            given.dyGrid = size.y / GRID_RESOLUTION;
+            result.dx = size.x / (float)RESOLUTION; // so we can convert local x coordinate values to our long-based integers
+            result.dy = size.y / (float)RESOLUTION;
+            result.dxGrid = size.x / GRID_RESOLUTION;
+            result.dyGrid = size.y / GRID_RESOLUTION;
 
             // The four corners form the outer frame. Every coordinate in 0..RESOLUTION lies inside
             // it, which FindTriangle relies on.
-            Vertex vertex0 = given.EnlistVertex(new Long2(0L, 0L));
-            Vertex vertex1 = given.EnlistVertex(new Long2(RESOLUTION, 0L));
-            Vertex vertex2 = given.EnlistVertex(new Long2(RESOLUTION, RESOLUTION));
-            Vertex vertex3 = given.EnlistVertex(new Long2(0L, RESOLUTION));
+            Vertex vertex0 = result.EnlistVertex(new Long2(0L, 0L));
+            Vertex vertex1 = result.EnlistVertex(new Long2(RESOLUTION, 0L));
+            Vertex vertex2 = result.EnlistVertex(new Long2(RESOLUTION, RESOLUTION));
+            Vertex vertex3 = result.EnlistVertex(new Long2(0L, RESOLUTION));
 
             Triangle triangle1 = factory.NewTriangle(vertex0, vertex1, vertex2);
             Triangle triangle2 = factory.NewTriangle(vertex2, vertex3, vertex0);
 
-            given.triangles.Add(triangle1);
-            given.triangles.Add(triangle2);
+            result.triangles.Add(triangle1);
+            result.triangles.Add(triangle2);
             // The two start triangles share the diagonal vertex2-vertex0. That edge is opposite
             // vertex1 in the first triangle and vertex3 in the second, so both link through index
             // 1. Their ids must equal their list positions.
@@ -118,7 +118,7 @@ namespace NavAI
             triangle1.id = 0;
             triangle2.id = 1;
 
-            return given;
+            return result;
         }
 
         // Construct a triangulation with approx. the same number of vertices of another.
@@ -132,10 +132,10 @@ namespace NavAI
         {
             // Serialized triangles reference vertices by their GetVertexHash key, so every vertex
             // is registered under its key before any triangle is built.
-            Triangulation given = factory.NewTriangulation((int)((float)serial.vertices.Length * 1.5f));
-            given.size = serial.size;
-            given.dx = serial.dx;
-            given.dy = serial.dy;
+            Triangulation result = factory.NewTriangulation((int)((float)serial.vertices.Length * 1.5f));
+            result.size = serial.size;
+            result.dx = serial.dx;
+            result.dy = serial.dy;
 
             // Because we serialized into arrays instead of complex objects, rebuidling requires us
             // to reconstruct all relationships from scratch. And we lose pointer-based, faster data access.
@@ -144,7 +144,7 @@ namespace NavAI
                 Vertex vertex = serial.vertices[i];
                 Vertex given_vertex = factory.NewVertex(vertex.coordinate, vertex.point);
                 given_vertex.height = vertex.height;
-                given.vertices.Add(GetVertexHash(given_vertex), given_vertex);
+                result.vertices.Add(GetVertexHash(given_vertex), given_vertex);
             }
 
             // The triangles are added in serialized order, which makes id equal to array index.
@@ -152,24 +152,24 @@ namespace NavAI
             for (int i = 0; i < serial.triangles.Length; i++)
             {
                 Triangle.Serial serial_t = serial.triangles[i];
-                Triangle t = factory.NewTriangle(given.vertices[serial_t.vertices[0]],
-                                                 given.vertices[serial_t.vertices[1]],
-                                                 given.vertices[serial_t.vertices[2]]);
+                Triangle t = factory.NewTriangle(result.vertices[serial_t.vertices[0]],
+                                                 result.vertices[serial_t.vertices[1]],
+                                                 result.vertices[serial_t.vertices[2]]);
 
-                t.id = given.triangles.count;
-                given.triangles.Add(t);
+                t.id = result.triangles.count;
+                result.triangles.Add(t);
             }
 
             // Neighbors are linked in a second pass because a triangle can reference one that is
             // not yet created. Negative indices mean the outer frame.
-            for (int i = 0; i < given.triangles.count; i++)
+            for (int i = 0; i < result.triangles.count; i++)
             {
                 Triangle.Serial serial_t = serial.triangles[i];
-                Triangle given_t = given.triangles[i];
+                Triangle given_t = result.triangles[i];
 
                 for (int j = 0; j < 3; j++)
                 {
-                    given_t.neighbors[j] = serial_t.neighbors[j] < 0 ? null : given.triangles[serial_t.neighbors[j]];
+                    given_t.neighbors[j] = serial_t.neighbors[j] < 0 ? null : result.triangles[serial_t.neighbors[j]];
                 }
 
                 given_t.constraints[0] = serial_t.constraints[0];
@@ -179,10 +179,10 @@ namespace NavAI
 
             // Loaded data already holds walkability, clearance and heights, so the processing
             // passes and PostProcess are marked done.
-            given.postProcessed = true;
-            given.ready = true;
+            result.postProcessed = true;
+            result.ready = true;
 
-            return given;
+            return result;
         }
 
         public void Copy(Triangulation other)
