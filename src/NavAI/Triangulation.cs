@@ -142,9 +142,9 @@ namespace NavAI
             for (int i = 0; i < serial.vertices.Length; i++)
             {
                 Vertex vertex = serial.vertices[i];
-                Vertex given_vertex = factory.NewVertex(vertex.coordinate, vertex.point);
-                given_vertex.height = vertex.height;
-                result.vertices.Add(GetVertexHash(given_vertex), given_vertex);
+                Vertex newVertex = factory.NewVertex(vertex.coordinate, vertex.point);
+                newVertex.height = vertex.height;
+                result.vertices.Add(GetVertexHash(newVertex), newVertex);
             }
 
             // The triangles are added in serialized order, which makes id equal to array index.
@@ -165,16 +165,16 @@ namespace NavAI
             for (int i = 0; i < result.triangles.count; i++)
             {
                 Triangle.Serial serial_t = serial.triangles[i];
-                Triangle given_t = result.triangles[i];
+                Triangle newTriangle = result.triangles[i];
 
                 for (int j = 0; j < 3; j++)
                 {
-                    given_t.neighbors[j] = serial_t.neighbors[j] < 0 ? null : result.triangles[serial_t.neighbors[j]];
+                    newTriangle.neighbors[j] = serial_t.neighbors[j] < 0 ? null : result.triangles[serial_t.neighbors[j]];
                 }
 
-                given_t.constraints[0] = serial_t.constraints[0];
-                given_t.constraints[1] = serial_t.constraints[1];
-                given_t.constraints[2] = serial_t.constraints[2];
+                newTriangle.constraints[0] = serial_t.constraints[0];
+                newTriangle.constraints[1] = serial_t.constraints[1];
+                newTriangle.constraints[2] = serial_t.constraints[2];
             }
 
             // Loaded data already holds walkability, clearance and heights, so the processing
@@ -205,35 +205,35 @@ namespace NavAI
             foreach (KeyValuePair<long, Vertex> kvp in other.vertices)
             {
                 Vertex vertex = kvp.Value;
-                Vertex given_vertex = factory.NewVertex(vertex.coordinate, vertex.point);
-                vertices.Add(kvp.Key, given_vertex);
+                Vertex newVertex = factory.NewVertex(vertex.coordinate, vertex.point);
+                vertices.Add(kvp.Key, newVertex);
             }
 
             for (int i = 0; i < other.triangles.count; i++)
             {
                 Triangle t = other.triangles[i];
-                Triangle given_t = factory.NewTriangle(vertices[GetVertexHash(t.vertices[0].coordinate)],
-                                                       vertices[GetVertexHash(t.vertices[1].coordinate)],
-                                                       vertices[GetVertexHash(t.vertices[2].coordinate)]);
+                Triangle newTriangle = factory.NewTriangle(vertices[GetVertexHash(t.vertices[0].coordinate)],
+                                                           vertices[GetVertexHash(t.vertices[1].coordinate)],
+                                                           vertices[GetVertexHash(t.vertices[2].coordinate)]);
 
                 // Ids are copied, and neighbors are then found by id as a list index. This
                 // requires the other mesh's ids to match its list positions.
-                given_t.id = t.id;
-                triangles.Add(given_t);
+                newTriangle.id = t.id;
+                triangles.Add(newTriangle);
             }
 
             for (int i = 0; i < triangles.count; i++)
             {
                 Triangle t = other.triangles[i];
-                Triangle given_t = triangles[i];
+                Triangle newTriangle = triangles[i];
 
                 for (int j = 0; j < 3; j++)
                 {
-                    given_t.neighbors[j] = t.neighbors[j] == null ? null : triangles[t.neighbors[j].id];
+                    newTriangle.neighbors[j] = t.neighbors[j] == null ? null : triangles[t.neighbors[j].id];
 
-                    given_t.constraints[0] = t.constraints[0];
-                    given_t.constraints[1] = t.constraints[1];
-                    given_t.constraints[2] = t.constraints[2];
+                    newTriangle.constraints[0] = t.constraints[0];
+                    newTriangle.constraints[1] = t.constraints[1];
+                    newTriangle.constraints[2] = t.constraints[2];
                 }
             }
         }
