@@ -3439,7 +3439,7 @@ namespace NavAI
         }
         #endregion
 
-        #region "AGENT"
+        #region "SERIALIZATION"
         [Serializable]
         public class Serial
         {
