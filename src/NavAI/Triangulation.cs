@@ -641,7 +641,7 @@ namespace NavAI
             // The search around one blocking edge only considers edges within twice the radius of
             // it, because those are the only ones that can constrain a disc touching that edge.
             // For example, r = 0.5 gives a squared limit of 1.0.
-            float areaSqrMagnitude = 4f * radius * radius;
+            float sqrSearchDistance = 4f * radius * radius;
 
             int solutionCount = 0;
             while (queue.Count > 0)
@@ -732,7 +732,7 @@ namespace NavAI
                                             Vector2 D = t2.vertices[(k + 2) % 3].point;
 
                                             float sqrDist = (float)Geometry.Segment.SegmentSquareDistance(A, B, C, D);
-                                            if (sqrDist <= areaSqrMagnitude)
+                                            if (sqrDist <= sqrSearchDistance)
                                             {
                                                 if (t1 == null || !t1.walkable)
                                                 {
@@ -830,7 +830,7 @@ namespace NavAI
             Vector2 closest = Vector2.NaN;
 
             float lowestKey = float.PositiveInfinity;
-            float areaSqrMagnitude = 4f * radius * radius;
+            float sqrSearchDistance = 4f * radius * radius;
 
             int solutionCount = 0;
             while (queue.Count > 0)
@@ -909,7 +909,7 @@ namespace NavAI
                                             Vector2 D = t2.vertices[(k + 2) % 3].point;
 
                                             float sqrDist = (float)Geometry.Segment.SegmentSquareDistance(A, B, C, D);
-                                            if (sqrDist <= areaSqrMagnitude)
+                                            if (sqrDist <= sqrSearchDistance)
                                             {
                                                 if (t1 == null || !t1.walkable)
                                                 {
@@ -1000,7 +1000,7 @@ namespace NavAI
             Vector2 closest = Vector2.NaN;
 
             float lowestKey = float.PositiveInfinity;
-            float areaSqrMagnitude = 4f * radius * radius;
+            float sqrSearchDistance = 4f * radius * radius;
 
             int solutionCount = 0;
             while (queue.Count > 0)
@@ -1082,7 +1082,7 @@ namespace NavAI
                                             Vector2 D = t2.vertices[(k + 2) % 3].point;
 
                                             float sqrDist = (float)Geometry.Segment.SegmentSquareDistance(A, B, C, D);
-                                            if (sqrDist <= areaSqrMagnitude)
+                                            if (sqrDist <= sqrSearchDistance)
                                             {
                                                 if (t1 == null || !t1.walkable)
                                                 {
@@ -1170,7 +1170,7 @@ namespace NavAI
             Vector2 closest = Vector2.NaN;
 
             float lowestKey = float.PositiveInfinity;
-            float areaSqrMagnitude = 4f * radius * radius;
+            float sqrSearchDistance = 4f * radius * radius;
 
             int solutionCount = 0;
             while (queue.Count > 0)
@@ -1249,7 +1249,7 @@ namespace NavAI
                                             Vector2 D = t2.vertices[(k + 2) % 3].point;
 
                                             float sqrDist = (float)Geometry.Segment.SegmentSquareDistance(A, B, C, D);
-                                            if (sqrDist <= areaSqrMagnitude)
+                                            if (sqrDist <= sqrSearchDistance)
                                             {
                                                 if (t1 == null || !t1.walkable)
                                                 {
