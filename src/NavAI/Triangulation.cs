@@ -89,7 +89,7 @@ namespace NavAI
         {
             // Capacity is about 1.5 times the expected vertices. Inserts mostly append triangles,
             // and starting larger avoids regrowth.
-            Triangulation result = factory.NewTriangulation((int)((float)noVertices * 1.5f));
+            Triangulation result = factory.NewTriangulation((int)(noVertices * 1.5f));
             result.size = size; // need to know where the outer growing boundaries are to prevent crawling
             // One grid unit is size / 32769. Coordinate 32769 is the far edge, so grid coordinates
             // run from 0 to RESOLUTION inclusive.
@@ -124,7 +124,7 @@ namespace NavAI
         // Construct a triangulation with approx. the same number of vertices of another.
         public static Triangulation New(Factory factory, Triangulation other)
         {
-            return factory.NewTriangulation((int)((float)other.vertices.Count));
+            return factory.NewTriangulation(other.vertices.Count);
         }
 
         // Build a serialized triangulation with custom serialization
@@ -132,7 +132,7 @@ namespace NavAI
         {
             // Serialized triangles reference vertices by their GetVertexHash key, so every vertex
             // is registered under its key before any triangle is built.
-            Triangulation result = factory.NewTriangulation((int)((float)serial.vertices.Length * 1.5f));
+            Triangulation result = factory.NewTriangulation((int)(serial.vertices.Length * 1.5f));
             result.size = serial.size;
             result.dx = serial.dx;
             result.dy = serial.dy;
