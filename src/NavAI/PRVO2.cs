@@ -405,20 +405,20 @@ namespace NavAI
 				else
 				{
 					// tangentPoint lies on the circle of radius inflatedRadius around the
-					// blocker, and dt is the tangent length. tangentPoint - position has length dt, so
-					// dividing by dt and multiplying by speed gives a velocity of magnitude speed.
+					// blocker, and tangentPoint - position has length tangentLength, so dividing by
+					// tangentLength and multiplying by speed gives a velocity of magnitude speed.
 					float invSqrDistance = inflatedRadius / sqrDistance;
-					float dt = Math.Sqrt(sqrDistance - inflatedSqrRadius);
+					float tangentLength = Math.Sqrt(sqrDistance - inflatedSqrRadius);
 					Vector2 tangentPoint = new Vector2(
 						this.bugPrevAvoided.position.x + (
 							inflatedRadius * vector.x +
-							dt * vector.y) * invSqrDistance,
+							tangentLength * vector.y) * invSqrDistance,
 
 						this.bugPrevAvoided.position.y + (
 							inflatedRadius * vector.y -
-							dt * vector.x) * invSqrDistance
+							tangentLength * vector.x) * invSqrDistance
 					);
-					newVelocity = (tangentPoint - position) * speed / dt;
+					newVelocity = (tangentPoint - position) * speed / tangentLength;
 				}
 			}
 			else
@@ -436,17 +436,17 @@ namespace NavAI
 				else
 				{
 					float invSqrDistance = inflatedRadius / sqrDistance;
-					float dt = Math.Sqrt(sqrDistance - inflatedSqrRadius);
+					float tangentLength = Math.Sqrt(sqrDistance - inflatedSqrRadius);
 					Vector2 tangentPoint = new Vector2(
 						this.bugPrevAvoided.position.x + (
 							inflatedRadius * vector.x -
-							dt * vector.y) * invSqrDistance,
+							tangentLength * vector.y) * invSqrDistance,
 
 						this.bugPrevAvoided.position.y + (
 							inflatedRadius * vector.y +
-							dt * vector.x) * invSqrDistance
+							tangentLength * vector.x) * invSqrDistance
 					);
-					newVelocity = (tangentPoint - position) * speed / dt;
+					newVelocity = (tangentPoint - position) * speed / tangentLength;
 				}
 			}
 
@@ -590,36 +590,36 @@ namespace NavAI
 					if (this.bugDirection < 0)
 					{   // Right
 						float invSqrDistance = surroundRadius / surroundSqrDistance;
-						float dt = Math.Sqrt(surroundSqrDistance - surroundSqrRadius);
+						float tangentLength = Math.Sqrt(surroundSqrDistance - surroundSqrRadius);
 
 						Vector2 tangentPoint = new Vector2(
 							nearbyAgent.position.x + (
 								surroundRadius * toCenter.x +
-								dt * toCenter.y) * invSqrDistance,
+								tangentLength * toCenter.y) * invSqrDistance,
 
 							nearbyAgent.position.y + (
 								surroundRadius * toCenter.y -
-								dt * toCenter.x) * invSqrDistance
+								tangentLength * toCenter.x) * invSqrDistance
 							);
 
-						newVelocity = (tangentPoint - position) * speed / dt;
+						newVelocity = (tangentPoint - position) * speed / tangentLength;
 					}
 					else
 					{   // Left
 						float invSqrDistance = surroundRadius / surroundSqrDistance;
-						float dt = Math.Sqrt(surroundSqrDistance - surroundSqrRadius);
+						float tangentLength = Math.Sqrt(surroundSqrDistance - surroundSqrRadius);
 
 						Vector2 tangentPoint = new Vector2(
 							nearbyAgent.position.x + (
 								 surroundRadius * toCenter.x -
-								 dt * toCenter.y) * invSqrDistance,
+								 tangentLength * toCenter.y) * invSqrDistance,
 
 							nearbyAgent.position.y + (
 								 surroundRadius * toCenter.y +
-								 dt * toCenter.x) * invSqrDistance
+								 tangentLength * toCenter.x) * invSqrDistance
 							);
 						
-						newVelocity = (tangentPoint - position) * speed / dt;
+						newVelocity = (tangentPoint - position) * speed / tangentLength;
 					}
 
 					this.bugPrevAvoided = nearbyAgent;
