@@ -14,7 +14,7 @@ namespace NavAI
         /// The waypoint flown to, the pull toward it, the current velocity, and the seconds left before
         /// a new waypoint is picked anyway.
         /// </summary>
-        private Vector3 pivot;
+        private Vector3 waypoint;
         private Vector3 force;
         private Vector3 velocity;
         private float timer;

@@ -12,9 +12,9 @@ namespace NavAI
 
         void Start()
         {
-            // Pivot starts at the platform's own position, so the first Update is within range and
-            // picks a real waypoint at once.
-            pivot = transform.position;
+            // The waypoint starts at the platform's own position, so the first Update is within range
+            // and picks a real one at once.
+            waypoint = transform.position;
         }
 
         void Update()
@@ -22,18 +22,18 @@ namespace NavAI
             Vector3 position = transform.position;
             timer -= Time.deltaTime;
 
-            if (Vector3.Distance(position, pivot) <= 10f || timer <= 0f)
+            if (Vector3.Distance(position, waypoint) <= 10f || timer <= 0f)
             {
                 // Integer overloads exclude the maximum, so X and Z fall in 0–63 and Y in 5–12,
                 // whole numbers only.
                 float destinationX = Random.Range(0, 64);
                 float destinationY = Random.Range(5, 13);
                 float destinationZ = Random.Range(0, 64);
-                pivot = new Vector3(destinationX, destinationY, destinationZ);
+                waypoint = new Vector3(destinationX, destinationY, destinationZ);
                 timer = 15f;
             }
 
-            force = pivot - position;
+            force = waypoint - position;
             velocity += force.normalized * Time.deltaTime * acceleration;
 
             // Caps the velocity magnitude at speed.
